@@ -1,0 +1,8 @@
+namespace AICameraServer.Persistence
+{
+    public enum DbStatus
+    {
+        Ready = 0,
+        Error = 1
+    }
+}

@@ -1,0 +1,7 @@
+namespace ObmeLia.Persistence.Models
+{
+    public enum QueryType
+    {
+        Main,
+    }
+}

@@ -1,0 +1,9 @@
+namespace PriviTec.MetadataModule
+{
+    public enum MetadataTypes
+    {
+        None,
+        VideoAnalytics,
+        Event
+    }
+}

@@ -1,0 +1,8 @@
+namespace PriviTec.Models
+{
+    public enum AttributeResponse {
+        Success,
+        Fail,
+        NotSupport
+    };
+}

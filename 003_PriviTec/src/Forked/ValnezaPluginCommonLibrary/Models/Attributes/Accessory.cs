@@ -1,0 +1,8 @@
+namespace PriviTec.Models
+{
+    public enum ACCESSORY {
+        NONE = 0,
+        WEAR,
+        NOT
+    }
+}

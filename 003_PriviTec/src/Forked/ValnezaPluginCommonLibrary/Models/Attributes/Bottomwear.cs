@@ -1,0 +1,9 @@
+namespace PriviTec.Models
+{
+    public enum CLOTHING_LENGTH
+    {
+        NONE = 0,
+        LONG,
+        SHORT
+    }
+}

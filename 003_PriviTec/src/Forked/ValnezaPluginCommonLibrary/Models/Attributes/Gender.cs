@@ -1,0 +1,9 @@
+namespace PriviTec.Models
+{
+    public enum GENDER
+    {
+        NONE = 0,
+        FEMALE,
+        MALE
+    }
+}

@@ -1,0 +1,9 @@
+namespace PriviTec.Models
+{
+    public enum MetaImageType
+    {
+        None,
+        BestShot,
+        DetectionShot,
+    }
+}

@@ -1,0 +1,8 @@
+namespace PriviTec.Models
+{
+    public enum REIDPersonMode
+    {
+        Off = 0,
+        On= 1,
+    }
+}

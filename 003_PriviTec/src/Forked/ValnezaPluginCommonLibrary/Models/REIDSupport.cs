@@ -1,0 +1,9 @@
+namespace PriviTec.Models
+{
+    public enum REIDSupport
+    {
+        Undefined = 0,
+        No = 1,
+        Yes = 2,
+    }
+}

@@ -1,0 +1,9 @@
+namespace PriviTec.Models
+{
+    public enum RequestType
+    {
+        RtspPort,
+        LiveFeature,
+        FisheyeLocation,
+    }
+}

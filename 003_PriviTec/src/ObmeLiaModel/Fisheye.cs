@@ -1,0 +1,7 @@
+namespace PriviTec.Models
+{
+    public class Fisheye
+    {
+        public const string Id = "FISHEYE";
+    }
+}

@@ -1,0 +1,7 @@
+namespace PriviTec.Models
+{
+    public class ObjectDetectionSupport
+    {
+        public const string Id = "ObjectDetectionSupport";
+    }
+}

@@ -1,0 +1,6 @@
+using PriviTec.Models;
+
+namespace PriviTec.MetadataModule
+{
+    public delegate bool? UpdatePluginConfigIfNeededDelegate(CameraTypeGetResult cameraType);
+}

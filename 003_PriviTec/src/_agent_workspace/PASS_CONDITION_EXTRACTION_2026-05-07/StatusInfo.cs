@@ -1,0 +1,36 @@
+namespace PriviTec.MetadataModule
+{
+	public class StatusInfo
+	{
+		public int MetaReceiveCount      { get; set; }
+		public int MetaImageReceiveCount { get; set; }
+
+		public StatusInfo(int metaReceiveCount, int metaImageReceiveCount)
+		{
+			MetaReceiveCount      = metaReceiveCount;
+			MetaImageReceiveCount = metaImageReceiveCount;
+		}
+
+		public void AddMetaCount()
+		{
+			if (MetaReceiveCount < int.MaxValue)
+				MetaReceiveCount++;
+			else
+				MetaReceiveCount = 1;
+		}
+
+		public void AddMetaImageCount()
+		{
+			if (MetaImageReceiveCount < int.MaxValue)
+				MetaImageReceiveCount++;
+			else
+				MetaImageReceiveCount = 1;
+		}
+
+		public void Update(int newMetaCount, int newMetaImageCount)
+		{
+			MetaReceiveCount      = newMetaCount;
+			MetaImageReceiveCount = newMetaImageCount;
+		}
+	}
+}

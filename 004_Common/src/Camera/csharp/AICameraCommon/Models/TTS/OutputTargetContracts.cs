@@ -1,0 +1,13 @@
+namespace AICameraCommon
+{
+	public enum OutputTargetKind
+	{
+		Speaker,
+		Group
+	}
+	public enum SoundSourceKind
+	{
+		AudioOut,
+		Tts
+	}
+}

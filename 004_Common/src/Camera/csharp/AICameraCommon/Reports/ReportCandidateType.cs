@@ -1,0 +1,8 @@
+namespace AICameraCommon.Reports
+{
+    public enum ReportResultCandidateType
+    {
+        Main = 1,
+        Sub
+    }
+}

@@ -1,0 +1,9 @@
+namespace AICameraServer
+{
+
+    public enum WiseAiStatus
+    {
+        NotInstalled,
+        Installed,
+    }
+}

@@ -1,0 +1,133 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+[StructLayout(LayoutKind.Sequential, Size = 24)]
+[NativeCppClass]
+internal struct tagVARIANT
+{
+	private long value;
+
+	[StructLayout(LayoutKind.Explicit, Size = 24)]
+	[UnsafeValueType]
+	[NativeCppClass]
+	internal struct Union1
+	{
+		[FieldOffset(0)]
+		private long value;
+
+		[StructLayout(LayoutKind.Sequential, Size = 24)]
+		[NativeCppClass]
+		internal struct Inner1
+		{
+			[StructLayout(LayoutKind.Explicit, Size = 16)]
+			[NativeCppClass]
+			internal struct Nested1
+			{
+				[FieldOffset(0)]
+				private long value;
+
+				[StructLayout(LayoutKind.Sequential, Size = 16)]
+				[NativeCppClass]
+				internal struct Record1
+				{
+					private long value;
+				}
+			}
+
+			private long value;
+		}
+	}
+
+	[StructLayout(LayoutKind.Explicit, Size = 24)]
+	[UnsafeValueType]
+	[NativeCppClass]
+	internal struct Union2
+	{
+		[FieldOffset(0)]
+		private long value;
+
+		[StructLayout(LayoutKind.Sequential, Size = 24)]
+		[NativeCppClass]
+		internal struct Inner2
+		{
+			[StructLayout(LayoutKind.Explicit, Size = 16)]
+			[NativeCppClass]
+			internal struct Nested2
+			{
+				[FieldOffset(0)]
+				private long value;
+
+				[StructLayout(LayoutKind.Sequential, Size = 16)]
+				[NativeCppClass]
+				internal struct Record2
+				{
+					private long value;
+				}
+			}
+
+			private long value;
+		}
+	}
+
+	[StructLayout(LayoutKind.Explicit, Size = 24)]
+	[UnsafeValueType]
+	[NativeCppClass]
+	internal struct Union3
+	{
+		[FieldOffset(0)]
+		private long value;
+
+		[StructLayout(LayoutKind.Sequential, Size = 24)]
+		[NativeCppClass]
+		internal struct Inner3
+		{
+			[StructLayout(LayoutKind.Explicit, Size = 16)]
+			[NativeCppClass]
+			internal struct Nested3
+			{
+				[FieldOffset(0)]
+				private long value;
+
+				[StructLayout(LayoutKind.Sequential, Size = 16)]
+				[NativeCppClass]
+				internal struct Record3
+				{
+					private long value;
+				}
+			}
+
+			private long value;
+		}
+	}
+
+	[StructLayout(LayoutKind.Explicit, Size = 24)]
+	[UnsafeValueType]
+	[NativeCppClass]
+	internal struct Union4
+	{
+		[FieldOffset(0)]
+		private long value;
+
+		[StructLayout(LayoutKind.Sequential, Size = 24)]
+		[NativeCppClass]
+		internal struct Inner4
+		{
+			[StructLayout(LayoutKind.Explicit, Size = 16)]
+			[NativeCppClass]
+			internal struct Nested4
+			{
+				[FieldOffset(0)]
+				private long value;
+
+				[StructLayout(LayoutKind.Sequential, Size = 16)]
+				[NativeCppClass]
+				internal struct Record4
+				{
+					private long value;
+				}
+			}
+
+			private long value;
+		}
+	}
+}
