@@ -188,7 +188,7 @@ namespace SDKHelper
         /// </summary>
         /// <param name="deviceId">The Guid of the device</param>
         /// <returns>The channel</returns>
-        public static uint GetChannel(Guid deviceId)
+        public static uint GetChannel(this Guid deviceId)
         {
             return uint.Parse(deviceId.ToString().Substring(6, 2), NumberStyles.HexNumber);
         }
@@ -198,7 +198,7 @@ namespace SDKHelper
         /// <param name="deviceId">The Guid of the device</param>
         /// <param name="channel">The channel</param>
         /// <returns>True if channel is valid</returns>
-        public static bool TryGetChannel(Guid deviceId, out uint channel)
+        public static bool TryGetChannel(this Guid deviceId, out uint channel)
         {
             return uint.TryParse(deviceId.ToString().Substring(6, 2), NumberStyles.HexNumber, null, out channel);
         }

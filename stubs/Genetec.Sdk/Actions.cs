@@ -1,0 +1,62 @@
+// Stand-in for the Genetec Security Center SDK (Genetec.Sdk.Workflows, Genetec.Sdk.Events,
+// Genetec.Sdk.Actions.CustomAction): the action manager builds events and raises them to its
+// subscribers; a custom action carries its type and payload.
+using System;
+using Genetec.Sdk.Entities.CustomEvents;
+using Genetec.Sdk.Events;
+
+namespace Genetec.Sdk.Workflows
+{
+    public class ActionManager
+    {
+        /// <summary>Raised for each event a client raises (the host and the Security Center clients listen here).</summary>
+        public event EventHandler<Event> EventRaised;
+
+        public Event BuildEvent(EventType eventType, Guid entityGuid)
+        {
+            switch (eventType)
+            {
+                case EventType.CustomEvent:
+                    return new CustomEventInstance { SourceGuid = entityGuid };
+                default:
+                    return null;
+            }
+        }
+
+        public void RaiseEvent(Event e) => EventRaised?.Invoke(this, e);
+    }
+}
+
+namespace Genetec.Sdk.Events
+{
+    public abstract class Event
+    {
+        /// <summary>The entity the event is raised on.</summary>
+        public Guid SourceGuid { get; internal set; }
+    }
+
+    public class CustomEventInstance : Event
+    {
+        public CustomEventId Id { get; set; }
+
+        public string Message { get; set; }
+    }
+}
+
+namespace Genetec.Sdk.Actions.CustomAction
+{
+    public class CustomAction
+    {
+        public Guid CustomActionType { get; init; }
+
+        public string Payload { get; init; }
+    }
+}
+
+namespace Genetec.Sdk.WeakEventManagers
+{
+    public interface INotifyEntityInvalidated
+    {
+        event EventHandler<EntitiesInvalidatedEventArgs> EntitiesInvalidated;
+    }
+}
