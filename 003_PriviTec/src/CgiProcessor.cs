@@ -1,6 +1,4 @@
-using PriviTec.Communication;
 using PriviTec.Log;
-using PriviTec.Network.Core;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -240,7 +238,7 @@ namespace PriviTec.Network
         private async Task<CgiResponseMessage?> ProcessFailedResponse(HttpResponseMessage response, CgiRequestMessage cgiRequestMessage, string attemptType)
         {
             CgiResponseMessage? cgiResponseMessage = null;
-            HttpStatusCode errorStatus = HttpStatusCode.OK;
+            HttpStatusCode errorStatus = response.StatusCode;
 
             if (m_logger.IsDebugEnabled)
             {

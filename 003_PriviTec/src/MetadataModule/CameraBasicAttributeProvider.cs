@@ -77,7 +77,7 @@ namespace PriviTec.MetadataModule
 
             var responses = await m_cameraCgiService.GetCgiStringListBulk(requestList, m_ct);
 
-            CameraBasicAttribute result = new CameraBasicAttribute(FailureReason.Cgi, HttpStatusCode.OK, false, false, FailureReason.Cgi, HttpStatusCode.OK, false, false, FailureReason.Cgi, HttpStatusCode.OK, false, false, FailureReason.Cgi, HttpStatusCode.OK, false, false, FailureReason.Cgi, HttpStatusCode.OK, false, false);
+            CameraBasicAttribute result = new CameraBasicAttribute(FailureReason.Cgi, HttpStatusCode.OK, false, false, FailureReason.Cgi, HttpStatusCode.OK, false, false, FailureReason.Cgi, HttpStatusCode.OK, false, false, FailureReason.Cgi, HttpStatusCode.OK, false, false, FailureReason.Cgi, HttpStatusCode.OK, false, false, 0, null, null, 0, false);
 
             foreach (var response in responses)
             {

@@ -38,28 +38,28 @@ namespace PriviTec.Models
         {
         }
 
-        public CameraStatus(string backlight = null, string irLed = null, string dayNight = null, string wiseStreamMode = null, 
-            bool metadataSharing = false, bool spotTemperatureReading = false, bool targetLockMode = false, bool autoTracking = false, 
-            bool usingAutoTrackingFilter = false, bool objectTypeFilterPerson = false, bool objectTypeFilterVehicle = false, bool dynamicGOV = false,
-            bool dynamicFPS = false, string encodingType = null, string profile = null, bool isNotRecordProfile = false, bool isEnabledAISupport = false)
+        public CameraStatus(string Backlight = null, string IRLed = null, string DayNight = null, string WiseStreamMode = null, 
+            bool MetadataSharing = false, bool SpotTemperatureReading = false, bool TargetLockMode = false, bool AutoTracking = false, 
+            bool UsingAutoTrackingFilter = false, bool ObjectTypeFilterPerson = false, bool ObjectTypeFilterVehicle = false, bool DynamicGOV = false,
+            bool DynamicFPS = false, string EncodingType = null, string Profile = null, bool IsNotRecordProfile = false, bool IsEnabledAISupport = false)
         {
-            Backlight = backlight;
-            IRLed = irLed;
-            DayNight = dayNight;
-            WiseStreamMode = wiseStreamMode;
-            MetadataSharing = metadataSharing;
-            SpotTemperatureReading = spotTemperatureReading;
-            TargetLockMode = targetLockMode;
-            AutoTracking = autoTracking;
-            UsingAutoTrackingFilter = usingAutoTrackingFilter;
-            ObjectTypeFilterPerson = objectTypeFilterPerson;
-            ObjectTypeFilterVehicle = objectTypeFilterVehicle;
-            DynamicGOV = dynamicGOV;
-            DynamicFPS = dynamicFPS;
-            EncodingType = encodingType;
-            Profile = profile;
-            IsNotRecordProfile = isNotRecordProfile;
-            IsEnabledAISupport = isEnabledAISupport;
+            this.Backlight = Backlight;
+            this.IRLed = IRLed;
+            this.DayNight = DayNight;
+            this.WiseStreamMode = WiseStreamMode;
+            this.MetadataSharing = MetadataSharing;
+            this.SpotTemperatureReading = SpotTemperatureReading;
+            this.TargetLockMode = TargetLockMode;
+            this.AutoTracking = AutoTracking;
+            this.UsingAutoTrackingFilter = UsingAutoTrackingFilter;
+            this.ObjectTypeFilterPerson = ObjectTypeFilterPerson;
+            this.ObjectTypeFilterVehicle = ObjectTypeFilterVehicle;
+            this.DynamicGOV = DynamicGOV;
+            this.DynamicFPS = DynamicFPS;
+            this.EncodingType = EncodingType;
+            this.Profile = Profile;
+            this.IsNotRecordProfile = IsNotRecordProfile;
+            this.IsEnabledAISupport = IsEnabledAISupport;
         }
     }
 }

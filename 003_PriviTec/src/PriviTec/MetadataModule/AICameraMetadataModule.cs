@@ -1,5 +1,4 @@
 using PriviTec.Contracts;
-using PriviTec.Common;
 using PriviTec.Utils;
 using PriviTec.Models;
 using PriviTec.LiveEventMonitor;

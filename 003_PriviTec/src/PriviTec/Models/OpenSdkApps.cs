@@ -19,18 +19,19 @@ namespace PriviTec.Models
 
             [JsonProperty("Status")]
             [JsonConverter(typeof(StringEnumConverter))]
-            public Status Status { get; set; }
+            public OpenAppStatusEnum Status { get; set; }
         }
+    }
 
-        public enum Status
-        {
-            UnInstalling,
-            Installed,
-            Installing,
-            StartedNotRunning,
-            Running,
-            Stopped,
-            Starting,
-        }
+    public enum OpenAppStatusEnum
+    {
+        NONE,
+        UnInstalling,
+        Installed,
+        Installing,
+        StartedNotRunning,
+        Running,
+        Stopped,
+        Starting,
     }
 }

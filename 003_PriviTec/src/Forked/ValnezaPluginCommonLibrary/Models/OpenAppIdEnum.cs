@@ -4,7 +4,7 @@ namespace PriviTec.Models
     {
         None,
         WiseAI,        // WiseAI
-        FensafenRoadAI, // FensafenRoadAI
+        WisenetRoadAI, // WisenetRoadAI
         WiseBCR,       // WiseBCR
         ParkWatch,     // ParkWatch
         WiseSound      // WiseSound

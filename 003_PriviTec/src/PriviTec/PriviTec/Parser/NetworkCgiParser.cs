@@ -1,6 +1,5 @@
 using PriviTec.Log;
 using PriviTec.Network;
-using PriviTec.NetworkService;
 using Newtonsoft.Json;
 using NLog;
 using System;
