@@ -15,7 +15,7 @@ namespace PriviTec.Log
 
         public static void Load(string applicationType)
         {
-            string logDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Elmebex Vision Plug-in";
+            string logDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Elmebex Vision Plug-in");
             var filepath = Path.Combine(logDir, $"{applicationType}.logger.config");
 
             if (!File.Exists(filepath))

@@ -12,7 +12,7 @@ using PriviTec.Contracts;
 using PriviTec.Log;
 using PriviTec.LiveEventMonitor;
 using PriviTec.Models;
-using PriviTec.Models.SoundClassification_v1;
+using static PriviTec.Models.SoundClassification_v1;
 using PriviTec.Network;
 using NLog;
 using NAudio.Wave;

@@ -5,5 +5,6 @@ namespace PriviTec.Models
         None,
         BestShot,
         DetectionShot,
+        Default,
     }
 }

@@ -59,9 +59,9 @@ namespace PriviTec.MetadataModule
 
             var result = await core.CheckCameraType(useAISearch);
 
-            if (!result.IsNextStepAI)
+            if (!result.okToConnect)
             {
-                if (!result.CameraTypeResult.Success)
+                if (!result.cameraType.Success)
                 {
                     // CGI failed (camera not ready) — keep in retry map, reconnect timer will retry
                     m_logger.WriteDebug($"[RTSP] OpenRtsp skipped - CGI failed, will retry via reconnect timer - Url: {initInfo.RtspInfo?.RtspUrl}");
