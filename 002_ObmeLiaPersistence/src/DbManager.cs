@@ -1,13 +1,7 @@
 using ObmeLia.Persistence.Contracts;
 using ObmeLia.Persistence.Migration;
-using SQLiteMigrationAssembly;
-using FaceSearchMetricAssembly;
 using ObmeLia.Persistence.Models;
-using ObmeLia.Persistence.Tables;
-using ObmeLia.Persistence.Adapters;
 using PriviTec.Log;
-using ElmebexPluginFaceSearchCommon.Models;
-using ElmebexPluginFaceSearchCommon.Db.Modules;
 using System.Data.SQLite;
 using System.Data;
 using System.IO.Compression;

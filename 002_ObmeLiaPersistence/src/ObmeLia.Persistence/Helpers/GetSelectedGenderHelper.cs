@@ -74,7 +74,7 @@ namespace ObmeLia.Persistence.Helpers
                     return GENDER.NONE;
                 }
 
-                return isSelectedPersonFemale ? GENDER.GENDER_FEMALE : GENDER.GENDER_MALE;
+                return isSelectedPersonFemale ? GENDER.FEMALE : GENDER.MALE;
             }
 
             m_logger.WriteDebug(
@@ -99,7 +99,7 @@ namespace ObmeLia.Persistence.Helpers
                     return GENDER.NONE;
                 }
 
-                return isSelectedFaceFemale ? GENDER.GENDER_FEMALE : GENDER.GENDER_MALE;
+                return isSelectedFaceFemale ? GENDER.FEMALE : GENDER.MALE;
             }
 
             m_logger.WriteDebug(

@@ -707,7 +707,7 @@ namespace ObmeLia.Persistence.Modules
             return result;
         }
 
-        private static (byte[] Features, int Gender)? FindVectorWithGender(
+        private static (byte[] Vector, int Gender)? FindVectorWithGender(
             SQLiteDbManager sqliteDbManager,
             IEnumerable<string> tableNames,
             Guid guid)

@@ -11,10 +11,8 @@ using System.ComponentModel.DataAnnotations;
 using System.Data;
 using System.Data.SQLite;
 using System.Security.Cryptography;
-using static PriviTec.Definitions.SocketDefinitions;
 using ObmeLia.Persistence.Contracts;
 using ObmeLia.Persistence.Models;
-using ObmeLia.Persistence.Extensions;
 
 using NLogLayoutRenderers = global::NLog.LayoutRenderers;
 using PriviTec.Log;

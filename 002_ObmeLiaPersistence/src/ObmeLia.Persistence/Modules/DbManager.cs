@@ -131,19 +131,19 @@ namespace ObmeLia.Persistence.Modules
             {
                 List<PendingVectorWrite> hourWrites = hourGroup.ToList();
                 PendingVectorWrite firstWrite = hourWrites[0];
-                List<VectorWriteRoutingGroup> routingGroups = VectorTableRoutingSidecar.ResolveWriteGroups(
+                IReadOnlyList<VectorWriteRoutingGroup> routingGroups = VectorTableRoutingSidecar.ResolveWriteGroups(
                     this,
                     firstWrite.VectorDbBasePath,
                     "vectorDB.db",
                     firstWrite.HourBucket,
                     MaxVectorDbFootprintBytes,
                     hourWrites,
-                    forwardTailOnly: false);
+                    useTempSlot: false);
 
                 foreach (VectorWriteRoutingGroup routingGroup in routingGroups)
                 {
                     string tableName = routingGroup.Writes[0].TableName;
-                    if (routingGroup.Writes[0].Kind == PendingVectorWrite.VectorKind.Person)
+                    if (routingGroup.Writes[0].Kind == VectorWriteKind.Person)
                     {
                         ValidateExistingForwardOnlyVectorWriteTable<PersonVectorModel>(
                             routingGroup.Selection.VectorDbSegment.DatabasePath,
@@ -262,7 +262,7 @@ namespace ObmeLia.Persistence.Modules
                     SQLiteDbManager targetSqliteDbManager = forwardTailOnly
                         ? tempSqliteDbManager
                         : latestSqliteDbManager;
-                    List<EventWriteRoutingGroup> routingGroups = EventTableRoutingSidecar.ResolveWriteGroups(
+                    IReadOnlyList<EventWriteRoutingGroup> routingGroups = EventTableRoutingSidecar.ResolveWriteGroups(
                         this,
                         dbPath,
                         "eventDB.db",
@@ -494,7 +494,7 @@ namespace ObmeLia.Persistence.Modules
                         Directory.CreateDirectory(directoryName);
                     }
 
-                    List<VectorWriteRoutingGroup> routingGroups = VectorTableRoutingSidecar.ResolveWriteGroups(
+                    IReadOnlyList<VectorWriteRoutingGroup> routingGroups = VectorTableRoutingSidecar.ResolveWriteGroups(
                         this,
                         vectorDbBasePath,
                         "vectorDB.db",
@@ -525,7 +525,7 @@ namespace ObmeLia.Persistence.Modules
                         LogVectorForwardGrowthSelection(hourBucket, vectorDbBasePath, routingGroup);
                         LogHistoricalVectorRoutingSelection(hourBucket, routingGroup);
                         List<AICameraEvent> routedEvents = routingGroup.Writes.Select(write => write.Event).ToList();
-                        if (routingGroup.Writes[0].Kind == PendingVectorWrite.VectorKind.Person)
+                        if (routingGroup.Writes[0].Kind == VectorWriteKind.Person)
                         {
                             affectedRow = InsertCameraOwnedPersonVectors(targetSqliteDbManager, routedEvents);
                         }

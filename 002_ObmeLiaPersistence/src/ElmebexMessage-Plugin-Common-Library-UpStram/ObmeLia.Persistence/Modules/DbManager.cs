@@ -5,11 +5,7 @@ using System.Data.SQLite;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using ObmeLia.Entities.Event;
-using ObmeLia.Entities.Message;
-using ObmeLia.Entities.Vector;
 using ObmeLia.Persistence.Contracts;
-using ObmeLia.Persistence.Mappers;
 
 namespace ObmeLia.Persistence.Modules
 {

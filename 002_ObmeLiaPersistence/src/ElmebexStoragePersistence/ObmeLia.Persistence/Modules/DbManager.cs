@@ -210,9 +210,9 @@ namespace ObmeLia.Persistence.Modules
                             {
                                 int resultCode = sqliteDbManagerforSearch.Open(
                                     eventDbPath,
-                                    forReading: true,
+                                    true,
                                     out _,
-                                    resetAllSyncItem: true);
+                                    true);
                                 RecordEventDbOpen();
 
                                 if (resultCode < 0)
@@ -397,7 +397,7 @@ namespace ObmeLia.Persistence.Modules
                     {
                         continue;
                     }
-                    int result = sqliteDbManagerforSearch.Open(eventDbPath, forReading: false, out _, resetAllSyncItem: true);
+                    int result = sqliteDbManagerforSearch.Open(eventDbPath, false, out _, true);
                     if (result < 0)
                     {
                         m_logger.WriteDebug("Cannot open db. : " + eventDbPath);

@@ -354,7 +354,7 @@ WHERE EventType = 'Face'
 
                     var candidateFace = singleParentFaces
                         .Where(x => x.IsBestshot == 1)
-                        .Aggregate<EventImgParentModel>(null, (best, x) => (best == null || x.Id <= best.Id) ? x : best);
+                        .Aggregate<EventImgParentModel, EventImgParentModel>(null, (best, x) => (best == null || x.Id <= best.Id) ? x : best);
                     if (candidateFace != null)
                     {
                         if (!Guid.TryParse(candidateFace.Guid, out var candidateFaceGuid))
@@ -398,7 +398,7 @@ WHERE EventType = 'Face'
                 FROM [{EscapeSqliteIdentifier(faceVectorTableName)}]
                 WHERE Guid IN ({faceGuidValues})";
                     var faceScoreByGuid = m_SQLiteDbManager.GetVectorTable<FaceVectorModel_1>(faceVectorTableName)
-                        .SelectWithJoin(facesSql)
+                        .SelectWithJoin(facesSql, null, false)
                         .SelectMany(x => x)
                         .Where(x => x != null && !string.IsNullOrWhiteSpace(x.Guid))
                         .Select(x => (Parsed: Guid.TryParse(x.Guid, out var guid), Guid: guid, x.FrontalScore))
@@ -484,7 +484,7 @@ WHERE EventType = 'Face'
                 var matchedEnd = faceEvent.EventDateTime.AddSeconds(5 * 60);
                 var matchedPersons = persons
                     .Where(x => x.EventDateTime >= matchedStart && x.EventDateTime <= matchedEnd && x.IsBestshot == 1);
-                var personRow = matchedPersons.Aggregate<EventImgChildModel>(null, (best, x) => (best == null || x.Id <= best.Id) ? x : best);
+                var personRow = matchedPersons.Aggregate<EventImgChildModel, EventImgChildModel>(null, (best, x) => (best == null || x.Id <= best.Id) ? x : best);
                 if (personRow == null)
                 {
                     continue;

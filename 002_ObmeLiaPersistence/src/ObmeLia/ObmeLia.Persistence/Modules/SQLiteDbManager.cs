@@ -169,6 +169,7 @@ namespace ObmeLia.Persistence.Modules
 
                 try
                 {
+                    connection.EnableExtensions(true);
                     connection.LoadExtension(candidate);
                     return;
                 }
@@ -203,7 +204,7 @@ namespace ObmeLia.Persistence.Modules
                     continue;
                 }
 
-                var candidate = Path.GetFullPath(Path.Combine(root, "vec0.dll"));
+                var candidate = Path.GetFullPath(Path.Combine(root, OperatingSystem.IsWindows() ? "vec0.dll" : "vec0.so"));
                 if (seen.Add(candidate))
                 {
                     yield return candidate;
@@ -746,7 +747,7 @@ namespace ObmeLia.Persistence.Modules
         }
 
       
-        internal int CreateIndexQuery<TDbModel>(string tableName) where TDbModel : EventImgModel
+        internal int CreateIndexQuery<TDbModel>(string tableName) where TDbModel : DbModel
         {
             try
             {

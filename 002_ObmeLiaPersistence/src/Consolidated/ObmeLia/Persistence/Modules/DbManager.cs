@@ -12,8 +12,6 @@ using System.Collections.Concurrent;
 using System.Collections;
 using System.Runtime.InteropServices;
 using System.Globalization;
-using ObmeLia.Persistence.Utility;
-using ObmeLia.Persistence.Models.ClassifierInfo;
 
 namespace ObmeLia.Persistence.Modules
 {
@@ -331,7 +329,7 @@ namespace ObmeLia.Persistence.Modules
                 try
                 {
                     bool createdNew;
-                    if (sqliteDbManager.Open(eventDbPath, disableWAL: true, out createdNew, quickConfigAndVacuum: true) < 0)
+                    if (sqliteDbManager.Open(eventDbPath, false, out createdNew, setjournal_mode: false) < 0)
                     {
                         continue;
                     }
@@ -658,7 +656,7 @@ namespace ObmeLia.Persistence.Modules
             try
             {
                 bool createdNew;
-                if (sqliteDbManager.Open(eventDbPath, disableWAL: false, out createdNew, quickConfigAndVacuum: true) < 0)
+                if (sqliteDbManager.Open(eventDbPath, false, out createdNew, setjournal_mode: true) < 0)
                 {
                     throw new DataException("Failed to open event database '" + eventDbPath + "'");
                 }

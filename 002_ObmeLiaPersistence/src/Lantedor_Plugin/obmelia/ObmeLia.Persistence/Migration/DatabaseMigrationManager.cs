@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
+using ObmeLia.Persistence.Contracts;
 using ObmeLia.Persistence.Models;
 using ObmeLia.Persistence.Modules;
 using PriviTec.Log;
@@ -12,14 +13,14 @@ namespace  ObmeLia.Persistence.Migration
     public class DatabaseMigrationManager
     {
         private static readonly NLog.Logger m_logger = NLog.LogManager.GetCurrentClassLogger();
-        public static async Task MigrateAllDataBases(List<string> pathList, DateDirectoryStrategy strategy)
+        public static async Task MigrateAllDataBases(List<string> pathList, DBLocationManagerBase dbLocationManager)
         {
             try
             {
                 var databasePathList = pathList.Distinct().ToList();
 
                 // Today → Other days
-                var (targetDays, otherDays) = DateDirectoryManager.PartitionByToday(strategy, databasePathList);
+                var (targetDays, otherDays) = DateDirectoryManager.PartitionByToday(databasePathList, dbLocationManager);
                 m_logger.WriteInfo("Today Migration starting...");
                 DateTime today_Start = DateTime.Now;
                 MigrateAllDatabasesInPath(targetDays.ToList());
