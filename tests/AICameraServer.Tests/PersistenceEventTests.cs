@@ -9,6 +9,7 @@ using static AICameraServer.Tests.PersistenceTestStore;
 
 namespace AICameraServer.Tests
 {
+    [Collection("persistence")]
     public class PersistenceEventTests : IDisposable
     {
         private static readonly Guid CameraA = Guid.NewGuid();
