@@ -55,7 +55,7 @@ namespace AICameraServer.Tests
             public void SetBasePath(string basePath) => BasePath = basePath;
         }
 
-        private static byte[] Jpeg(int width, int height)
+        internal static byte[] Jpeg(int width, int height)
         {
             using var bitmap = new Bitmap(width, height);
             using var stream = new MemoryStream();
