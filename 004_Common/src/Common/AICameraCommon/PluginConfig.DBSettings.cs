@@ -147,7 +147,7 @@ namespace AICameraCommon
             var commonDocPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments);
             var defaultAppFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ElmebexVisionPlugin");
 
-            var commonDocPluginPath = commonDocPath + "\\plugin";
+            var commonDocPluginPath = Path.Combine(commonDocPath, "plugin");
             var commonDocPluginSettingPath = Path.Combine(commonDocPluginPath, "default_dbsetting.json");
 
             if (File.Exists(commonDocPluginSettingPath))
@@ -160,7 +160,7 @@ namespace AICameraCommon
             var commonDocPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments);
             var defaultAppFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ElmebexVisionPlugin");
 
-            var commonDocPluginPath = commonDocPath + "\\plugin";
+            var commonDocPluginPath = Path.Combine(commonDocPath, "plugin");
             var commonDocPluginSettingPath = Path.Combine(commonDocPluginPath, "default_dbsetting.json");
 
             if (File.Exists(commonDocPluginSettingPath))
@@ -210,8 +210,8 @@ namespace AICameraCommon
             if(dbSettings == null)
             {
                 dbSettings = new DBSettings(
-                            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\ElmebexVisionPlugin",
-                            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\ElmebexVisionPlugin",
+                            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ElmebexVisionPlugin"),
+                            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ElmebexVisionPlugin"),
                             true,   //default value is true
                             30, //default value is 30 days
                             false,  //default value is false

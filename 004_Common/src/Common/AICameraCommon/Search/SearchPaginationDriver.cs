@@ -4,21 +4,6 @@ using System.Threading.Tasks;
 
 namespace AICameraCommon.Search
 {
-    public class ISearchPage
-    {
-        public int Count { get; set; }
-        public DateTime LastEventTime { get; set; }
-        public int LastRowId { get; set; }
-    }
-
-    public interface ISearchPageCompletion
-    {
-        // The server keeps the cursor; LastEventTime / LastRowId are not used to advance.
-        bool ServerOwnsCursor { get; }
-        // The camera has no older events; end the walk for this request.
-        bool IsCameraComplete { get; }
-    }
-
     public static class SearchPaginationDriver
     {
         public static async Task<int> PaginateAsync(

@@ -8,6 +8,7 @@ namespace AICameraCommon
 	public enum SoundSourceKind
 	{
 		AudioOut,
-		Tts
+		Tts,
+		Audio = AudioOut
 	}
 }

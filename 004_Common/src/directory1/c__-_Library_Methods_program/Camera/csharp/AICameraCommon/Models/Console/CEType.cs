@@ -9,6 +9,12 @@ namespace AICameraCommon.Models
         NotifyLiveEventCreated,
         NotifyLiveEventMonitorClientsToRemove,
         NotifySoundEventCreated,
-        NotifyLicensePlateEventCreated
+        NotifyLicensePlateEventCreated,
+
+        // names the plug-ins send under
+        PluginConfigurationChanged = NotifyPluginConfigurationChanged,
+        PluginVehicleConfigurationChanged = NotifyPluginVehicleConfigurationChanged,
+        LiveEvent = NotifyLiveEventCreated,
+        SoundMessage = NotifySoundEventCreated
     }
 }
