@@ -19,7 +19,7 @@ namespace AICameraServer.Tests
         private static extern int setenv(string name, string value, int overwrite);
 
         // the stand-in reads SSM_METADATA_ROOT natively (getenv), so it is set in the process environment, once
-        private static readonly string MetadataRoot = CreateMetadataRoot();
+        internal static readonly string MetadataRoot = CreateMetadataRoot();
 
         private static string CreateMetadataRoot()
         {
@@ -36,7 +36,7 @@ namespace AICameraServer.Tests
 </tt:Appearance></tt:Object></tt:Frame></tt:VideoAnalytics></tt:MetadataStream>";
 
         /// <summary>The stream folder of rtsp://127.0.0.1:rtspPort/: the best shot of object 42, then the XML that references it.</summary>
-        private static byte[] WriteStreamFolder(int rtspPort)
+        internal static byte[] WriteStreamFolder(int rtspPort)
         {
             string folder = Directory.CreateDirectory(Path.Combine(MetadataRoot, $"127.0.0.1_{rtspPort}")).FullName;
             byte[] bestShot = MetadataPipelineTests.Jpeg(16, 32);

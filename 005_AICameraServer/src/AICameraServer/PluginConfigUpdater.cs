@@ -315,14 +315,14 @@ namespace AICameraServer
         {
             foreach (var cameraInfo in pluginConfig.lstActivateCamera)
             {
-                cameraInfo.REIDPersonMode = REIDPersonMode.PERSONTRACKINGANDATTRIBUTEANDFACE;
+                cameraInfo.REIDPersonMode = REIDPersonMode.On;
             }
 
             return new PluginConfig("v1.07.00", pluginConfig.lstActivateCamera, pluginConfig.lstExternalDevice, pluginConfig.CustomEventId,
                 pluginConfig.dBSettings,
                 new REIDFaceModeInfo()
                 {
-                    REIDFaceMode = REIDFaceMode.LowLight,
+                    REIDFaceMode = REIDFaceMode.NotConsented_Off,
                     LastModifiedDate = DateTime.UtcNow
                 },
                 pluginConfig.InternalVersion);

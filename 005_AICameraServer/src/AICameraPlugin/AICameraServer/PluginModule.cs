@@ -1,21 +1,15 @@
 using AICameraCommon;
 using AICameraServer.LiveEventMonitor;
 using AICameraServer.Modules;
-using AICameraServer.plugin;
 using AICameraServer.Services;
-using AICameraServer.Services.Interface;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
 using ObmeLia.Persistence;
-using ObmeLia.Persistence.Database;
-using PriviTec.DebugLog.Interface;
+using ObmeLia.Persistence.Models;
 using PriviTec.LiveEventMonitor;
-using PriviTec.LiveEventMonitor.Interface;
 using PriviTec.Log;
 using PriviTec.MetadataModule;
 using PriviTec.Models;
-using PriviTec.Parser.Interface;
-using PriviTec.PluginLogger.Interface;
 using PriviTec.Utils;
 using NLog;
 using System;
@@ -244,7 +238,7 @@ namespace AICameraServer
                     try
                     {
                         var (checkResult, status, _) = await m_featureChecker.CheckSingleCamera(
-                            camInfo, this.Engine, pluginConfig.REIDFaceModeInfo?.REIDFaceMode ?? PriviTec.Models.REIDFaceMode.Off);
+                            camInfo, this.Engine, pluginConfig.REIDFaceModeInfo?.REIDFaceMode ?? PriviTec.Models.REIDFaceMode.NotConsented_Off);
 
                         if (checkResult != null)
                         {
@@ -342,7 +336,7 @@ namespace AICameraServer
             string rtsp_url = $"rtsp://{videoUnit.IPAddress}:{camInfo.RtspPort}/{channel}/profile2/media.smp";
 
             string faceRecognition;
-            if (camInfo.REIDFaceMode == PriviTec.Models.REIDFaceMode.FaceOnly || camInfo.REIDFaceMode == PriviTec.Models.REIDFaceMode.Off)
+            if (camInfo.REIDFaceMode == PriviTec.Models.REIDFaceMode.Consented_Off || camInfo.REIDFaceMode == PriviTec.Models.REIDFaceMode.NotConsented_Off)
             {
                 faceRecognition = "Off";
             }

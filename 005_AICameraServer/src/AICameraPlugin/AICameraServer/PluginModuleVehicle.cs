@@ -13,7 +13,6 @@ using AICameraCommon.Models;
 using AICameraServer.AudioClip;
 using AICameraServer.LiveEventMonitor;
 using AICameraServer.Modules;
-using AICameraServer.Utils;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
 using Genetec.Sdk.Entities.CustomEvents;
@@ -505,8 +504,8 @@ public class PluginModuleVehicle : Plugin
             Id = StrongPW.DecryptPassword(camInfo.UserId),
             Password = StrongPW.DecryptPassword(camInfo.Password),
             Title = videoUnit.Name,
-            ReIDPersonMode = REIDPersonMode.All,
-            ReIDFaceMode = REIDFaceMode.All
+            ReIDPersonMode = REIDPersonMode.On,
+            ReIDFaceMode = REIDFaceMode.Consented_On
         };
     }
     #endregion

@@ -37,10 +37,10 @@ namespace AICameraServer.LiveEventMonitor {
             m_liveEventSenderManager.RemoveLiveEventSender(deviceId);
         }
         public Task<LiveEventMonitorResponse> RequestLiveEventMonitor(LiveEventMonitorConfigurationModel configuration, Guid requestClientId) {
-            WriteDebug(m_logger, $"Enter, client id : {requestClientId}");
+            m_logger.WriteDebug($"Enter, client id : {requestClientId}");
 
             if (configuration == null) {
-                WriteDebug(m_logger, "Failed to find Configuration");
+                m_logger.WriteDebug("Failed to find Configuration");
                 return Task.FromResult(new LiveEventMonitorResponse {
                     Success = false,
                     FailReason = "Failed to find Configuration",
@@ -69,7 +69,7 @@ namespace AICameraServer.LiveEventMonitor {
                 });
             }
             catch (Exception ex) {
-                WriteError(m_logger, $"Exception {ex}");
+                m_logger.WriteError($"Exception {ex}");
 
                 return Task.FromResult(new LiveEventMonitorResponse {
                     Success = false,
@@ -115,7 +115,7 @@ namespace AICameraServer.LiveEventMonitor {
             try {
                 var pluginCustomEntity = m_engine.GetEntities(EntityType.CustomEntity)?.Select(x => x as CustomEntity).FirstOrDefault(x => x.CustomEntityType.Equals(AICameraCommon.Globals.PluginCustomEntityType));
                 if (pluginCustomEntity == null) {
-                    WriteDebug(m_logger, "Failed to find plugin custom entity");
+                    m_logger.WriteDebug("Failed to find plugin custom entity");
                     return Task.FromResult(Tuple.Create(ResultOfSendingLiveEvents.CustomEntityNotFound, "Failed to find plugin custom entity"));
                 }
 
@@ -150,7 +150,7 @@ namespace AICameraServer.LiveEventMonitor {
             try {
                 var pluginCustomEntity = m_engine.GetEntities(EntityType.CustomEntity)?.Select(x => x as CustomEntity).FirstOrDefault(x => x.CustomEntityType.Equals(AICameraCommon.Globals.PluginCustomEntityType));
                 if (pluginCustomEntity == null) {
-                    WriteDebug(m_logger, "Failed to find plugin custom entity");
+                    m_logger.WriteDebug("Failed to find plugin custom entity");
                     return Task.FromResult(Tuple.Create(ResultOfSendingLiveEvents.CustomEntityNotFound, "Failed to find plugin custom entity"));
                 }
 

@@ -3,7 +3,6 @@ using Genetec.Sdk.Queries;
 using Genetec.Sdk.Entities;
 using Genetec.Sdk.Actions;
 using Genetec.Sdk.Actions.CustomAction;
-using Genetec.Sdk.EventArguments;
 using Genetec.Sdk.Entities.Utilities;
 
 using System;

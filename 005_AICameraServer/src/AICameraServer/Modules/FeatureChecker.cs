@@ -70,7 +70,7 @@ namespace AICameraServer
 
                     var result = await new CameraBasicAttributeProvider(cameraInfo.Guid, accountInfo, ipAddress, commandPort, channel,
                         m_cameraCgiService, m_cancellationTokenSource.Token,
-                        REIDPersonMode.NoObjectTypes, REIDFaceMode.None).GetCameraBasicAttribute();
+                        REIDPersonMode.Off, REIDFaceMode.NotConsented_Off).GetCameraBasicAttribute();
 
                     var validation = ValidateCameraAttributes(result, cameraInfo, lstActivateCameraNew);
                     if (!validation.IsValid) { continue; }
@@ -87,7 +87,7 @@ namespace AICameraServer
                     var tempCameraInfo = new CameraInfo(cameraInfo.Guid, cameraInfo.Address, cameraInfo.Port, cameraInfo.UserId, cameraInfo.Password,
                         (uint)rtspPort!.Value, cameraInfo.Channel, cameraInfo.CameraName, cameraInfo.AuxCommands, features,
                         isAIChannel, cameraInfo.UseAISearch,
-                        fisheEyeLocation ?? 0, fisheyeRotateDegree, reIdSupport ?? false, pluginConfig.REIDFaceModeInfo?.REIDFaceMode??REIDFaceMode.None, reIdFaceMode ?? default(REIDPersonMode));
+                        fisheEyeLocation ?? 0, fisheyeRotateDegree, reIdSupport ?? false, pluginConfig.REIDFaceModeInfo?.REIDFaceMode??REIDFaceMode.NotConsented_Off, reIdFaceMode ?? default(REIDPersonMode));
 
                     // config와 1차 비교 (runtime 비교용) + 항상 최신값 저장
                     tempCameraInfo = ApplyOpenAppDataFromAttr(tempCameraInfo, result, cameraInfo).CameraInfo;
@@ -305,7 +305,7 @@ namespace AICameraServer
 
                     var result = await new CameraBasicAttributeProvider(cameraInfo.Guid, accountInfo, ipAddress, commandPort, channel,
                         m_cameraCgiService, m_cancellationTokenSource.Token,
-                        REIDPersonMode.NoObjectTypes, REIDFaceMode.None).GetCameraBasicAttribute();
+                        REIDPersonMode.Off, REIDFaceMode.NotConsented_Off).GetCameraBasicAttribute();
 
                     var validation = ValidateCameraAttributes(result, cameraInfo, lstActivateCameraNew);
                     if (!validation.IsValid) continue;
@@ -322,7 +322,7 @@ namespace AICameraServer
                     var tempCameraInfo = new CameraInfo(cameraInfo.Guid, cameraInfo.Address, cameraInfo.Port, cameraInfo.UserId, cameraInfo.Password, 
                         (uint)rtspPort!.Value, cameraInfo.Channel, cameraInfo.CameraName, cameraInfo.AuxCommands, features, 
                         isAIChannel,cameraInfo.UseAISearch,
-                        fisheEyeLocation ?? 0, fisheyeRotateDegree, reIdSupport ?? false,pluginConfig.REIDFaceModeInfo?.REIDFaceMode ?? REIDFaceMode.None, reIdFaceMode??default(REIDPersonMode));
+                        fisheEyeLocation ?? 0, fisheyeRotateDegree, reIdSupport ?? false,pluginConfig.REIDFaceModeInfo?.REIDFaceMode ?? REIDFaceMode.NotConsented_Off, reIdFaceMode??default(REIDPersonMode));
 
                     tempCameraInfo = ApplyOpenAppDataFromAttr(tempCameraInfo, result, cameraInfo).CameraInfo;
                     lstActivateCameraNew.Add(tempCameraInfo);

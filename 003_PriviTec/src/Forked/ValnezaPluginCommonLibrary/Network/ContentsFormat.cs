@@ -4,7 +4,9 @@ namespace PriviTec.Network
     {
         None, 
         Json, 
-        Binary
+        Binary,
+        Xml,
+        Unknown
     }
 
     public enum MessageType

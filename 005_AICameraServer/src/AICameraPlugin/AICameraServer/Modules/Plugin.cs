@@ -9,61 +9,30 @@ using System.Linq;
 using System.Threading;
 using System.Xml;
 using Genetec.Sdk.Entities;
-using Genetec.Sdk.Entities.Sharing;
 using Genetec.Sdk.Plugin;
-using Genetec.Sdk.Plugin.EntityAssignment;
-using Genetec.Sdk.Plugin.EntityMonitoring;
-using Genetec.Sdk.Plugin.Media;
-using Genetec.Sdk.Plugin.ReportQuery;
-using Genetec.Sdk.Pluginworker;
-using Genetec.Sdk.Threading.Action;
-using  Genetec.Sdk.Plugin.Configuration;
 
 using NLog;
 using PriviTec;
 using PriviTec.Log;
 
-using PriviTec.ExtendSdk.PluginEntityTransaction;
 
 using PriviTec.LiveEventMonitor;
-using Genetec.Sdk.Entities.VideoPlayback.Streaming;
 using Genetec.Sdk;
-using Genetec.Sdk.Plugin.Maps;
 using System.Threading.Tasks;
 using PriviTec.Contracts;
 using PriviTec.MetadataModule;
-using PriviTec.Helpers;
-using SQLite;
 using ObmeLia.Persistence;
 using ObmeLia.Persistence.Models;
-using ObmeLia.Persistence.Repositories;
-using ObmeLia.ApiCall;
-using ObmeLia.ApiCall.Models;
 using System.Xml.Serialization;
-using static AICameraServer.WiseAINotification;
-using ObmeLia.Dbupdate;
-using ObmeLia.Dbupdate.Interface;
 using System.IO.Compression;
 using System.Net.Http;
 using static System.Collections.Specialized.BitVector32;
-using PriviTec.ExtendSdk;
-using PriviTec.Dataset;
-using PriviTec.Helpers.QueryHelpers;
 using Newtonsoft.Json;
-using PriviTec.ExtendSdk.WebSocketClient;
-using System.Windows.Documents;
 using Genetec.Sdk.Queries;
-using PriviTec.ONVIF;
-using PriviTec.Models.Enums;
-using WiseAI_Settings;
-using ObmeLia.ApiCall.Models.StartConfModify;
-using PriviTec.Models.Constants;
-using PriviTec.Models.Database;
+using static PriviTec.Models.Constants;
 using PriviTec.Models;
-using PriviTec.Dataset.SupplementaryData;
 using PriviTec.MetadataModule;
 using AICameraCommon;
-using Elmebex_Plugin_popupLib.HttpClientWrapper;
 
 namespace AICameraServer
 {

@@ -1,0 +1,55 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Xunit;
+
+namespace AICameraServer.Tests
+{
+    /// <summary>The AI camera plug-in started in the stand-in Engine: metadata streams into the hourly event database.</summary>
+    public class PluginStartTests
+    {
+        private static Thread[] WorkerThreads(object plugin) => typeof(PluginModule)
+            .GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+            .Where(x => x.FieldType == typeof(Thread))
+            .Select(x => (Thread)x.GetValue(plugin))
+            .Where(x => x != null)
+            .ToArray();
+
+        [Fact]
+        public void StartedPluginWritesThePersonEventOfItsAICameraAndDisposeStopsItsThreads()
+        {
+            using var started = new StartedPlugin();
+            Guid camera = started.AddCamera(isAICamera: true);
+
+            started.Start();
+
+            Assert.True(StartedPlugin.WaitFor(() => started.Events(camera).Count > 0));
+            var person = started.Events(camera)[0];
+            Assert.Equal("Person", person.EventType);
+            Assert.Equal(42, person.ObjectId);
+            Assert.Equal(StartedPlugin.EventHour, person.EventDateTime);
+            Assert.False(string.IsNullOrEmpty(person.Snapshot));
+
+            var plugin = started.Plugin;
+            Assert.True(WorkerThreads(plugin).Count(x => x.IsAlive) >= 9);
+            started.DisposePlugin();
+            Assert.DoesNotContain(WorkerThreads(plugin), x => x.IsAlive);
+        }
+
+        [Fact]
+        public void CameraThatIsNoAICameraOpensNoStream()
+        {
+            using var started = new StartedPlugin();
+            Guid notAICamera = started.AddCamera(isAICamera: false);
+            Guid aiCamera = started.AddCamera(isAICamera: true);
+
+            started.Start();
+
+            // both streams were asked for at the start; once the AI camera's event is stored, the other one's would be too
+            Assert.True(StartedPlugin.WaitFor(() => started.Events(aiCamera).Count > 0));
+            Thread.Sleep(3000);
+            Assert.Empty(started.Events(notAICamera));
+        }
+    }
+}
