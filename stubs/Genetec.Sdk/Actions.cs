@@ -1,7 +1,9 @@
 // Stand-in for the Genetec Security Center SDK (Genetec.Sdk.Workflows, Genetec.Sdk.Events,
 // Genetec.Sdk.Actions.CustomAction): the action manager builds events and raises them to its
-// subscribers; a custom action carries its type and payload.
+// subscribers, and hands the custom actions that clients send to its listeners; a custom action carries
+// its type and payload.
 using System;
+using Genetec.Sdk.Actions.CustomAction;
 using Genetec.Sdk.Entities.CustomEvents;
 using Genetec.Sdk.Events;
 
@@ -24,6 +26,12 @@ namespace Genetec.Sdk.Workflows
         }
 
         public void RaiseEvent(Event e) => EventRaised?.Invoke(this, e);
+
+        /// <summary>Raised for each custom action a client sends (the plug-ins that handle actions listen here).</summary>
+        public event EventHandler<CustomAction> ActionReceived;
+
+        /// <summary>Sends a client's custom action to the listening plug-ins.</summary>
+        public void SendAction(CustomAction action) => ActionReceived?.Invoke(this, action);
     }
 }
 

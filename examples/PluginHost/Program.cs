@@ -1,0 +1,207 @@
+// The example host: it plays Security Center's part for the plug-ins and no more. It reads a configuration
+// file (video units, cameras, plug-in roles with their specific configuration), fills the stand-in Engine,
+// loads each plug-in through its descriptor (OnPluginLoaded), starts it (OnPluginStart), then reads commands
+// from its standard input until "quit" (or the end of the input), which disposes the plug-ins.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using Genetec.Sdk;
+using Genetec.Sdk.Actions.CustomAction;
+using Genetec.Sdk.Entities;
+using Genetec.Sdk.Events;
+using Genetec.Sdk.Plugin;
+using Genetec.Sdk.Queries;
+using Newtonsoft.Json;
+using NLog;
+using NLog.Targets;
+
+namespace PluginHost
+{
+    public class HostConfiguration
+    {
+        public List<VideoUnitConfiguration> VideoUnits { get; set; } = new List<VideoUnitConfiguration>();
+
+        public List<CameraConfiguration> Cameras { get; set; } = new List<CameraConfiguration>();
+
+        public List<PluginRoleConfiguration> Plugins { get; set; } = new List<PluginRoleConfiguration>();
+    }
+
+    public class VideoUnitConfiguration
+    {
+        public Guid Guid { get; set; }
+
+        public string Name { get; set; }
+
+        public string IPAddress { get; set; }
+
+        public int CommandPort { get; set; }
+    }
+
+    public class CameraConfiguration
+    {
+        public Guid Guid { get; set; }
+
+        public string Name { get; set; }
+
+        public Guid Unit { get; set; }
+    }
+
+    public class PluginRoleConfiguration
+    {
+        /// <summary>The full name of the plug-in's descriptor class.</summary>
+        public string Descriptor { get; set; }
+
+        public Guid RoleGuid { get; set; }
+
+        /// <summary>The role's specific configuration (the plug-in's configuration XML), relative to the configuration file.</summary>
+        public string SpecificConfigurationFile { get; set; }
+    }
+
+    public static class Program
+    {
+        private const string Commands = "commands: query <report guid> <filter file> | action <custom action type guid> <payload file> | events | quit";
+
+        public static int Main(string[] args)
+        {
+            string configurationFile = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine("examples", "PluginHost", "sample", "host.json"));
+            var configuration = JsonConvert.DeserializeObject<HostConfiguration>(File.ReadAllText(configurationFile));
+
+            var engine = new Engine();
+            var raisedEvents = new List<(DateTime Time, Event Event)>();
+            engine.ActionManager.EventRaised += (sender, e) =>
+            {
+                lock (raisedEvents)
+                {
+                    raisedEvents.Add((DateTime.Now, e));
+                }
+            };
+
+            foreach (var unit in configuration.VideoUnits)
+            {
+                engine.AddEntity(new VideoUnit { Guid = unit.Guid, Name = unit.Name, IPAddress = unit.IPAddress, CommandPort = unit.CommandPort });
+            }
+            foreach (var camera in configuration.Cameras)
+            {
+                engine.AddEntity(new Camera { Guid = camera.Guid, Name = camera.Name, Unit = camera.Unit });
+            }
+
+            var plugins = new List<Plugin>();
+            foreach (var role in configuration.Plugins)
+            {
+                var descriptor = (PluginDescriptor)Activator.CreateInstance(typeof(AICameraServer.AICameraPluginDescriptor).Assembly.GetType(role.Descriptor, true));
+                engine.AddEntity(new Role
+                {
+                    Guid = role.RoleGuid, Name = descriptor.Name, Type = RoleType.Plugin, SubType = descriptor.PluginGuid,
+                    SpecificConfiguration = File.ReadAllText(Path.Combine(Path.GetDirectoryName(configurationFile), role.SpecificConfigurationFile))
+                });
+
+                var plugin = engine.LoadPlugin(descriptor, role.RoleGuid);
+                Console.WriteLine($"[host] loaded {descriptor.Name} as role {role.RoleGuid}: {plugin.State?.Message}");
+                plugins.Add(plugin);
+            }
+
+            // the plug-ins' own log (LogConfiguration) goes to its file; the host shows their Info lines too
+            LogManager.Configuration.AddRule(LogLevel.Info, LogLevel.Fatal, new ConsoleTarget("host") { Layout = "${time} ${logger:shortName=true}: ${message}" }, "AICameraServer.*");
+            LogManager.ReconfigExistingLoggers();
+
+            foreach (var plugin in plugins)
+            {
+                plugin.Start();
+                Console.WriteLine($"[host] started {plugin.GetType().Name}: {plugin.State?.Message}");
+            }
+
+            Console.WriteLine(Commands);
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                string[] parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length == 0)
+                {
+                    continue;
+                }
+
+                try
+                {
+                    if (parts[0] == "quit")
+                    {
+                        break;
+                    }
+                    else if (parts[0] == "query" && parts.Length == 3)
+                    {
+                        SendQuery(engine, configuration, Guid.Parse(parts[1]), File.ReadAllText(parts[2]));
+                    }
+                    else if (parts[0] == "action" && parts.Length == 3)
+                    {
+                        engine.ActionManager.SendAction(new CustomAction { CustomActionType = Guid.Parse(parts[1]), Payload = File.ReadAllText(parts[2]) });
+                        Console.WriteLine("[host] action sent");
+                    }
+                    else if (parts[0] == "events")
+                    {
+                        PrintEvents(raisedEvents);
+                    }
+                    else
+                    {
+                        Console.WriteLine(Commands);
+                    }
+                }
+                catch (Exception ex) when (ex is FormatException || ex is IOException)
+                {
+                    Console.WriteLine($"[host] {ex.Message}");
+                }
+            }
+
+            foreach (var plugin in plugins)
+            {
+                plugin.Dispose();
+            }
+            Console.WriteLine("[host] plug-ins disposed");
+            LogManager.Shutdown();
+            return 0;
+        }
+
+        /// <summary>Sends a custom report query over all cameras, as Security Desk does, and prints the rows that come back.</summary>
+        private static void SendQuery(Engine engine, HostConfiguration configuration, Guid reportGuid, string filter)
+        {
+            var query = (CustomQuery)engine.ReportManager.CreateReportQuery(ReportType.Custom);
+            query.CustomReportId = reportGuid;
+            query.FilterData = filter;
+            query.MaximumResultCount = 1000;
+            foreach (var camera in configuration.Cameras)
+            {
+                query.QueryEntities.Add(camera.Guid);
+            }
+
+            var result = query.Query();
+            Console.WriteLine($"[host] query {reportGuid}: success={result.Success}, error={result.Error}, timedOut={result.TimedOut}, rows={result.Data.Rows.Count}");
+            if (result.Data.Rows.Count > 0)
+            {
+                Console.WriteLine(string.Join(" | ", result.Data.Columns.Cast<DataColumn>().Select(x => x.ColumnName)));
+            }
+            foreach (DataRow row in result.Data.Rows)
+            {
+                Console.WriteLine(string.Join(" | ", row.ItemArray.Select(Text)));
+            }
+        }
+
+        private static void PrintEvents(List<(DateTime Time, Event Event)> raisedEvents)
+        {
+            lock (raisedEvents)
+            {
+                Console.WriteLine($"[host] {raisedEvents.Count} event(s) raised");
+                foreach (var (time, e) in raisedEvents)
+                {
+                    var customEvent = e as CustomEventInstance;
+                    Console.WriteLine($"{time:HH:mm:ss} {e.GetType().Name} {customEvent?.Id} on {e.SourceGuid}: {Text(customEvent?.Message)}");
+                }
+            }
+        }
+
+        private static string Text(object value)
+        {
+            string text = value is byte[] bytes ? $"<{bytes.Length} bytes>" : Convert.ToString(value);
+            return text != null && text.Length > 200 ? text.Substring(0, 200) + "..." : text;
+        }
+    }
+}
