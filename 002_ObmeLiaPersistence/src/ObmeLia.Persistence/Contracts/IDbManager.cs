@@ -53,7 +53,7 @@ namespace ObmeLia.Persistence.Contracts
 
         void AbortReportFederationSession(Guid sessionId);
 
-        IEnumerable<(List<PersonFaceVectorEventImgModel> Body, List<PersonFaceVectorEventImgModel> Face)> GetReIDEventsVectorWithFiltersWithoutBestshot(
+        IEnumerable<(List<PersonFaceVectorEventImgModel> mainResult, List<PersonFaceVectorEventImgModel> subResult)> GetReIDEventsVectorWithFiltersWithoutBestshot(
             IList<Guid> selectedCameras,
             DateTime startDateTime,
             DateTime endDateTime,

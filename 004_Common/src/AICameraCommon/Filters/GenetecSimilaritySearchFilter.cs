@@ -19,6 +19,7 @@ namespace AICameraCommon.Filters
         public Guid CameraOfMainQuery { get; set; }
         public long EventDateTimeOfMainQuery { get; set; }  // UTC ticks
         public int FrontalScoreThresholdForMainQuery { get; set; }
+        public int FrontalScore { get; set; }
         public float SimilarityThreshold { get; set; }
         public int TopValueCount { get; set; }
         public int TopValueCountForGender { get; set; }

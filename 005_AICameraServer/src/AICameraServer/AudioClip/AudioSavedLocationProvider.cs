@@ -28,7 +28,7 @@ namespace AICameraServer.AudioClip
                 m_pluginConfig.dBSettings.DBPath, deviceId, eventTime, "Sounds");
             string result = Path.Combine(path, audioClipFileName);
 
-            WriteDebug(m_logger, "Search location: " + result);
+            m_logger.WriteDebug("Search location: " + result);
             return result;
         }
     }

@@ -1,6 +1,7 @@
 using AICameraCommon;
 using AICameraCommon.Report;
 using Genetec.Sdk;
+using Genetec.Sdk.EventsArgs;
 using Genetec.Sdk.Queries;
 using ObmeLia.Persistence.Contracts;
 using PriviTec.Log;
@@ -34,7 +35,7 @@ namespace AICameraServer.Modules
             this.m_aiCameraReportProcessor = new Reports.AICameraReportProcessor(engine, dbManager, licensePlateDbManager, liveEventMonitorModule);
         }
 
-        public async Task OnQueryReceived(EventsArgs.ReportQueryReceivedEventArgs args)
+        public async Task OnQueryReceived(ReportQueryReceivedEventArgs args)
         {
             m_logger.WriteDebug($"id: {args.Query.QueryId} Start");
 

@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using ObmeLia.Persistence.Models;
-using PriviTec.GeneralUtils;
 using PriviTec.Log;
 using PriviTec.Models;
 using Genetec.Sdk;
@@ -15,21 +14,19 @@ using Genetec.Sdk.Entities;
 using Genetec.Sdk.Entities.Utilities;
 using Genetec.Sdk.Queries;
 using Newtonsoft.Json;
-using Genetec.Sdk.Entities.Rights;
 using AICameraCommon;
 using AICameraCommon.Filters;
-using AICameraServer.Command;
-using AICameraServer.Direct;
 using AICameraServer.Reports;
 using AICameraServer.Reports.ResultProcessor;
 using ObmeLia.Persistence;
+using static AICameraServer.Modules.QueryManager;
 
 namespace AICameraServer.Reports
 {
     public partial class AICameraReportProcessor
     {
-        private async Task ProcessAICameraSearchCustomQuery(Guid queryId, CustomQuery query, Func<bool> isQueryCancelled,
-            Action<DataSet, bool, QueryResultError> sendQueryResultBatch, Guid pluginGuid)
+        public async Task ProcessAICameraSearchCustomQuery(CustomQuery query, Func<bool> isQueryCancelled,
+            SendQueryResultBatch sendQueryResultBatch, Guid pluginGuid, Guid queryId)
         {
             m_logger.WriteDebug($"id: {queryId} Start");
             if (isQueryCancelled()) return;
@@ -155,7 +152,7 @@ namespace AICameraServer.Reports
                     foreach (var configuredCamera in configuredPluginCameras)
                     {
                         if (configuredCamera is not null
-                            && configuredCamera.REIDPersonMode == REIDPersonMode.ReIDRightsChangeAppliedSettings)
+                            && configuredCamera.REIDPersonMode == REIDPersonMode.On)
                         {
                             reidRightsChangeAppliedCameras.Add(configuredCamera.Guid);
                         }

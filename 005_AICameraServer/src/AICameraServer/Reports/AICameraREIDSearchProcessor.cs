@@ -1,19 +1,16 @@
 using AICameraCommon;
 using AICameraCommon.Filters;
 using AICameraCommon.Reports;
-using AICameraServer.Modules.QueryManager;
-using AICameraServer.UserControl;
+using static AICameraServer.Modules.QueryManager;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
 using Genetec.Sdk.Entities.Utilities;
 using Genetec.Sdk.Queries;
 using ObmeLia.Persistence.Contracts;
-using ObmeLia.Persistence.Extensions;
 using ObmeLia.Persistence.Helpers;
 using ObmeLia.Persistence.Models;
 using PriviTec.Log;
 using PriviTec.Models;
-using PriviTec.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -23,7 +20,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using static ObmeLia.Persistence.Utility.CommonUtilies;
 
 namespace AICameraServer.Reports
 {
@@ -120,7 +116,7 @@ namespace AICameraServer.Reports
             {
                 searchCameraPool = new HashSet<Guid>(
                     pluginConfig.lstActivateCamera
-                    .Where(x => x.REIDPersonMode == REIDPersonMode.SEARCH_FROM_PERSON)
+                    .Where(x => x.REIDPersonMode == REIDPersonMode.On)
                     .Select(x => x.Guid)
                 ).ToList();
             }

@@ -14,16 +14,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using ObmeLia.Persistence.Helpers;
 using ObmeLia.Persistence.Models;
-using Genetec.Sdk.Entities.IdentityProvider;
 using AICameraCommon;
-using AICameraServer.Helpers;
 using AICameraCommon.Reports;
 using PriviTec;
 using PriviTec.Models;
 using PriviTec.Log;
-using PriviTec.Utility;
 using AICameraCommon.Filters;
-using AICameraServer.Modules.QueryManager;
+using static AICameraServer.Modules.QueryManager;
 
 namespace AICameraServer.Reports
 {
@@ -107,7 +104,7 @@ namespace AICameraServer.Reports
             {
                 var searchCameraPool = new HashSet<Guid>(
                     roleSpecificConfiguration.lstActivateCamera
-                        .Where(x => x.REIDPersonMode == REIDPersonMode.UsePersonSimilarity)
+                        .Where(x => x.REIDPersonMode == REIDPersonMode.On)
                         .Select(x => x.Guid)
                 );
                 checkProxyFace = searchCameraPool.Any(x => x == cameraOfMainQuery);
@@ -686,7 +683,7 @@ namespace AICameraServer.Reports
 
                 result = result.Concat(subqueryResultList).ToList();
 
-                if (selectedGenderUsingInThisSearch != GENDER.UNKNOWN)
+                if (selectedGenderUsingInThisSearch != GENDER.NONE)
                 {
                     result = result.Where(FilterByGender(selectedGenderUsingInThisSearch)).ToList();
                     m_logger.WriteDebug($"Gender filtering applied: {selectedGenderUsingInThisSearch}");

@@ -3,11 +3,9 @@ using AICameraServer.LiveEventMonitor;
 using AICameraServer.Properties;
 using Genetec.Sdk;
 using ObmeLia.Persistence.Contracts;
-using ObmeLia.Persistence.Dbs;
 using ObmeLia.Persistence.Helpers;
 using ObmeLia.Persistence.Models;
 using PriviTec;
-using PriviTec.Exceptions;
 using PriviTec.Localization;
 using PriviTec.Log;
 using PriviTec.Models;
@@ -23,6 +21,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
 using Image = System.Drawing.Image;
+using Language = PriviTec.Localization.Language;
 
 namespace AICameraServer.Reports
 {

@@ -1,9 +1,7 @@
 using AICameraCommon;
-using AICameraCommon.Entities;
 using AICameraCommon.Filters;
-using AICameraServer.CustomAPI;
 using AICameraServer.Migration;
-using AICameraServer.Modules.QueryManager;
+using static AICameraServer.Modules.QueryManager;
 using AICameraServer.Reports.ResultProcessor;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
@@ -14,7 +12,6 @@ using ObmeLia.Persistence.Models;
 using PriviTec;
 using PriviTec.Log;
 using PriviTec.Models;
-using PriviTec.Resources;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -25,7 +22,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using static AICameraCommon.Constants;
 
 namespace AICameraServer.Reports
 {

@@ -6,7 +6,7 @@ using System.Text;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
 using Genetec.Sdk.Queries;
-using AICameraServer.Modules.QueryManager;
+using static AICameraServer.Modules.QueryManager;
 using PriviTec.Log;
 using Role = Genetec.Sdk.Entities.Role;
 using ErrorType = Genetec.Sdk.ErrorType;

@@ -1,4 +1,5 @@
 using AICameraCommon;
+using ObmeLia.Persistence.Models;
 using PriviTec.AudioClip;
 using PriviTec.Log;
 using PriviTec.Models;
@@ -10,7 +11,7 @@ using System.Threading.Tasks;
 using AICameraCommon.Filters;
 using AICameraCommon.Models;
 using AICameraServer.AudioClip;
-using AICameraServer.Modules.QueryManager;
+using static AICameraServer.Modules.QueryManager;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
 using Genetec.Sdk.Entities.Utilities;
@@ -23,7 +24,13 @@ namespace AICameraServer.Reports
         public enum AddRowResultType
         {
             Success,
-            Exceeded
+            Exceeded,
+            Error
+        }
+        public enum SearchPerformanceLogPhase
+        {
+            RequestReceived,
+            ResponseCompleted
         }
         private enum GenderDeterminationCallSite
         {
@@ -32,7 +39,7 @@ namespace AICameraServer.Reports
             AtNoValidSubquery,
         }
 
-        public async Task GetAudioClipOfFederateQuery(Guid queryId, CustomQuery query, Guid pluginGuid, SendQueryResultBatch sendQueryResultBatch, Func<bool> isQueryCancelled)
+        public async Task GetAudioClipOfFederateQuery(CustomQuery query, Func<bool> isQueryCancelled, SendQueryResultBatch sendQueryResultBatch, Guid pluginGuid, Guid queryId)
         {
             m_logger.WriteDebug($"id: {queryId} Start");
 
@@ -94,7 +101,7 @@ namespace AICameraServer.Reports
                     pluginConfig = SerializationHelper.DeserializeFromString<PluginConfig>(pluginRole.SpecificConfiguration);
                 }
 
-                if (!(pluginConfig != null && pluginConfig.lstActivateCamera.Any(cameraInfo => cameraInfo.CameraGuid == recipientSourceAsCamera.Guid)))
+                if (!(pluginConfig != null && pluginConfig.lstActivateCamera.Any(cameraInfo => cameraInfo.Guid == recipientSourceAsCamera.Guid)))
                 {
                     m_logger.WriteDebug($"id: {queryId} Camera not configured {recipientSourceAsCamera.Name} | {recipientSourceAsCamera.Guid}");
                     return;

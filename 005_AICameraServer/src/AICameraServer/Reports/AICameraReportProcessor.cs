@@ -3,18 +3,12 @@ using AICameraCommon.Filters;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities.Utilities;
 using Genetec.Sdk.Queries;
-using ObmeLia.Persistence.DbManagers;
-using ObmeLia.Persistence.Extensions;
 using ObmeLia.Persistence.Models;
-using ObmeLia.Persistence.Models.Views;
 using PriviTec.Network;
 using AICameraServer.LiveEventMonitor;
-using static AICameraServer.Utils.Utils;
-using static AICameraCommon.Constants.Constants;
-using AICameraServer.Modules.QueryManager;
+using static AICameraServer.Modules.QueryManager;
 using ObmeLia.Persistence.Contracts;
 using Newtonsoft.Json.Linq;
-using AICameraServer.Reports.SmartSearch;
 
 namespace AICameraServer.Reports
 {
@@ -30,6 +24,7 @@ namespace AICameraServer.Reports
         private byte[] m_defaultImageNoPrivilege;
         private byte[] m_barcodeImage;
         private byte[] m_soundClassificationImage;
+        private static readonly NLog.Logger m_logger = NLog.LogManager.GetCurrentClassLogger();
 
         /// <summary>Stable signature of person search filters (excludes mutable routing fields).</summary>
         private static string BuildSearchSessionFilterFingerprint(AICameraReportFilter filter)

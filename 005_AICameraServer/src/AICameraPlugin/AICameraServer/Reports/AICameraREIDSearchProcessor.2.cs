@@ -1,15 +1,10 @@
 using AICameraCommon;
 using AICameraCommon.Filters;
-using AICameraServer.Caching;
-using AICameraServer.Utilities;
-using AICameraServer.ViewModels;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
 using Genetec.Sdk.Entities.Utilities;
 using Genetec.Sdk.Queries;
-using ObmeLia.Persistence.Env;
 using ObmeLia.Persistence.Models;
-using ObmeLia.Persistence.Utilities;
 using PriviTec.Log;
 using PriviTec.Models;
 using System;
@@ -96,7 +91,7 @@ namespace AICameraServer.Reports
             var localCamera = new List<Guid>();
             if (pluginConfig?.lstActivateCamera != null)
             {
-                var searchCameraPool = new HashSet<Guid>(pluginConfig.lstActivateCamera.Where(x => x.REIDPersonMode == REIDPersonMode.STORE).Select(x => x.Guid));
+                var searchCameraPool = new HashSet<Guid>(pluginConfig.lstActivateCamera.Where(x => x.REIDPersonMode == REIDPersonMode.On).Select(x => x.Guid));
                 localCamera = thisDirectoryLocalCamera.Where(localCam => searchCameraPool.Contains(localCam)).ToList();
             }
 

@@ -8,8 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using AICameraCommon;
 using AICameraCommon.Filters;
-using AICameraServer.Modules.QueryManager;
-using AICameraServer.Modules.Storage;
+using static AICameraServer.Modules.QueryManager;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
 using Genetec.Sdk.Entities.Utilities;
@@ -125,7 +124,7 @@ namespace AICameraServer.Reports
                 // 필터링된 Pool (Identify 대상 카메라 목록)
                 var searchCameraPool = new HashSet<Guid>(
                     config.lstActivateCamera
-                        .Where(x => x.REIDPersonMode == REIDPersonMode.Identify)
+                        .Where(x => x.REIDPersonMode == REIDPersonMode.On)
                         .Select(x => x.Guid)
                 );
                 validCamera = searchCameraPool.Any(x => x == cameraOfMainQuery);

@@ -13,7 +13,7 @@ using ObmeLia.Persistence.Contracts;
 using ObmeLia.Persistence.Models;
 using PriviTec.Log;
 using PriviTec.Models;
-using AICameraServer.Modules.QueryManager;
+using static AICameraServer.Modules.QueryManager;
 using System.Diagnostics;
 using NLog;
 
@@ -135,7 +135,7 @@ namespace AICameraServer.Reports
             {
                 // SearchCameraPool: REID Person 모드가 활성화된 카메라 GUID 집합
                   var searchCameraPool = new HashSet<Guid>(pluginConfig.lstActivateCamera
-                      .Where(x => x.REIDPersonMode == REIDPersonMode.Activated)
+                      .Where(x => x.REIDPersonMode == REIDPersonMode.On)
                       .Select(x => x.Guid));
 
                   mustSearchCameraGuids = localCameraList.Where(localCam => searchCameraPool.Contains(localCam)).ToList();
@@ -540,6 +540,25 @@ namespace AICameraServer.Reports
         private bool CheckIfSimilaritySearchEnabled(HashSet<Guid> similaritySearchEnabledCameras, string cameraName)
         {
             return Guid.TryParse(cameraName, out Guid cameraGuid) && similaritySearchEnabledCameras.Contains(cameraGuid);
+        }
+
+        /// <summary>
+        /// Compares the clothing colors of two person custom tags (person_v1): (lower clothing equal, upper clothing equal).
+        /// </summary>
+        private static (bool, bool) EqualPersonClothColors(string customTag, string otherCustomTag)
+        {
+            var person = new person_v1();
+            var otherPerson = new person_v1();
+            if (!ulong.TryParse(customTag, System.Globalization.NumberStyles.HexNumber, null, out var tag)
+                || !ulong.TryParse(otherCustomTag, System.Globalization.NumberStyles.HexNumber, null, out var otherTag))
+            {
+                return (false, false);
+            }
+            person.SetUInt64(tag);
+            otherPerson.SetUInt64(otherTag);
+
+            return (person.LowColor1 == otherPerson.LowColor1 && person.LowColor2 == otherPerson.LowColor2,
+                person.UpColor1 == otherPerson.UpColor1 && person.UpColor2 == otherPerson.UpColor2);
         }
     }
 }

@@ -6,21 +6,18 @@ using System.Text;
 using System.Threading.Tasks;
 using AICameraCommon;
 using AICameraCommon.Filters;
-using AICameraServer.Modules.QueryManager;
+using static AICameraServer.Modules.QueryManager;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
 using Genetec.Sdk.Queries;
 using ObmeLia.Persistence.Models;
-using PriviTec.Helpers;
 using PriviTec.Log;
 using PriviTec.Models;
-using ObmeLia.Reports;
 using PriviTec.Localization;
 using Genetec.Sdk.Entities.Utilities;
 using System.Threading;
 using ObmeLia.Persistence.Helpers;
 using ObmeLia.Persistence;
-using AICameraCommon.Enums;
 
 namespace AICameraServer.Reports
 {
@@ -119,7 +116,7 @@ namespace AICameraServer.Reports
             if (pluginConfig?.lstActivateCamera != null)
             {
                 // Build a HashSet of GUIDs to check against
-                var searchCameraPool = new HashSet<Guid>(pluginConfig.lstActivateCamera.Where(x => x.REIDPersonMode == REIDPersonMode.YES).Select(x => x.Guid));
+                var searchCameraPool = new HashSet<Guid>(pluginConfig.lstActivateCamera.Where(x => x.REIDPersonMode == REIDPersonMode.On).Select(x => x.Guid));
                 pluginCameras = localCameras.Where(localCam => searchCameraPool.Contains(localCam)).ToList();
             }
 
@@ -259,7 +256,7 @@ namespace AICameraServer.Reports
             }
 
             // Step 2: Determine Gender
-            if (selectedGenderUsingInThisSearch != GENDER.ALLYES)
+            if (selectedGenderUsingInThisSearch != GENDER.NONE)
             {
                 if (pluginCameras.Contains(cameraOfMainQuery))
                 {
@@ -295,7 +292,7 @@ namespace AICameraServer.Reports
             }
 
             // Step 3: Refine Results by Gender
-            if (selectedGenderUsingInThisSearch != GENDER.ALLYES)
+            if (selectedGenderUsingInThisSearch != GENDER.NONE)
             {
                 filteredList = filteredList.Where(FilterByGender(selectedGenderUsingInThisSearch)).ToList();
             }

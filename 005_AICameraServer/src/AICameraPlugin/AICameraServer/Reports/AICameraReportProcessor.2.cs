@@ -18,14 +18,14 @@ namespace AICameraServer.Reports
     {
         private static bool IsFaceReIDBlocked(PluginConfig pluginConfig)
         {
-            return REIDFaceModeManager.IsFaceReIDBlocked || pluginConfig?.REIDFaceModeInfo?.REIDFaceMode != REIDFaceMode.Vector;
+            return REIDFaceModeManager.IsFaceReIDBlocked || pluginConfig?.REIDFaceModeInfo?.REIDFaceMode != REIDFaceMode.Consented_On;
         }
 
         private (bool Result, float[] FeatureVector, GENDER Gender) GetComparedFaceVectorInfo(PersonFaceVectorSearchDto model)
         {
             if (REIDFaceModeManager.IsFaceReIDBlocked)
             {
-                return (false, null, GENDER.Male);
+                return (false, null, GENDER.MALE);
             }
             try
             {
@@ -47,12 +47,12 @@ namespace AICameraServer.Reports
                 }
 
                 m_logger.WriteError("GetREIDs returns empty results");
-                return (false, null, GENDER.Male);
+                return (false, null, GENDER.MALE);
             }
             catch (Exception ex)
             {
                 m_logger.WriteError($"Exception: {ex}");
-                return (false, null, GENDER.Male);
+                return (false, null, GENDER.MALE);
             }
         }
 
@@ -75,12 +75,12 @@ namespace AICameraServer.Reports
                 }
 
                 m_logger.WriteError("GetREIDs returns empty results");
-                return (false, null, GENDER.Male);
+                return (false, null, GENDER.MALE);
             }
             catch (Exception ex)
             {
                 m_logger.WriteError($"Exception: {ex}");
-                return (false, null, GENDER.Male);
+                return (false, null, GENDER.MALE);
             }
         }
 
@@ -200,7 +200,7 @@ namespace AICameraServer.Reports
                     galleryItem.ChildFrontalScore = -1;
                     galleryItem.ReIDFeaturesFace = null;
                     galleryItem.FaceSimilarity = 0;
-                    galleryItem.FaceGender = (int)GENDER.Male;
+                    galleryItem.FaceGender = (int)GENDER.MALE;
                     galleryItem.ComparedFaceGuid = null;
                     // Person-only 검색에서는 PersonGender 자체가 외모 기반 성별 정보이므로 결과 Gender를 그대로 유지한다.
                     galleryItem.Gender = galleryItem.PersonGender;
@@ -303,7 +303,7 @@ namespace AICameraServer.Reports
             if (getFaceVectorProxyFaceResult == false)
             {
                 m_logger.WriteError("[proxy_face] Failed to retrieve face vector info for picked proxy face candidate");
-                return (false, null, GENDER.Male);
+                return (false, null, GENDER.MALE);
             }
 
             if (proxyFaceValidationList.Any() == false)
@@ -320,14 +320,14 @@ namespace AICameraServer.Reports
                 if (getFaceVectorInfoResult == false)
                 {
                     m_logger.WriteError("[proxy_face] Failed to retrieve face vector info for candidate pool member");
-                    return (false, null, GENDER.Male);
+                    return (false, null, GENDER.MALE);
                 }
 
                 var proxyFaceSimilarity = FaceSimilarityReScorer.ReScoreFaceSimilarity(CosineSimilarityCalculator.CalculateCosineSimilarity(proxyFaceVector, poolMemberFaceVector));
                 if (proxyFaceSimilarity <= 0.62)
                 {
                     m_logger.WriteDebug($"[proxy_face] Proxy face candidate rejected: similarity with pool member too low (<= 0.62): {proxyFaceSimilarity:F3}");
-                    return (false, null, GENDER.Male);
+                    return (false, null, GENDER.MALE);
                 }
             }
             validationStopwatch.Stop();

@@ -7,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using AICameraCommon;
 using AICameraCommon.Filters;
-using AICameraServer.Modules.QueryManager;
+using static AICameraServer.Modules.QueryManager;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
 using Genetec.Sdk.Entities.Utilities;
@@ -106,7 +106,7 @@ namespace AICameraServer.Reports
             {
                 HashSet<Guid> searchCameraPool = new HashSet<Guid>(
                     pluginConfigDao.lstActivateCamera
-                        .Where(x => x.REIDPersonMode == REIDPersonMode.SEARCH)
+                        .Where(x => x.REIDPersonMode == REIDPersonMode.On)
                         .Select(x => x.Guid));
                 
                 // search cameras in plugin (Authentication.lstActivateCamera == plugin Camera)
@@ -150,9 +150,9 @@ namespace AICameraServer.Reports
 
                     foreach (var result in m_dbManager.GetReIDEventsVectorWithFiltersWithoutBestshot( 
                                  pluginGuids, startTime,
-                                 endTime, filter, topValueCountForGender, topValueCountForGender, cts.Token, throwIfCancelled:false, getFaceOnlyEvents:false))
+                                 endTime, filter, topValueCountForGender, topValueCountForGender, cts.Token, false, false))
                     {
-                        foreach (var item in result.personFaceVectorEventImgModelList)
+                        foreach (var item in result.mainResult)
                         {
                             if (isQueryCancelled.Invoke())
                             {

@@ -18,6 +18,8 @@ namespace AICameraServer.Reports.ResultProcessor
             return aicameraReportFilter.IsCheckedFFGroup;
         }
 
+        public bool IsSupported(string eventType) => "RoadAI".Equals(eventType, StringComparison.OrdinalIgnoreCase);
+
         public bool ProcessSearchResult(Guid queryId, AICameraEvent aICameraEvent, AICameraReportFilter aicameraReportFilter, StringBuilder strCustomTag)
         {
             var ffVehicleObj = new ffVehicle_v1();

@@ -19,6 +19,8 @@ namespace AICameraServer.Reports.ResultProcessor
             return aicameraReportFilter.IsCheckedFace;
         }
 
+        public bool IsSupported(string eventType) => "Face".Equals(eventType, StringComparison.OrdinalIgnoreCase);
+
         public bool ProcessSearchResult(Guid queryId, AICameraEvent aICameraEvent, AICameraReportFilter aicameraReportFilter, StringBuilder strCustomTag)
         {
             var faceObj = new face_v1();

@@ -8,6 +8,7 @@ namespace AICameraServer.Reports.ResultProcessor
     public interface ISearchResultProcessor
     {
         bool CanHandle(AICameraReportFilter aicameraReportFilter);
+        bool IsSupported(string eventType);
         bool ProcessSearchResult(Guid queryId, AICameraEvent aICameraEvent, AICameraReportFilter aicameraReportFilter, StringBuilder strCustomTag);
     }
 }

@@ -19,6 +19,8 @@ namespace AICameraServer.Reports.ResultProcessor
             return aicameraReportFilter.IsCheckedPerson;
         }
 
+        public bool IsSupported(string eventType) => "Person".Equals(eventType, StringComparison.OrdinalIgnoreCase);
+
         public bool ProcessSearchResult(Guid queryId, AICameraEvent aICameraEvent, AICameraReportFilter aicameraReportFilter, StringBuilder strCustomTag)
         {
             var personObj = new person_v1();

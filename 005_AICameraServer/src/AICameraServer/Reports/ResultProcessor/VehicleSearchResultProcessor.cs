@@ -19,6 +19,8 @@ namespace AICameraServer.Reports.ResultProcessor
             return aicameraReportFilter.IsCheckedVehicle;
         }
 
+        public bool IsSupported(string eventType) => "Vehicle".Equals(eventType, StringComparison.OrdinalIgnoreCase);
+
         public bool ProcessSearchResult(Guid queryId, AICameraEvent aICameraEvent, AICameraReportFilter aicameraReportFilter, StringBuilder strCustomTag)
         {
             var vehicleObj = new vehicle_v1();

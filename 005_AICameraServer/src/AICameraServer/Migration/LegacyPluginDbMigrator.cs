@@ -1,0 +1,153 @@
+using ObmeLia.Persistence.Contracts;
+using ObmeLia.Persistence.Models;
+using ObmeLia.Persistence.Modules;
+using PriviTec.Log;
+using NLog;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace AICameraServer.Migration
+{
+    /// <summary>
+    /// Read-through of the hourly event databases left under the previous DB root after the root moved:
+    /// the reports read the events there, and the hour databases they read are then moved into the current root.
+    /// </summary>
+    public static class LegacyPluginDbMigrator
+    {
+        private static readonly Logger m_logger = LogManager.GetCurrentClassLogger();
+
+        // hour databases claimed by a report until their move is queued (or given up)
+        private static readonly ConcurrentDictionary<string, bool> m_claimedFiles = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+
+        public class LegacyFileReadResult
+        {
+            public string PreviousRoot { get; set; }
+            public string RelativeDirectory { get; set; }
+            public string HourSuffix { get; set; }
+            public string FilePath { get; set; }
+        }
+
+        public class LegacySearchReadResult
+        {
+            public List<AICameraEvent> Events { get; } = new List<AICameraEvent>();
+            public List<LegacyFileReadResult> FileResults { get; } = new List<LegacyFileReadResult>();
+        }
+
+        public static LegacySearchReadResult ReadLegacyEventsForSearch(string previousDbPath, Guid cameraId, DateTime from, DateTime to, string[] eventTypes)
+        {
+            var result = new LegacySearchReadResult();
+            if (eventTypes == null || eventTypes.Length == 0 || to < from)
+            {
+                return result;
+            }
+
+            // the hour databases of the range that are still under the previous root: root/yyyy/MM/dd/eventDB-HH.db
+            for (var hour = new DateTime(from.Year, from.Month, from.Day, from.Hour, 0, 0, from.Kind); hour <= to; hour = hour.AddHours(1))
+            {
+                var relativeDirectory = Path.Combine(hour.ToString("yyyy", CultureInfo.InvariantCulture), hour.ToString("MM", CultureInfo.InvariantCulture), hour.ToString("dd", CultureInfo.InvariantCulture));
+                var hourSuffix = "-" + hour.ToString("HH", CultureInfo.InvariantCulture) + ".db";
+                var filePath = Path.Combine(previousDbPath, relativeDirectory, "eventDB" + hourSuffix);
+                if (File.Exists(filePath) && m_claimedFiles.TryAdd(filePath, true))
+                {
+                    result.FileResults.Add(new LegacyFileReadResult { PreviousRoot = previousDbPath, RelativeDirectory = relativeDirectory, HourSuffix = hourSuffix, FilePath = filePath });
+                }
+            }
+            if (!result.FileResults.Any())
+            {
+                return result;
+            }
+
+            var filter = new AIEventsGeneralSearchFilter
+            {
+                IsCheckedPerson = eventTypes.Contains("Person"),
+                IsCheckedFace = eventTypes.Contains("Face"),
+                IsCheckedVehicle = eventTypes.Contains("Vehicle"),
+                IsCheckedLicensePlate = eventTypes.Contains("LicensePlate"),
+                IsCheckedFFGroup = eventTypes.Contains("RoadAI"),
+                IsCheckedWDEvent = eventTypes.Contains("WiseDetector"),
+                IsCheckedBarcode = eventTypes.Contains("WiseBCR"),
+                IsCheckedWisePack = eventTypes.Contains("WisePack"),
+            };
+            using (var legacyDbManager = new DbManager(new PreviousRootLocation(), DatabaseVersion.Instance))
+            {
+                legacyDbManager.SetDBPath(previousDbPath);
+                foreach (var events in legacyDbManager.GetReportEventsWithFilters(new List<Guid> { cameraId }, from, to, filter, CancellationToken.None))
+                {
+                    result.Events.AddRange(events);
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Queues the move of the claimed hour databases into the current root. A database whose hour the current root
+        /// already holds is not admitted: its claim is released, and it stays under the previous root.
+        /// </summary>
+        public static bool TryQueueMigrationBatch(string currentDbPath, List<LegacyFileReadResult> fileResults)
+        {
+            var admitted = new List<LegacyFileReadResult>();
+            var isAllAdmitted = true;
+            foreach (var fileResult in fileResults)
+            {
+                if (File.Exists(Path.Combine(currentDbPath, fileResult.RelativeDirectory, "eventDB" + fileResult.HourSuffix)))
+                {
+                    m_claimedFiles.TryRemove(fileResult.FilePath, out _);
+                    isAllAdmitted = false;
+                    continue;
+                }
+                admitted.Add(fileResult);
+            }
+
+            if (admitted.Any())
+            {
+                Task.Run(() => MoveHourDatabases(currentDbPath, admitted));
+            }
+            return isAllAdmitted;
+        }
+
+        private static void MoveHourDatabases(string currentDbPath, List<LegacyFileReadResult> fileResults)
+        {
+            foreach (var fileResult in fileResults)
+            {
+                try
+                {
+                    var sourceDirectory = Path.Combine(fileResult.PreviousRoot, fileResult.RelativeDirectory);
+                    var targetDirectory = Path.Combine(currentDbPath, fileResult.RelativeDirectory);
+                    Directory.CreateDirectory(targetDirectory);
+                    // the event and vector databases of the hour, with their journal files
+                    foreach (var source in Directory.GetFiles(sourceDirectory, "*" + fileResult.HourSuffix + "*")
+                        .Where(x => Path.GetFileName(x).StartsWith("eventDB" + fileResult.HourSuffix, StringComparison.OrdinalIgnoreCase)
+                                 || Path.GetFileName(x).StartsWith("vectorDB" + fileResult.HourSuffix, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        File.Move(source, Path.Combine(targetDirectory, Path.GetFileName(source)));
+                    }
+                    m_logger.WriteInfo($"Legacy hour database migrated: {fileResult.FilePath} -> {targetDirectory}");
+                }
+                catch (Exception ex)
+                {
+                    m_logger.WriteError($"Legacy hour database migration failed: {fileResult.FilePath}: {ex.Message}");
+                }
+                finally
+                {
+                    m_claimedFiles.TryRemove(fileResult.FilePath, out _);
+                }
+            }
+        }
+
+        // The reads locate the hour databases by their hour buckets; nothing is written under the previous root.
+        private sealed class PreviousRootLocation : DBLocationManagerBase
+        {
+            public override string GetDBPathName(string basePath, AICameraEvent aiCameraEvent) => throw new NotSupportedException();
+            public override string GetDBPathName(string basePath, Guid cameraId, DateTime dt) => throw new NotSupportedException();
+            public override bool ValidateDBFilePath(string basePath, string filePath) => throw new NotSupportedException();
+            public override DateTime ExtractDateFromDbFilePath(string dbFilePath) => throw new NotSupportedException();
+            public override IEnumerable<(string, DateTime)> GetDBFilesAndDateFromDBFilePath(string parentDir) => throw new NotSupportedException();
+        }
+    }
+}
