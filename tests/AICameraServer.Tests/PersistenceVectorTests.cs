@@ -77,7 +77,7 @@ namespace AICameraServer.Tests
 
             var rows = ((IDbManager)m_store.Db).GetReIDEventsVectorWithFiltersWithoutBestshot(
                     new List<Guid> { Camera }, Hour, Hour.AddMinutes(59), filter, 10, 10, CancellationToken.None)
-                .SelectMany(batch => batch.Body).ToList();
+                .SelectMany(batch => batch.mainResult).ToList();
 
             Assert.Equal(new[] { m_near.Guid, m_middle.Guid, m_far.Guid }.Select(g => g.ToString()), rows.Select(r => r.Guid));
             Assert.Equal(1f, rows[0].PersonSimilarity, 3);
