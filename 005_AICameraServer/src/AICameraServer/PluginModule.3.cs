@@ -102,6 +102,12 @@ namespace AICameraServer
 
             await InitCameraList();
 
+            // disposed while its cameras were being opened: no worker threads for it
+            if (_stop)
+            {
+                return;
+            }
+
             RunWorkerThreads();
 
             // Broadcasting Initialization
