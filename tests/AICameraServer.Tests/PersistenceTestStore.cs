@@ -1,16 +1,15 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
-using ObmeLia.Persistence.Contracts;
-using ObmeLia.Persistence.Migration;
+using AICameraServer.Migration;
+using AICameraServer.Modules;
 using ObmeLia.Persistence.Models;
 using ObmeLia.Persistence.Modules;
 
 namespace AICameraServer.Tests
 {
     /// <summary>
-    /// A DbManager on a temporary root, with the hourly event database location the plug-in uses
+    /// A DbManager on a temporary root, with the plug-in's hourly event database location (DBLocationManager)
     /// (root/yyyy/MM/dd/eventDB-HH.db) and events written through the event-write lane's AddEventObjectInfo.
     /// </summary>
     internal sealed class PersistenceTestStore : IDisposable
@@ -20,7 +19,7 @@ namespace AICameraServer.Tests
         public PersistenceTestStore()
         {
             Root = Path.Combine(Path.GetTempPath(), "obmelia-" + Guid.NewGuid().ToString("N"));
-            Db = new DbManager(new HourlyDbLocation(), new Version108());
+            Db = new DbManager(DBLocationManager.Instance, DatabaseVersion.Instance);
             Db.SetDBPath(Root);
         }
 
@@ -56,28 +55,6 @@ namespace AICameraServer.Tests
         {
             Db.Dispose();
             Directory.Delete(Root, true);
-        }
-
-        private sealed class Version108 : DatabaseVersionBase
-        {
-            public override int MAJOR => 1;
-            public override int MINOR => 8;
-            public override int PATCH => 0;
-        }
-
-        private sealed class HourlyDbLocation : DBLocationManagerBase
-        {
-            public override string GetDBPathName(string basePath, AICameraEvent aiCameraEvent)
-            {
-                DateTime t = aiCameraEvent.EventDateTime;
-                return Path.Combine(basePath, t.ToString("yyyy", CultureInfo.InvariantCulture), t.ToString("MM", CultureInfo.InvariantCulture),
-                    t.ToString("dd", CultureInfo.InvariantCulture), "eventDB-" + t.ToString("HH", CultureInfo.InvariantCulture) + ".db");
-            }
-
-            public override string GetDBPathName(string basePath, Guid cameraId, DateTime dt) => throw new NotSupportedException();
-            public override bool ValidateDBFilePath(string basePath, string filePath) => throw new NotSupportedException();
-            public override DateTime ExtractDateFromDbFilePath(string dbFilePath) => throw new NotSupportedException();
-            public override IEnumerable<(string, DateTime)> GetDBFilesAndDateFromDBFilePath(string parentDir) => throw new NotSupportedException();
         }
     }
 }
