@@ -36,7 +36,7 @@ namespace AICameraServer.Tests
             m_store.Dispose();
         }
 
-        private static float[] Vector(params int[] axes)
+        internal static float[] Vector(params int[] axes)
         {
             var vector = new float[PersonVectorModel_1.ReIDFeatureLength];
             foreach (int axis in axes)

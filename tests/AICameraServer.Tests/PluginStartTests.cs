@@ -7,6 +7,7 @@ using Xunit;
 namespace AICameraServer.Tests
 {
     /// <summary>The AI camera plug-in started in the stand-in Engine: metadata streams into the hourly event database.</summary>
+    [Collection("persistence")]
     public class PluginStartTests
     {
         private static Thread[] WorkerThreads(object plugin) => typeof(PluginModule)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using AICameraCommon;
@@ -76,16 +77,27 @@ namespace AICameraServer.Tests
             return camera.Guid;
         }
 
-        /// <summary>Loads the plug-in through its descriptor as its role, starts it and waits until its start is done.</summary>
-        public void Start()
+        public string Folder => m_folder;
+
+        /// <summary>The plug-in role's stored configuration.</summary>
+        public PluginConfig Configuration => SerializationHelper.DeserializeFromString<PluginConfig>(Engine.GetEntity<Role>(RoleGuid).SpecificConfiguration);
+
+        /// <summary>The configuration the start stores by default: the added cameras and the temporary database root.</summary>
+        public PluginConfig NewConfiguration()
         {
             var config = PluginConfig.GetDefaultConfig();
             config.lstActivateCamera = m_cameras;
             config.dBSettings.DBPath = DbRoot;
+            return config;
+        }
+
+        /// <summary>Loads the plug-in through its descriptor as its role (with the given stored configuration), starts it and waits until its start is done.</summary>
+        public void Start(string specificConfiguration = null)
+        {
             Engine.AddEntity(new Role
             {
                 Guid = RoleGuid, Name = "AI camera plug-in", Type = RoleType.Plugin, SubType = Globals.AICameraPluginGuid,
-                SpecificConfiguration = SerializationHelper.SerializeToString(config)
+                SpecificConfiguration = specificConfiguration ?? SerializationHelper.SerializeToString(NewConfiguration())
             });
 
             Plugin = Engine.LoadPlugin(new AICameraPluginDescriptor(), RoleGuid);
@@ -96,6 +108,22 @@ namespace AICameraServer.Tests
             {
                 throw new TimeoutException("the plug-in did not start");
             }
+        }
+
+        /// <summary>Changes the role's configuration as the Config Tool saves it (the plug-in is told through EntitiesInvalidated).</summary>
+        public void Reconfigure(Action<PluginConfig> change)
+        {
+            var config = Configuration;
+            change(config);
+            config.InternalVersion = Guid.NewGuid();
+            Engine.GetEntity<Role>(RoleGuid).SpecificConfiguration = SerializationHelper.SerializeToString(config);
+        }
+
+        /// <summary>A private field of the started plug-in (or of <paramref name="owner"/>).</summary>
+        public T Field<T>(string name, object owner = null)
+        {
+            owner ??= Plugin;
+            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
         /// <summary>The events of the camera in the hourly event database of the sample's hour, read through IDbManager.</summary>

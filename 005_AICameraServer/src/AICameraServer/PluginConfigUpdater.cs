@@ -6,6 +6,7 @@ using PriviTec.Models;
 using NLog;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 
 namespace AICameraServer
@@ -192,7 +193,7 @@ namespace AICameraServer
             var commonFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
             return new PluginConfigV4(pluginConfig.Version, pluginConfig.lstActivateCamera, pluginConfig.lstExternalDevice, pluginConfig.CustomEventId, 
-                commonFolderPath + "\\ElmebexVisionPlugin", true, 30, pluginConfig.InternalVersion);
+                Path.Combine(commonFolderPath, "ElmebexVisionPlugin"), true, 30, pluginConfig.InternalVersion);
         }
 
         private PluginConfigV4 FromV10200ToV10300(PluginConfigV4 pluginConfig)

@@ -78,6 +78,8 @@ namespace AICameraServer
             m_queryManager = new QueryManager(Engine, PluginGuid, m_pluginDbManager, null, m_broadcastManager, this);
             m_featureChecker = new FeatureChecker();
             m_oscarService = new OscarSdkService();
+            m_featuresCheckTimer = new FeaturesCheckTimer(Engine, PluginGuid, SavePluginConfiguration);
+            CreateStorageMaintenance();
             CreateLiveEventSenderManager();
         }
 
@@ -90,6 +92,7 @@ namespace AICameraServer
             ModifyPluginState(new PluginStateEntry("RoleLoaded", "Plugin is up and running"));
 
             LoadPluginConfiguration();
+            m_featuresCheckTimer.Load();
 
             string dbPath;
             lock (m_lockPluginConfig)
@@ -99,6 +102,11 @@ namespace AICameraServer
             m_pluginDbManager.SetDBPath(dbPath);
             m_dbLocationManagerSound.SetBasePath(dbPath);
             m_logger.WriteInfo($"Database path: {dbPath}");
+            m_postMigrationTask = new Migration.DatabaseMigrationManager().MigrateAllDataBases(new List<string> { dbPath }, DBLocationManager.Instance);
+            lock (m_lockPluginConfig)
+            {
+                REIDFaceModeManager.Initialize(m_pluginDbManager, this, m_pluginConfig.REIDFaceModeInfo);
+            }
 
             await InitCameraList();
 
@@ -108,6 +116,7 @@ namespace AICameraServer
                 return;
             }
 
+            m_storageCleanupCoordinator.Start();
             RunWorkerThreads();
 
             // Broadcasting Initialization
@@ -118,6 +127,7 @@ namespace AICameraServer
         protected override void Dispose(bool disposing)
         {
             Engine.EntitiesInvalidated -= EngineOnEntitiesInvalidated;
+            m_featuresCheckTimer?.UnLoad();
 
             _cleanUpDBTimer?.Dispose();
             _DBAnalyzerTimer?.Dispose();
@@ -136,10 +146,13 @@ namespace AICameraServer
             CloseWorkerThreads();
             // the watchdog first: it restarts the write lanes
             WaitForLaneThreadToStop(_threadWatchdog, TimeSpan.FromSeconds(10));
-            foreach (var thread in new[] { _threadUpdate, _threadXmlParse, _threadEventSend, _threadEventWrite, _threadVectorWrite, _threadSnapshotWrite, _threadDebugLog, _threadCleanupDB })
+            foreach (var thread in new[] { _threadUpdate, _threadXmlParse, _threadEventSend, _threadEventWrite, _threadVectorWrite, _threadSnapshotWrite, _threadDebugLog, _threadCleanupDB, _threadMoveDBFiles })
             {
                 WaitForLaneThreadToStop(thread, TimeSpan.FromSeconds(10));
             }
+            m_storageCleanupCoordinator?.Stop();
+            m_postMigrationTask?.Wait(TimeSpan.FromSeconds(10));
+            REIDFaceModeManager.Shutdown();
 
             //Plugin DB Dispose
             m_pluginDbManager?.Dispose();
@@ -172,6 +185,7 @@ namespace AICameraServer
                 m_logger.WriteTrace("Config :  " + entity.SpecificConfiguration);
                 m_pluginConfig = SerializationHelper.DeserializeFromString<PluginConfig>(entity.SpecificConfiguration);
             }
+            UpdatePluginConfigIfNeeded(entity);
         }
 
         /// <summary>
@@ -186,7 +200,9 @@ namespace AICameraServer
 
             m_logger.WriteDebug("EntitiesInvalidated - plugin config changed");
 
+            var previousConfig = m_pluginConfig;
             LoadPluginConfiguration();
+            ApplyPluginConfigurationChange(previousConfig);
 
             bModifiedPluginSetting = true;
         }
@@ -478,7 +494,7 @@ namespace AICameraServer
 
         #region Database maintenance
         /// <summary>
-        /// Keeps the databases under the configured maximum size (DBSettings.MaximumSizeInGB).
+        /// Keeps the databases under the configured maximum size (DBSettings.MaximumSizeInGB): the cleanup coordinator runs the size cleanup.
         /// </summary>
         private void RunCleanupDB()
         {
@@ -486,15 +502,7 @@ namespace AICameraServer
             {
                 while (!_stop)
                 {
-                    IsCheckMaxSizeAndCleanupRunning = true;
-                    try
-                    {
-                        CleanupDBOverMaxSize();
-                    }
-                    finally
-                    {
-                        IsCheckMaxSizeAndCleanupRunning = false;
-                    }
+                    m_storageCleanupCoordinator.RequestSizeCleanup();
 
                     SleepWhileRunning(CleanupDBSleepMilliseconds);
                 }
@@ -506,7 +514,7 @@ namespace AICameraServer
         }
 
         /// <summary>
-        /// Every day at the configured cleanup time, removes the databases older than DBSettings.DBAutoCleanupAfterDays.
+        /// Every day at the configured cleanup time, the cleanup coordinator removes the databases older than DBSettings.DBAutoCleanupAfterDays.
         /// </summary>
         private void SetCleanupDBTimer()
         {
@@ -528,12 +536,6 @@ namespace AICameraServer
 
         private void OnCleanupDBTimer(object state)
         {
-            if (IsCleanupDBTimerCallbackRunning)
-            {
-                return;
-            }
-
-            IsCleanupDBTimerCallbackRunning = true;
             try
             {
                 DBSettings dbSettings;
@@ -544,16 +546,12 @@ namespace AICameraServer
 
                 if (dbSettings.IsEnableAutoCleanUp && (dbSettings.ScheduledDays?.Contains(DateTime.Now.DayOfWeek) ?? true))
                 {
-                    CleanupDBOlderThan(DateTime.UtcNow.Date.AddDays(-dbSettings.DBAutoCleanupAfterDays));
+                    m_storageCleanupCoordinator.RequestAgeCleanup(DateTime.UtcNow.Date.AddDays(-dbSettings.DBAutoCleanupAfterDays));
                 }
             }
             catch (Exception ex)
             {
                 m_logger.WriteError($"Exception {ex}");
-            }
-            finally
-            {
-                IsCleanupDBTimerCallbackRunning = false;
             }
         }
 

@@ -41,6 +41,7 @@ namespace ObmeLia.Persistence.Models
     /// <summary>
     /// Event row of the older per-type tables (Vehicle, LicensePlate, ...).
     /// </summary>
+    [Index("CameraName", "EventDateTime")]
     public class EventImgModel : DbModel
     {
         public int Id { get; set; }
@@ -50,6 +51,7 @@ namespace ObmeLia.Persistence.Models
         public string CustomTag { get; set; }
         public int HasReID { get; set; }
         public int IsBestshot { get; set; }
+        public string VectorVersion { get; set; }
     }
 
     /// <summary>
@@ -59,6 +61,7 @@ namespace ObmeLia.Persistence.Models
     {
         public long ObjectId { get; set; }
         public string ChildGuid { get; set; }
+        public int ChildFrontalScore { get; set; }
     }
 
     /// <summary>

@@ -110,7 +110,7 @@ WHERE EventType = 'Face'
         // the other days in the background.
         public void MigrateDatabaseToReIDFeature()
         {
-            _ = DatabaseMigrationManager.MigrateAllDataBases(new List<string> { _path }, m_dbLocationManager);
+            _ = new DatabaseMigrationManagerBase().MigrateAllDataBases(new List<string> { _path }, m_dbLocationManager);
         }
 
         // Hourly event databases written before the event table had its index get it on every segment.

@@ -1,3 +1,4 @@
+using AICameraServer.Modules;
 using ObmeLia.Persistence.Contracts;
 using ObmeLia.Persistence.Models;
 using ObmeLia.Persistence.Modules;
@@ -112,6 +113,26 @@ namespace AICameraServer.Migration
         }
 
         private static void MoveHourDatabases(string currentDbPath, List<LegacyFileReadResult> fileResults)
+        {
+            // not while the storage root moves or a cleanup runs: the claims are released and a later report moves them
+            var storageMaintenanceGate = new StorageMaintenanceGate();
+            if (!storageMaintenanceGate.TryEnterOnDemandMigration())
+            {
+                fileResults.ForEach(x => m_claimedFiles.TryRemove(x.FilePath, out _));
+                return;
+            }
+
+            try
+            {
+                MoveHourDatabaseFiles(currentDbPath, fileResults);
+            }
+            finally
+            {
+                storageMaintenanceGate.ExitOnDemandMigration();
+            }
+        }
+
+        private static void MoveHourDatabaseFiles(string currentDbPath, List<LegacyFileReadResult> fileResults)
         {
             foreach (var fileResult in fileResults)
             {

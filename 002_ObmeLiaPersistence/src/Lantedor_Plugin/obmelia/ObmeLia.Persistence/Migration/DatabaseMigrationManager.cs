@@ -10,10 +10,30 @@ using PriviTec.Log;
 
 namespace  ObmeLia.Persistence.Migration
 {
-    public class DatabaseMigrationManager
+    /// <summary>
+    /// One migration step: brings an open database (in its transaction) to the version the step is listed with.
+    /// </summary>
+    public delegate void PerformMigrationFunc(SQLiteDbManager sqliteDBManager);
+
+    /// <summary>
+    /// Migrates the databases of the given roots, today's first, the other days in the background: each database
+    /// runs the steps that GetMigrationFunctions lists for its stored version (PRAGMA user_version).
+    /// </summary>
+    public class DatabaseMigrationManagerBase
     {
         private static readonly NLog.Logger m_logger = NLog.LogManager.GetCurrentClassLogger();
-        public static async Task MigrateAllDataBases(List<string> pathList, DBLocationManagerBase dbLocationManager)
+
+        public virtual List<(int, PerformMigrationFunc)> GetMigrationFunctions(int fromVersion)
+        {
+            var list = new List<(int, PerformMigrationFunc)>();
+            if (fromVersion < DatabaseVersion.Encode(1, 7, 0))
+            {
+                list.Add((DatabaseVersion.Encode(1, 7, 0), PerformMigrationForREIDFeatures));
+            }
+            return list;
+        }
+
+        public async Task MigrateAllDataBases(List<string> pathList, DBLocationManagerBase dbLocationManager)
         {
             try
             {
@@ -41,7 +61,7 @@ namespace  ObmeLia.Persistence.Migration
             }
         }
 
-        private static bool PerformMigration(SQLiteDbManager sqliteDBManager, int fromVersion)
+        private bool PerformMigration(SQLiteDbManager sqliteDBManager, List<(int, PerformMigrationFunc)> migrationFunctions)
         {
             string dbFileName = sqliteDBManager.DB.FileName;
 
@@ -49,36 +69,12 @@ namespace  ObmeLia.Persistence.Migration
             {
                 sqliteDBManager.BeginTransaction();
 
-                if (fromVersion < DatabaseVersion.Encode(1, 7, 0))
+                foreach (var (version, performMigrationFunc) in migrationFunctions)
                 {
-                    m_logger.WriteDebug("Applying migration to 1.07.00 for " + dbFileName);
+                    m_logger.WriteDebug($"Applying migration to {DatabaseVersion.ToString(version)} for " + dbFileName);
                     DateTime startTime = DateTime.Now;
-                    var executeOrThrow = ExecuteOrThrowIfNot0(dbFileName);
-                    executeOrThrow(() => sqliteDBManager.AddColumn<EventImgChildModel>("Person", "Guid", Guid.Empty), "Failed to add column 'Guid' to Person table");
-                    executeOrThrow(() => sqliteDBManager.AddColumn<EventImgChildModel>("Person", "ChildGuid", Guid.Empty), "Failed to add column 'ChildGuid' to Person table");
-                    executeOrThrow(() => sqliteDBManager.AddColumn<EventImgChildModel>("Person", "HasReID", false), "Failed to add column 'HasReID' to Person table");
-                    executeOrThrow(() => sqliteDBManager.AddColumn<EventImgChildModel>("Person", "ChildFrontalScore", -1), "Failed to add column 'ChildFrontalScore' to Person table");
-                    executeOrThrow(() => sqliteDBManager.AddColumn<EventImgChildModel>("Person", "VectorVersion", null), "Failed to add column 'VectorVersion' to Person table");
-
-                    executeOrThrow(() => sqliteDBManager.AddColumn<EventImgParentModel>("Face", "Guid", Guid.Empty), "Failed to add column 'Guid' to Face table");
-                    executeOrThrow(() => sqliteDBManager.AddColumn<EventImgParentModel>("Face", "ParentObjectId", Guid.Empty), "Failed to add column 'ParentObjectId' to Face table");
-                    executeOrThrow(() => sqliteDBManager.AddColumn<EventImgParentModel>("Face", "HasReID", false), "Failed to add column 'HasReID' to Face table");
-                    executeOrThrow(() => sqliteDBManager.AddColumn<EventImgParentModel>("Face", "VectorVersion", null), "Failed to add column 'VectorVersion' to Face table");
-
-                    executeOrThrow(() => sqliteDBManager.CreateVectorTable<PersonVectorModel_1>("PersonVector_1"), "Failed to create vector table 'PersonVector_1'");
-                    executeOrThrow(() => sqliteDBManager.CreateVectorTable<FaceVectorModel_1>("FaceVector_1"), "Failed to create vector table 'FaceVector_1'");
-
-                    foreach (var tableName in new[] { "Person", "Face", "Vehicle", "LicensePlate", "RoadAI", "WiseDetector", "WisePack", "WiseBCR", "SoundClassification" })
-                    {
-                        if (tableName == "Person")
-                            executeOrThrow(() => sqliteDBManager.CreateIndexQuery<EventImgChildModel>(tableName), $"Failed to create index for {tableName} table");
-                        else if (tableName == "Face")
-                            executeOrThrow(() => sqliteDBManager.CreateIndexQuery<EventImgParentModel>(tableName), $"Failed to create index for {tableName} table");
-                        else
-                            executeOrThrow(() => sqliteDBManager.CreateIndexQuery<EventImgModel>(tableName), $"Failed to create index for {tableName} table");
-                    }
-
-                    sqliteDBManager.SetDatabaseVersion(DatabaseVersion.Encode(1, 7, 0));
+                    performMigrationFunc(sqliteDBManager);
+                    sqliteDBManager.SetDatabaseVersion(version);
                     var migrationTime = (DateTime.Now - startTime).TotalSeconds;
                     m_logger.WriteInfo($"Migration completed in {migrationTime:F2}s for {dbFileName}");
                 }
@@ -93,7 +89,45 @@ namespace  ObmeLia.Persistence.Migration
             }
         }
 
-        private static void MigrateAllDatabasesInPath(List<string> paths)
+        // 1.07.00: the ReID columns of Person and Face, the vector tables and the event table indexes
+        protected void PerformMigrationForREIDFeatures(SQLiteDbManager sqliteDBManager)
+        {
+            var executeOrThrow = ExecuteOrThrowIfNot0(sqliteDBManager.DB.FileName);
+            executeOrThrow(() => sqliteDBManager.AddColumn<EventImgChildModel>("Person", "Guid", Guid.Empty), "Failed to add column 'Guid' to Person table");
+            executeOrThrow(() => sqliteDBManager.AddColumn<EventImgChildModel>("Person", "ChildGuid", Guid.Empty), "Failed to add column 'ChildGuid' to Person table");
+            executeOrThrow(() => sqliteDBManager.AddColumn<EventImgChildModel>("Person", "HasReID", false), "Failed to add column 'HasReID' to Person table");
+            executeOrThrow(() => sqliteDBManager.AddColumn<EventImgChildModel>("Person", "ChildFrontalScore", -1), "Failed to add column 'ChildFrontalScore' to Person table");
+            executeOrThrow(() => sqliteDBManager.AddColumn<EventImgChildModel>("Person", "VectorVersion", null), "Failed to add column 'VectorVersion' to Person table");
+
+            executeOrThrow(() => sqliteDBManager.AddColumn<EventImgParentModel>("Face", "Guid", Guid.Empty), "Failed to add column 'Guid' to Face table");
+            executeOrThrow(() => sqliteDBManager.AddColumn<EventImgParentModel>("Face", "ParentObjectId", Guid.Empty), "Failed to add column 'ParentObjectId' to Face table");
+            executeOrThrow(() => sqliteDBManager.AddColumn<EventImgParentModel>("Face", "HasReID", false), "Failed to add column 'HasReID' to Face table");
+            executeOrThrow(() => sqliteDBManager.AddColumn<EventImgParentModel>("Face", "VectorVersion", null), "Failed to add column 'VectorVersion' to Face table");
+
+            executeOrThrow(() => sqliteDBManager.CreateVectorTable<PersonVectorModel_1>("PersonVector_1"), "Failed to create vector table 'PersonVector_1'");
+            executeOrThrow(() => sqliteDBManager.CreateVectorTable<FaceVectorModel_1>("FaceVector_1"), "Failed to create vector table 'FaceVector_1'");
+
+            foreach (var tableName in new[] { "Person", "Face", "Vehicle", "LicensePlate", "RoadAI", "WiseDetector", "WisePack", "WiseBCR", "SoundClassification" })
+            {
+                if (tableName == "Person")
+                    executeOrThrow(() => sqliteDBManager.CreateIndexQuery<EventImgChildModel>(tableName), $"Failed to create index for {tableName} table");
+                else if (tableName == "Face")
+                    executeOrThrow(() => sqliteDBManager.CreateIndexQuery<EventImgParentModel>(tableName), $"Failed to create index for {tableName} table");
+                else
+                    executeOrThrow(() => sqliteDBManager.CreateIndexQuery<EventImgModel>(tableName), $"Failed to create index for {tableName} table");
+            }
+        }
+
+        // 1.07.01: goodshots (a face with its ReID but without its best shot) are stored beside the best shots;
+        // the rows stored before were all best shots
+        protected void AddGoodshotRelatedColumns(SQLiteDbManager sqliteDBManager)
+        {
+            var executeOrThrow = ExecuteOrThrowIfNot0(sqliteDBManager.DB.FileName);
+            executeOrThrow(() => sqliteDBManager.AddColumn<EventImgChildModel>("Person", "IsBestshot", 1), "Failed to add column 'IsBestshot' to Person table");
+            executeOrThrow(() => sqliteDBManager.AddColumn<EventImgParentModel>("Face", "IsBestshot", 1), "Failed to add column 'IsBestshot' to Face table");
+        }
+
+        private void MigrateAllDatabasesInPath(List<string> paths)
         {
             try
             {
@@ -123,16 +157,17 @@ namespace  ObmeLia.Persistence.Migration
                             m_logger.WriteError($"Failed to open database: {currentDbFile}");
                             return;
                         }
-                        int databaseNeedVersion = DatabaseVersion.Current;
                         int currentVersion = sqliteDBManager.GetDatabaseVersion();
+                        var migrationFunctions = GetMigrationFunctions(currentVersion);
 
-                        if (currentVersion >= databaseNeedVersion)
+                        if (migrationFunctions.Count == 0)
                         {
                             lock (lockObj) { skippedCount++; }
                             m_logger.WriteDebug($"Skipped (already v{DatabaseVersion.ToString(currentVersion)}): {currentDbFile}");
                             return;
                         }
-                        var success = PerformMigration(sqliteDBManager, currentVersion);
+                        int databaseNeedVersion = migrationFunctions[migrationFunctions.Count - 1].Item1;
+                        var success = PerformMigration(sqliteDBManager, migrationFunctions);
                         if (success)
                         {
                             lock (lockObj) { migratedCount++; }
