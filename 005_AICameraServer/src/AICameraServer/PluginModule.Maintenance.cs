@@ -49,7 +49,7 @@ namespace AICameraServer
                 }
             }
 
-            m_logger.WriteInfo($"Plugin configuration {pluginConfig.Version} is updated to {PluginConfig.CurrentVersion}");
+            m_logger.WriteInfo($"Plugin configuration of version {pluginConfig.Version}, current version {PluginConfig.CurrentVersion}");
             var pluginConfigV6 = PluginConfigUpdater.V6ConfigVersions.Contains(pluginConfig.Version) ? pluginConfig : null;
             new PluginConfigUpdater(pluginConfig.Version, Engine, role, pluginConfig, pluginConfigV6, pluginConfigV4, SavePluginConfiguration).UpdatePluginConfig();
         }
@@ -66,7 +66,7 @@ namespace AICameraServer
                 pluginConfig = m_pluginConfig;
             }
 
-            if (previousConfig == null)
+            if (previousConfig?.dBSettings == null)
             {
                 return;
             }
