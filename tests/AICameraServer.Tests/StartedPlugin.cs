@@ -77,11 +77,12 @@ namespace AICameraServer.Tests
         }
 
         /// <summary>Loads the plug-in through its descriptor as its role, starts it and waits until its start is done.</summary>
-        public void Start()
+        public void Start(Action<PluginConfig> configure = null)
         {
             var config = PluginConfig.GetDefaultConfig();
             config.lstActivateCamera = m_cameras;
             config.dBSettings.DBPath = DbRoot;
+            configure?.Invoke(config);
             Engine.AddEntity(new Role
             {
                 Guid = RoleGuid, Name = "AI camera plug-in", Type = RoleType.Plugin, SubType = Globals.AICameraPluginGuid,

@@ -1,0 +1,188 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using AICameraCommon;
+using AICameraCommon.Filters;
+using AICameraServer.Migration;
+using AICameraServer.Modules;
+using Genetec.Sdk;
+using Genetec.Sdk.Entities.Utilities;
+using Genetec.Sdk.Queries;
+using ObmeLia.Persistence.Models;
+using ObmeLia.Persistence.Modules;
+using PriviTec.Models;
+using Xunit;
+
+namespace AICameraServer.Tests
+{
+    /// <summary>
+    /// The started AI camera plug-in with two AI cameras (each streams one person event at StartedPlugin.EventHour),
+    /// asked custom queries through the stand-in ReportManager as Security Desk asks them.
+    /// </summary>
+    internal sealed class ReportSite : IDisposable
+    {
+        public readonly StartedPlugin Started = new StartedPlugin();
+        public readonly Guid Cam1, Cam2;
+        private readonly DbManager m_writer = new DbManager(DBLocationManager.Instance, DatabaseVersion.Instance);
+
+        public ReportSite(Action<PluginConfig> configure = null)
+        {
+            Cam1 = Started.AddCamera(isAICamera: true);
+            Cam2 = Started.AddCamera(isAICamera: true);
+            Started.Start(configure);
+            Assert.True(StartedPlugin.WaitFor(() => Started.Events(Cam1).Count > 0 && Started.Events(Cam2).Count > 0));
+            m_writer.SetDBPath(Started.DbRoot);
+        }
+
+        /// <summary>Writes events (with their vectors) into the plug-in's hourly databases, as its write lanes do.</summary>
+        public void Write(params AICameraEvent[] events) => Assert.True(m_writer.AddObjectInfo(events.ToList()) >= 0);
+
+        public static AICameraEvent Event(Guid camera, string type, DateTime time, long objectId, string customTag = "0") => new AICameraEvent
+        {
+            Guid = Guid.NewGuid(), CameraName = camera, EventType = type, ObjectId = objectId, EventDateTime = time,
+            CustomTag = customTag, IsBestshot = 1, ChildFrontalScore = -1
+        };
+
+        public QueryCompletedEventArgs Query(Guid report, string filter, DateTime from, TimeSpan span, int max = 100, int timeout = 0)
+        {
+            var query = (CustomQuery)Started.Engine.ReportManager.CreateReportQuery(ReportType.Custom);
+            query.CustomReportId = report;
+            query.FilterData = filter;
+            query.TimeRange.DateTime = from;
+            query.TimeRange.TimeSpan = span;
+            query.MaximumResultCount = max;
+            query.QueryTimeout = timeout;
+            return query.Query();
+        }
+
+        public QueryCompletedEventArgs Query<T>(Guid report, T filter, int max = 100) =>
+            Query(report, SerializationHelper.SerializeToString(filter), StartedPlugin.EventHour, TimeSpan.FromMinutes(59), max);
+
+        public static List<DataRow> Rows(QueryCompletedEventArgs result) => result.Data.Rows.Cast<DataRow>().ToList();
+
+        public void Dispose()
+        {
+            m_writer.Dispose();
+            Started.Dispose();
+        }
+    }
+
+    public class ReportQueryTests : IDisposable
+    {
+        private readonly ReportSite m_site = new ReportSite();
+
+        public void Dispose() => m_site.Dispose();
+
+        private AICameraReportFilter Filter(params Guid[] cameras) => new AICameraReportFilter
+        {
+            CameraGuidsByFederateRoot = new SerializableDictionary<Guid, List<Guid>>(cameras.ToDictionary(x => x, x => new List<Guid> { x })),
+            HasPrivilegePlaybackVideo = true, lstCamGuidForHitmap = new List<string>(), lstHitmap = new List<string>()
+        };
+
+        private static Guid Camera(DataRow row) => (Guid)row["CameraName"];
+
+        [Fact]
+        public void EventReportReturnsTheStoredEventsOfTheCamerasWithThumbnailsFilteredByTypeAndAttribute()
+        {
+            var male = ReportSite.Event(m_site.Cam1, "Person", StartedPlugin.EventHour.AddMinutes(5), 7, new person_v1 { Gender = 2 }.GetUInt64().ToString("X"));
+            m_site.Write(male, ReportSite.Event(m_site.Cam2, "Vehicle", StartedPlugin.EventHour.AddMinutes(6), 8, new vehicle_v1 { Type = 1 }.GetUInt64().ToString("X")));
+            var filter = Filter(m_site.Cam1, m_site.Cam2);
+            filter.IsCheckedPerson = true;
+
+            var persons = ReportSite.Rows(m_site.Query(Globals.AICameraReportGUID, filter));
+
+            // the streamed person of each camera, with its best shot as thumbnail, and the written one
+            Assert.Equal(3, persons.Count);
+            Assert.Equal(new[] { m_site.Cam1, m_site.Cam1, m_site.Cam2 }.OrderBy(x => x), persons.Select(Camera).OrderBy(x => x));
+            var streamed = persons.First(x => Camera(x) == m_site.Cam2);
+            using (var thumbnail = Image.FromStream(new MemoryStream((byte[])streamed["Snapshot"])))
+            {
+                Assert.Equal(new Size(16, 32), thumbnail.Size);
+            }
+
+            filter.IsCheckedPersonMale = true;
+            var men = ReportSite.Rows(m_site.Query(Globals.AICameraReportGUID, filter));
+            Assert.Equal(StartedPlugin.EventHour.AddMinutes(5), (DateTime)Assert.Single(men)["EventTime"]);
+            Assert.Contains("Male", (string)men[0]["CustomTag"]);
+
+            filter.IsCheckedPerson = false;
+            filter.IsCheckedVehicle = true;
+            Assert.Equal(m_site.Cam2, Camera(Assert.Single(ReportSite.Rows(m_site.Query(Globals.AICameraReportGUID, filter)))));
+        }
+
+        [Fact]
+        public void ReportWhoseFilterNamesNoCameraCompletesWithoutRows()
+        {
+            var filter = Filter();
+            filter.IsCheckedPerson = true;
+
+            var result = m_site.Query(Globals.AICameraReportGUID, filter);
+
+            Assert.True(result.Success);
+            Assert.Empty(result.Data.Rows);
+        }
+
+        [Fact]
+        public void SearchPagesContinueWhereTheyStoppedUntilTheCameraIsComplete()
+        {
+            DateTime hour = StartedPlugin.EventHour.AddHours(2);
+            m_site.Write(ReportSite.Event(m_site.Cam1, "Person", hour.AddMinutes(10), 1), ReportSite.Event(m_site.Cam1, "Person", hour.AddMinutes(20), 2),
+                ReportSite.Event(m_site.Cam1, "Person", hour.AddMinutes(30), 3));
+            var filter = Filter(m_site.Cam1);
+            filter.IsCheckedPerson = true;
+            filter.SearchSessionId = Guid.NewGuid();
+            filter.SearchSessionCameraGuid = m_site.Cam1;
+            filter.SearchSessionCameraPlan = new List<Guid> { m_site.Cam1 };
+            filter.SearchSessionHourBucket = DbManager.GetHourlyBucketLabel(hour);
+            string filterData = SerializationHelper.SerializeToString(filter);
+
+            var first = m_site.Query(Globals.AICameraSearchGUID, filterData, hour, TimeSpan.FromMinutes(59), 2);
+            var second = m_site.Query(Globals.AICameraSearchGUID, filterData, hour, TimeSpan.FromMinutes(59), 2);
+
+            Assert.Equal(new long[] { 3, 2 }, ReportSite.Rows(first).Select(x => (long)x["ObjectId"]));
+            Assert.Equal(false, first.Data.ExtendedProperties["SearchSessionCameraComplete"]);
+            Assert.Equal(new long[] { 1 }, ReportSite.Rows(second).Select(x => (long)x["ObjectId"]));
+            Assert.Equal(true, second.Data.ExtendedProperties["SearchSessionCameraComplete"]);
+        }
+
+        [Fact]
+        public void BestshotQueryReturnsTheImageOfTheEvent()
+        {
+            var request = new AICameraBestshotRequest { EventType = "Person", CameraName = m_site.Cam1, EventDateTime = StartedPlugin.EventHour, ObjectId = 42 };
+
+            var row = Assert.Single(ReportSite.Rows(m_site.Query(Globals.AICameraSearchBestshotGUID, request)));
+
+            Assert.Equal(MetadataPipelineTests.Jpeg(16, 32), (byte[])row["Snapshot"]);
+            request.ObjectId = 43;
+            Assert.Empty(m_site.Query(Globals.AICameraSearchBestshotGUID, request).Data.Rows);
+        }
+
+        [Fact]
+        public void CancelledSearchSessionStopsAndAReadOfItStartsOver()
+        {
+            DateTime hour = StartedPlugin.EventHour.AddHours(3);
+            m_site.Write(ReportSite.Event(m_site.Cam1, "Person", hour.AddMinutes(10), 1), ReportSite.Event(m_site.Cam1, "Person", hour.AddMinutes(20), 2));
+            var filter = Filter(m_site.Cam1);
+            filter.IsCheckedPerson = true;
+            filter.SearchSessionId = Guid.NewGuid();
+            filter.SearchSessionCameraGuid = m_site.Cam1;
+            filter.SearchSessionCameraPlan = new List<Guid> { m_site.Cam1 };
+            filter.SearchSessionHourBucket = DbManager.GetHourlyBucketLabel(hour);
+            string search = SerializationHelper.SerializeToString(filter);
+            filter.SearchSessionAbort = true;
+            string cancel = SerializationHelper.SerializeToString(filter);
+
+            var first = m_site.Query(Globals.AICameraSearchGUID, search, hour, TimeSpan.FromMinutes(59), 1);
+            var cancelled = m_site.Query(Globals.AICameraSearchGUID, cancel, hour, TimeSpan.FromMinutes(59), 1);
+            var again = m_site.Query(Globals.AICameraSearchGUID, search, hour, TimeSpan.FromMinutes(59), 1);
+
+            Assert.Equal(2L, Assert.Single(ReportSite.Rows(first))["ObjectId"]);
+            Assert.True(cancelled.Success);
+            Assert.Empty(cancelled.Data.Rows);
+            Assert.Equal(2L, Assert.Single(ReportSite.Rows(again))["ObjectId"]);
+        }
+    }
+}
