@@ -9,6 +9,7 @@ using AICameraCommon.Filters;
 using AICameraServer.Migration;
 using AICameraServer.Modules;
 using Genetec.Sdk;
+using Genetec.Sdk.Entities;
 using Genetec.Sdk.Entities.Utilities;
 using Genetec.Sdk.Queries;
 using ObmeLia.Persistence.Models;
@@ -37,6 +38,15 @@ namespace AICameraServer.Tests
             m_writer.SetDBPath(Started.DbRoot);
         }
 
+        /// <summary>Turns person ReID on for the cameras in the role's configuration, as the user does in Config Tool.</summary>
+        public void EnablePersonReID()
+        {
+            var role = (Role)Started.Engine.GetEntity(Started.RoleGuid);
+            var config = role.SpecificConfiguration.DeserializeFromString<PluginConfig>();
+            config.lstActivateCamera.ForEach(x => x.REIDPersonMode = REIDPersonMode.On);
+            role.SpecificConfiguration = config.SerializeToString();
+        }
+
         /// <summary>Writes events (with their vectors) into the plug-in's hourly databases, as its write lanes do.</summary>
         public void Write(params AICameraEvent[] events) => Assert.True(m_writer.AddObjectInfo(events.ToList()) >= 0);
 
@@ -58,8 +68,8 @@ namespace AICameraServer.Tests
             return query.Query();
         }
 
-        public QueryCompletedEventArgs Query<T>(Guid report, T filter, int max = 100) =>
-            Query(report, SerializationHelper.SerializeToString(filter), StartedPlugin.EventHour, TimeSpan.FromMinutes(59), max);
+        public QueryCompletedEventArgs Query<T>(Guid report, T filter, DateTime? from = null) =>
+            Query(report, SerializationHelper.SerializeToString(filter), from ?? StartedPlugin.EventHour, TimeSpan.FromMinutes(59));
 
         public static List<DataRow> Rows(QueryCompletedEventArgs result) => result.Data.Rows.Cast<DataRow>().ToList();
 
@@ -94,9 +104,10 @@ namespace AICameraServer.Tests
 
             var persons = ReportSite.Rows(m_site.Query(Globals.AICameraReportGUID, filter));
 
-            // the streamed person of each camera, with its best shot as thumbnail, and the written one
-            Assert.Equal(3, persons.Count);
-            Assert.Equal(new[] { m_site.Cam1, m_site.Cam1, m_site.Cam2 }.OrderBy(x => x), persons.Select(Camera).OrderBy(x => x));
+            // the streamed person of each camera (stored again when the plug-in reopens a stream), with its best shot
+            // as thumbnail, and the written one
+            var events = persons.Select(x => (Camera(x), (DateTime)x["EventTime"])).Distinct().OrderBy(x => x).ToList();
+            Assert.Equal(new[] { (m_site.Cam1, StartedPlugin.EventHour), (m_site.Cam1, male.EventDateTime), (m_site.Cam2, StartedPlugin.EventHour) }.OrderBy(x => x), events);
             var streamed = persons.First(x => Camera(x) == m_site.Cam2);
             using (var thumbnail = Image.FromStream(new MemoryStream((byte[])streamed["Snapshot"])))
             {
