@@ -56,7 +56,7 @@ namespace AICameraServer.Tests
             CustomTag = customTag, IsBestshot = 1, ChildFrontalScore = -1
         };
 
-        public QueryCompletedEventArgs Query(Guid report, string filter, DateTime from, TimeSpan span, int max = 100, int timeout = 0)
+        public QueryCompletedEventArgs Query(Guid report, string filter, DateTime from, TimeSpan span, int max = 100, params Guid[] entities)
         {
             var query = (CustomQuery)Started.Engine.ReportManager.CreateReportQuery(ReportType.Custom);
             query.CustomReportId = report;
@@ -64,7 +64,10 @@ namespace AICameraServer.Tests
             query.TimeRange.DateTime = from;
             query.TimeRange.TimeSpan = span;
             query.MaximumResultCount = max;
-            query.QueryTimeout = timeout;
+            foreach (var entity in entities)
+            {
+                query.QueryEntities.Add(entity);
+            }
             return query.Query();
         }
 
