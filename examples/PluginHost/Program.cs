@@ -61,7 +61,7 @@ namespace PluginHost
 
     public static class Program
     {
-        private const string Commands = "commands: query <report guid> <filter file> | action <custom action type guid> <payload file> | events | quit";
+        private const string Commands = "commands: query <report guid> <filter file> [<from (UTC)> <time span>] | action <custom action type guid> <payload file> | events | quit";
 
         public static int Main(string[] args)
         {
@@ -128,9 +128,9 @@ namespace PluginHost
                     {
                         break;
                     }
-                    else if (parts[0] == "query" && parts.Length == 3)
+                    else if (parts[0] == "query" && (parts.Length == 3 || parts.Length == 5))
                     {
-                        SendQuery(engine, configuration, Guid.Parse(parts[1]), File.ReadAllText(parts[2]));
+                        SendQuery(engine, configuration, Guid.Parse(parts[1]), File.ReadAllText(parts[2]), parts.Skip(3).ToArray());
                     }
                     else if (parts[0] == "action" && parts.Length == 3)
                     {
@@ -162,11 +162,16 @@ namespace PluginHost
         }
 
         /// <summary>Sends a custom report query over all cameras, as Security Desk does, and prints the rows that come back.</summary>
-        private static void SendQuery(Engine engine, HostConfiguration configuration, Guid reportGuid, string filter)
+        private static void SendQuery(Engine engine, HostConfiguration configuration, Guid reportGuid, string filter, string[] timeRange)
         {
             var query = (CustomQuery)engine.ReportManager.CreateReportQuery(ReportType.Custom);
             query.CustomReportId = reportGuid;
             query.FilterData = filter;
+            if (timeRange.Length == 2)
+            {
+                query.TimeRange.DateTime = DateTime.Parse(timeRange[0], null, System.Globalization.DateTimeStyles.AdjustToUniversal);
+                query.TimeRange.TimeSpan = TimeSpan.Parse(timeRange[1]);
+            }
             query.MaximumResultCount = 1000;
             foreach (var camera in configuration.Cameras)
             {

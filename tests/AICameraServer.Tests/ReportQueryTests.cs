@@ -198,5 +198,36 @@ namespace AICameraServer.Tests
             Assert.Empty(cancelled.Data.Rows);
             Assert.Equal(2L, Assert.Single(ReportSite.Rows(again))["ObjectId"]);
         }
+
+        [Fact]
+        public void FederatedReportIsReadOnePagePerQueryUntilTheSessionHasNoMoreRows()
+        {
+            var filter = Filter(m_site.Cam1);
+            filter.IsCheckedPerson = true;
+            filter = SerializationHelper.DeserializeFromString<AICameraReportFilter>(SerializationHelper.SerializeToString(filter));
+            filter.PluginSender = "PARENT-SITE";
+            filter.ReportFederationSessionId = Guid.NewGuid();
+            filter.ReportFederationRoot = m_site.Cam1;
+            filter.ReportFederationHourBucket = DbManager.GetHourlyBucketLabel(StartedPlugin.EventHour);
+            filter.ReportFederationCameraPlan = new List<Guid> { m_site.Cam1, m_site.Cam2 };
+            filter.ReportFederationCameraGuid = m_site.Cam1;
+            filter.ReportFederationFilterFingerprint = Reports.ReportFederationFilterIdentity.BuildImmutableFingerprint(filter);
+
+            var cameras = new List<Guid>();
+            for (int page = 0; page < 10; page++)
+            {
+                var rows = ReportSite.Rows(m_site.Query(Globals.AICameraFederateReportGUID, filter));
+                // the page's protocol envelope (ReportFederationPageProtocol) rides on its first row
+                var envelope = Newtonsoft.Json.Linq.JObject.Parse((string)rows[0]["_ElmebexProtocol"]);
+                cameras.AddRange(rows.Where(x => !x.IsNull("Id")).Select(Camera));
+                if (!(bool)envelope["hasMore"])
+                {
+                    break;
+                }
+            }
+
+            // the streamed person of each camera of the plan (again when the plug-in reopened a stream)
+            Assert.Equal(new[] { m_site.Cam1, m_site.Cam2 }, cameras.Distinct());
+        }
     }
 }
