@@ -1,4 +1,4 @@
-using ObmeLia.Persistence.Contracts;
+using AICameraServer.Modules;
 using ObmeLia.Persistence.Models;
 using ObmeLia.Persistence.Modules;
 using PriviTec.Log;
@@ -27,10 +27,8 @@ namespace AICameraServer.Migration
 
         public class LegacyFileReadResult
         {
-            public string PreviousRoot { get; set; }
-            public string RelativeDirectory { get; set; }
-            public string HourSuffix { get; set; }
             public string FilePath { get; set; }
+            public DateTime Hour { get; set; }
         }
 
         public class LegacySearchReadResult
@@ -47,15 +45,13 @@ namespace AICameraServer.Migration
                 return result;
             }
 
-            // the hour databases of the range that are still under the previous root: root/yyyy/MM/dd/eventDB-HH.db
+            // the hour databases of the range that are still under the previous root
             for (var hour = new DateTime(from.Year, from.Month, from.Day, from.Hour, 0, 0, from.Kind); hour <= to; hour = hour.AddHours(1))
             {
-                var relativeDirectory = Path.Combine(hour.ToString("yyyy", CultureInfo.InvariantCulture), hour.ToString("MM", CultureInfo.InvariantCulture), hour.ToString("dd", CultureInfo.InvariantCulture));
-                var hourSuffix = "-" + hour.ToString("HH", CultureInfo.InvariantCulture) + ".db";
-                var filePath = Path.Combine(previousDbPath, relativeDirectory, "eventDB" + hourSuffix);
+                var filePath = DBLocationManager.Instance.GetDBPathName(previousDbPath, cameraId, hour);
                 if (File.Exists(filePath) && m_claimedFiles.TryAdd(filePath, true))
                 {
-                    result.FileResults.Add(new LegacyFileReadResult { PreviousRoot = previousDbPath, RelativeDirectory = relativeDirectory, HourSuffix = hourSuffix, FilePath = filePath });
+                    result.FileResults.Add(new LegacyFileReadResult { FilePath = filePath, Hour = hour });
                 }
             }
             if (!result.FileResults.Any())
@@ -74,7 +70,7 @@ namespace AICameraServer.Migration
                 IsCheckedBarcode = eventTypes.Contains("WiseBCR"),
                 IsCheckedWisePack = eventTypes.Contains("WisePack"),
             };
-            using (var legacyDbManager = new DbManager(new PreviousRootLocation(), DatabaseVersion.Instance))
+            using (var legacyDbManager = new DbManager(DBLocationManager.Instance, DatabaseVersion.Instance))
             {
                 legacyDbManager.SetDBPath(previousDbPath);
                 foreach (var events in legacyDbManager.GetReportEventsWithFilters(new List<Guid> { cameraId }, from, to, filter, CancellationToken.None))
@@ -95,7 +91,7 @@ namespace AICameraServer.Migration
             var isAllAdmitted = true;
             foreach (var fileResult in fileResults)
             {
-                if (File.Exists(Path.Combine(currentDbPath, fileResult.RelativeDirectory, "eventDB" + fileResult.HourSuffix)))
+                if (File.Exists(DBLocationManager.Instance.GetDBPathName(currentDbPath, Guid.Empty, fileResult.Hour)))
                 {
                     m_claimedFiles.TryRemove(fileResult.FilePath, out _);
                     isAllAdmitted = false;
@@ -117,13 +113,13 @@ namespace AICameraServer.Migration
             {
                 try
                 {
-                    var sourceDirectory = Path.Combine(fileResult.PreviousRoot, fileResult.RelativeDirectory);
-                    var targetDirectory = Path.Combine(currentDbPath, fileResult.RelativeDirectory);
+                    var targetDirectory = Path.GetDirectoryName(DBLocationManager.Instance.GetDBPathName(currentDbPath, Guid.Empty, fileResult.Hour));
                     Directory.CreateDirectory(targetDirectory);
                     // the event and vector databases of the hour, with their journal files
-                    foreach (var source in Directory.GetFiles(sourceDirectory, "*" + fileResult.HourSuffix + "*")
-                        .Where(x => Path.GetFileName(x).StartsWith("eventDB" + fileResult.HourSuffix, StringComparison.OrdinalIgnoreCase)
-                                 || Path.GetFileName(x).StartsWith("vectorDB" + fileResult.HourSuffix, StringComparison.OrdinalIgnoreCase)))
+                    var hourSuffix = "-" + fileResult.Hour.ToString("HH", CultureInfo.InvariantCulture) + ".db";
+                    foreach (var source in Directory.GetFiles(Path.GetDirectoryName(fileResult.FilePath))
+                        .Where(x => Path.GetFileName(x).StartsWith("eventDB" + hourSuffix, StringComparison.OrdinalIgnoreCase)
+                                 || Path.GetFileName(x).StartsWith("vectorDB" + hourSuffix, StringComparison.OrdinalIgnoreCase)))
                     {
                         File.Move(source, Path.Combine(targetDirectory, Path.GetFileName(source)));
                     }
@@ -138,16 +134,6 @@ namespace AICameraServer.Migration
                     m_claimedFiles.TryRemove(fileResult.FilePath, out _);
                 }
             }
-        }
-
-        // The reads locate the hour databases by their hour buckets; nothing is written under the previous root.
-        private sealed class PreviousRootLocation : DBLocationManagerBase
-        {
-            public override string GetDBPathName(string basePath, AICameraEvent aiCameraEvent) => throw new NotSupportedException();
-            public override string GetDBPathName(string basePath, Guid cameraId, DateTime dt) => throw new NotSupportedException();
-            public override bool ValidateDBFilePath(string basePath, string filePath) => throw new NotSupportedException();
-            public override DateTime ExtractDateFromDbFilePath(string dbFilePath) => throw new NotSupportedException();
-            public override IEnumerable<(string, DateTime)> GetDBFilesAndDateFromDBFilePath(string parentDir) => throw new NotSupportedException();
         }
     }
 }
