@@ -95,6 +95,18 @@ namespace AICameraServer.Tests
             HasPrivilegePlaybackVideo = true, lstCamGuidForHitmap = new List<string>(), lstHitmap = new List<string>()
         };
 
+        // a search session over camera 1 in one hour bucket, as the client pages it
+        private AICameraReportFilter SearchSession(DateTime hour)
+        {
+            var filter = Filter(m_site.Cam1);
+            filter.IsCheckedPerson = true;
+            filter.SearchSessionId = Guid.NewGuid();
+            filter.SearchSessionCameraGuid = m_site.Cam1;
+            filter.SearchSessionCameraPlan = new List<Guid> { m_site.Cam1 };
+            filter.SearchSessionHourBucket = DbManager.GetHourlyBucketLabel(hour);
+            return filter;
+        }
+
         private static Guid Camera(DataRow row) => (Guid)row["CameraName"];
 
         [Fact]
@@ -145,12 +157,7 @@ namespace AICameraServer.Tests
             DateTime hour = StartedPlugin.EventHour.AddHours(2);
             m_site.Write(ReportSite.Event(m_site.Cam1, "Person", hour.AddMinutes(10), 1), ReportSite.Event(m_site.Cam1, "Person", hour.AddMinutes(20), 2),
                 ReportSite.Event(m_site.Cam1, "Person", hour.AddMinutes(30), 3));
-            var filter = Filter(m_site.Cam1);
-            filter.IsCheckedPerson = true;
-            filter.SearchSessionId = Guid.NewGuid();
-            filter.SearchSessionCameraGuid = m_site.Cam1;
-            filter.SearchSessionCameraPlan = new List<Guid> { m_site.Cam1 };
-            filter.SearchSessionHourBucket = DbManager.GetHourlyBucketLabel(hour);
+            var filter = SearchSession(hour);
             string filterData = SerializationHelper.SerializeToString(filter);
 
             var first = m_site.Query(Globals.AICameraSearchGUID, filterData, hour, TimeSpan.FromMinutes(59), 2);
@@ -179,12 +186,7 @@ namespace AICameraServer.Tests
         {
             DateTime hour = StartedPlugin.EventHour.AddHours(3);
             m_site.Write(ReportSite.Event(m_site.Cam1, "Person", hour.AddMinutes(10), 1), ReportSite.Event(m_site.Cam1, "Person", hour.AddMinutes(20), 2));
-            var filter = Filter(m_site.Cam1);
-            filter.IsCheckedPerson = true;
-            filter.SearchSessionId = Guid.NewGuid();
-            filter.SearchSessionCameraGuid = m_site.Cam1;
-            filter.SearchSessionCameraPlan = new List<Guid> { m_site.Cam1 };
-            filter.SearchSessionHourBucket = DbManager.GetHourlyBucketLabel(hour);
+            var filter = SearchSession(hour);
             string search = SerializationHelper.SerializeToString(filter);
             filter.SearchSessionAbort = true;
             string cancel = SerializationHelper.SerializeToString(filter);
