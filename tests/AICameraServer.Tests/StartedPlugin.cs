@@ -91,6 +91,14 @@ namespace AICameraServer.Tests
             return config;
         }
 
+        /// <summary>Starts the plug-in with the default stored configuration changed by <paramref name="configure"/>.</summary>
+        public void Start(Action<PluginConfig> configure)
+        {
+            var config = NewConfiguration();
+            configure?.Invoke(config);
+            Start(SerializationHelper.SerializeToString(config));
+        }
+
         /// <summary>Loads the plug-in through its descriptor as its role (with the given stored configuration), starts it and waits until its start is done.</summary>
         public void Start(string specificConfiguration = null)
         {
