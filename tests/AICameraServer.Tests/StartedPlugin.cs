@@ -40,8 +40,8 @@ namespace AICameraServer.Tests
 
         public Genetec.Sdk.Plugin.Plugin Plugin { get; private set; }
 
-        /// <summary>Adds a camera (channel 0) whose stand-in camera is an AI camera or not, and whose stream folder holds a person event.</summary>
-        public Guid AddCamera(bool isAICamera)
+        /// <summary>Adds a camera (channel 0) whose stand-in camera is an AI camera or not, and whose stream folder holds a person event (or what writeStreamFolder writes for its RTSP port).</summary>
+        public Guid AddCamera(bool isAICamera, Action<int> writeStreamFolder = null)
         {
             int httpPort = CameraCgiTests.FreePort(), rtspPort = CameraCgiTests.FreePort();
             string cameraFolder = Path.Combine(m_folder, "camera" + httpPort);
@@ -59,7 +59,7 @@ namespace AICameraServer.Tests
                 File.WriteAllText(attributes, File.ReadAllText(attributes).Replace("name=\"OpenSDK\" type=\"bool\" value=\"True\"", "name=\"OpenSDK\" type=\"bool\" value=\"False\""));
             }
             m_cameraServers.Add(new CameraServer(httpPort, cameraFolder, TextWriter.Null));
-            MetadataStreamTests.WriteStreamFolder(rtspPort);
+            (writeStreamFolder ?? (port => MetadataStreamTests.WriteStreamFolder(port)))(rtspPort);
 
             var unit = new VideoUnit { Guid = Guid.NewGuid(), Name = "unit" + httpPort, IPAddress = "127.0.0.1", CommandPort = httpPort };
             var camera = new Camera { Guid = Guid.Parse("000000" + Guid.NewGuid().ToString("N").Substring(6)), Name = "camera" + httpPort, Unit = unit.Guid };
@@ -77,7 +77,10 @@ namespace AICameraServer.Tests
         }
 
         /// <summary>Loads the plug-in through its descriptor as its role, starts it and waits until its start is done.</summary>
-        public void Start()
+        public void Start() => Start(new AICameraPluginDescriptor(), RoleGuid);
+
+        /// <summary>Adds the AI camera plug-in role with the cameras, then loads the descriptor's plug-in as the role roleGuid, starts it and waits until its start is done.</summary>
+        public void Start(Genetec.Sdk.Plugin.PluginDescriptor descriptor, Guid roleGuid)
         {
             var config = PluginConfig.GetDefaultConfig();
             config.lstActivateCamera = m_cameras;
@@ -88,7 +91,7 @@ namespace AICameraServer.Tests
                 SpecificConfiguration = SerializationHelper.SerializeToString(config)
             });
 
-            Plugin = Engine.LoadPlugin(new AICameraPluginDescriptor(), RoleGuid);
+            Plugin = Engine.LoadPlugin(descriptor, roleGuid);
             Plugin.Start();
             // the start ends with the broadcast set-up, which adds the plug-in's custom event
             var customEvents = Engine.GetEntity<SystemConfiguration>(SdkGuids.SystemConfiguration).CustomEventService;

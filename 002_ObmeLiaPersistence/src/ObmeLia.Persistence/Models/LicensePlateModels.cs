@@ -13,6 +13,8 @@ namespace ObmeLia.Persistence.Models
         public string GroupName { get; set; }
         public EntityStates EntityState { get; set; }
         public List<LicensePlate> LicensePlates { get; set; } = new List<LicensePlate>();
+        /// <summary>The cameras whose plates of the group raise its "{GroupName} Detected" event (vehicle configuration).</summary>
+        public List<Guid> CameraIds { get; set; } = new List<Guid>();
     }
 
     public class LicensePlate

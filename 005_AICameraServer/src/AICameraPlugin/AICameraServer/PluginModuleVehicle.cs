@@ -108,8 +108,6 @@ public class PluginModuleVehicle : Plugin
 
         InitOscarSDKService();             
 
-        CreateLiveEventSenderManager();
-
         await InitCameraList();
 
         RunWorkerThreads();
@@ -193,7 +191,7 @@ public class PluginModuleVehicle : Plugin
                             return Task.FromResult(new CameraTypeGetResult
                             {
                                 Success = currentCamInfo != null,
-                                CameraType = new CameraType{IsAICamera = isAIChannel ? AiCameraType.AIChannel : AiCameraType.NormalChannel} 
+                                CameraType = new CameraType{IsAICamera = isAIChannel ? AiCameraType.Yes : AiCameraType.No} 
                             });
                         },
                         liveEventSenderTmp,
@@ -353,7 +351,7 @@ public class PluginModuleVehicle : Plugin
                                 return Task.FromResult(new CameraTypeGetResult
                                 {
                                     Success = currentCamInfo != null,
-                                    CameraType = new CameraType{IsAICamera = isAIChannel ? AiCameraType.AIChannel : AiCameraType.NormalChannel}
+                                    CameraType = new CameraType{IsAICamera = isAIChannel ? AiCameraType.Yes : AiCameraType.No}
                                 });
                             },
                             liveEventSenderTmp,
@@ -584,7 +582,8 @@ public class PluginModuleVehicle : Plugin
     private void RegisterDependencies()
     {
         m_broadcastManager = new BroadcastManager(Engine, PluginGuid);
-        m_queryManager = new QueryManager(Engine, PluginGuid, m_pluginDbManager, m_licensePlateDbManager, m_broadcastManager);
+        CreateLiveEventSenderManager();
+        m_queryManager = new QueryManager(Engine, PluginGuid, m_pluginDbManager, m_licensePlateDbManager, m_broadcastManager, m_liveEventMonitorHelperModule);
     }
 
     private ResponseSavePluginConfiguration OnGetRequestSavePluginConfigurationReceived(

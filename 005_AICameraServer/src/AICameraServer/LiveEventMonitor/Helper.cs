@@ -9,7 +9,7 @@ using NLog;
 using static PriviTec.Log.PluginLoggerExtension;
 
 namespace AICameraServer.LiveEventMonitor {
-    public class HelperModule {
+    public class HelperModule : ILiveEventMonitorModule {
         private static readonly Logger m_logger = LogManager.GetCurrentClassLogger();
 
         private readonly IEngine m_engine = null;
