@@ -76,11 +76,21 @@ namespace AICameraServer.Tests
             return camera.Guid;
         }
 
-        /// <summary>Loads the plug-in through its descriptor as its role, starts it and waits until its start is done.</summary>
-        public void Start() => Start(new AICameraPluginDescriptor(), RoleGuid);
+        /// <summary>The vehicle management plug-in's role: once added, Start loads that plug-in beside the AI camera plug-in role instead of the AI camera plug-in.</summary>
+        public Role VehicleRole { get; private set; }
 
-        /// <summary>Adds the AI camera plug-in role with the cameras, then loads the descriptor's plug-in as the role roleGuid, starts it and waits until its start is done.</summary>
-        public void Start(Genetec.Sdk.Plugin.PluginDescriptor descriptor, Guid roleGuid)
+        public void AddVehicleRole(PluginVehicleConfig vehicleConfig)
+        {
+            VehicleRole = new Role
+            {
+                Guid = Guid.NewGuid(), Name = "vehicle plug-in", Type = RoleType.Plugin, SubType = Globals.HVVehicleManagementPluginGuid,
+                SpecificConfiguration = SerializationHelper.SerializeToString(vehicleConfig)
+            };
+            Engine.AddEntity(VehicleRole);
+        }
+
+        /// <summary>Loads the plug-in through its descriptor as its role, starts it and waits until its start is done.</summary>
+        public void Start()
         {
             var config = PluginConfig.GetDefaultConfig();
             config.lstActivateCamera = m_cameras;
@@ -91,7 +101,7 @@ namespace AICameraServer.Tests
                 SpecificConfiguration = SerializationHelper.SerializeToString(config)
             });
 
-            Plugin = Engine.LoadPlugin(descriptor, roleGuid);
+            Plugin = VehicleRole == null ? Engine.LoadPlugin(new AICameraPluginDescriptor(), RoleGuid) : Engine.LoadPlugin(new HVVehicleManagementPluginDescriptor(), VehicleRole.Guid);
             Plugin.Start();
             // the start ends with the broadcast set-up, which adds the plug-in's custom event
             var customEvents = Engine.GetEntity<SystemConfiguration>(SdkGuids.SystemConfiguration).CustomEventService;

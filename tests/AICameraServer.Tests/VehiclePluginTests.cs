@@ -41,17 +41,11 @@ namespace AICameraServer.Tests
         };
 
         /// <summary>Starts the vehicle plug-in as its role with the configuration; the events it raises are collected.</summary>
-        private static Role StartVehicle(StartedPlugin started, PluginVehicleConfig config, List<Event> raised)
+        private static void StartVehicle(StartedPlugin started, PluginVehicleConfig config, List<Event> raised)
         {
             started.Engine.ActionManager.EventRaised += (sender, e) => { lock (raised) { raised.Add(e); } };
-            var role = new Role
-            {
-                Guid = Guid.NewGuid(), Name = "vehicle plug-in", Type = RoleType.Plugin, SubType = Globals.HVVehicleManagementPluginGuid,
-                SpecificConfiguration = SerializationHelper.SerializeToString(config)
-            };
-            started.Engine.AddEntity(role);
-            started.Start(new HVVehicleManagementPluginDescriptor(), role.Guid);
-            return role;
+            started.AddVehicleRole(config);
+            started.Start();
         }
 
         private static CustomEvent CustomEvent(StartedPlugin started, string name) =>
@@ -94,7 +88,8 @@ namespace AICameraServer.Tests
             started.AddCamera(isAICamera: true);
             var config = PluginVehicleConfig.GetDefaultConfig();
             var raised = new List<Event>();
-            var role = StartVehicle(started, config, raised);
+            StartVehicle(started, config, raised);
+            var role = started.VehicleRole;
 
             var saved = PluginVehicleConfig.GetDefaultConfig();
             saved.InternalVersion = Guid.NewGuid();
