@@ -139,7 +139,7 @@ namespace PluginHost
                     }
                     else if (parts[0] == "events")
                     {
-                        PrintEvents(raisedEvents);
+                        PrintEvents(engine, raisedEvents);
                     }
                     else
                     {
@@ -185,15 +185,17 @@ namespace PluginHost
             }
         }
 
-        private static void PrintEvents(List<(DateTime Time, Event Event)> raisedEvents)
+        private static void PrintEvents(Engine engine, List<(DateTime Time, Event Event)> raisedEvents)
         {
+            var customEvents = engine.GetEntity<SystemConfiguration>(SdkGuids.SystemConfiguration).CustomEventService.CustomEvents;
             lock (raisedEvents)
             {
                 Console.WriteLine($"[host] {raisedEvents.Count} event(s) raised");
                 foreach (var (time, e) in raisedEvents)
                 {
                     var customEvent = e as CustomEventInstance;
-                    Console.WriteLine($"{time:HH:mm:ss} {e.GetType().Name} {customEvent?.Id} on {e.SourceGuid}: {Text(customEvent?.Message)}");
+                    string name = customEvents.FirstOrDefault(x => x.Id.ToString() == customEvent?.Id?.ToString())?.Name;
+                    Console.WriteLine($"{time:HH:mm:ss} {e.GetType().Name} {customEvent?.Id} \"{name}\" on {e.SourceGuid}: {Text(customEvent?.Message)}");
                 }
             }
         }
