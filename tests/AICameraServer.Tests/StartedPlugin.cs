@@ -41,8 +41,8 @@ namespace AICameraServer.Tests
 
         public Genetec.Sdk.Plugin.Plugin Plugin { get; private set; }
 
-        /// <summary>Adds a camera (channel 0) whose stand-in camera is an AI camera or not, and whose stream folder holds a person event.</summary>
-        public Guid AddCamera(bool isAICamera)
+        /// <summary>Adds a camera (channel 0) whose stand-in camera is an AI camera or not, and whose stream folder holds a person event (or what writeStreamFolder writes for its RTSP port).</summary>
+        public Guid AddCamera(bool isAICamera, Action<int> writeStreamFolder = null)
         {
             int httpPort = CameraCgiTests.FreePort(), rtspPort = CameraCgiTests.FreePort();
             string cameraFolder = Path.Combine(m_folder, "camera" + httpPort);
@@ -60,7 +60,7 @@ namespace AICameraServer.Tests
                 File.WriteAllText(attributes, File.ReadAllText(attributes).Replace("name=\"OpenSDK\" type=\"bool\" value=\"True\"", "name=\"OpenSDK\" type=\"bool\" value=\"False\""));
             }
             m_cameraServers.Add(new CameraServer(httpPort, cameraFolder, TextWriter.Null));
-            MetadataStreamTests.WriteStreamFolder(rtspPort);
+            (writeStreamFolder ?? (port => MetadataStreamTests.WriteStreamFolder(port)))(rtspPort);
 
             var unit = new VideoUnit { Guid = Guid.NewGuid(), Name = "unit" + httpPort, IPAddress = "127.0.0.1", CommandPort = httpPort };
             var camera = new Camera { Guid = Guid.Parse("000000" + Guid.NewGuid().ToString("N").Substring(6)), Name = "camera" + httpPort, Unit = unit.Guid };
@@ -75,6 +75,19 @@ namespace AICameraServer.Tests
                 CameraSupportFeatureCollection = new CameraSupportFeatureCollection()
             });
             return camera.Guid;
+        }
+
+        /// <summary>The vehicle management plug-in's role: once added, Start loads that plug-in beside the AI camera plug-in role instead of the AI camera plug-in.</summary>
+        public Role VehicleRole { get; private set; }
+
+        public void AddVehicleRole(PluginVehicleConfig vehicleConfig)
+        {
+            VehicleRole = new Role
+            {
+                Guid = Guid.NewGuid(), Name = "vehicle plug-in", Type = RoleType.Plugin, SubType = Globals.HVVehicleManagementPluginGuid,
+                SpecificConfiguration = SerializationHelper.SerializeToString(vehicleConfig)
+            };
+            Engine.AddEntity(VehicleRole);
         }
 
         public string Folder => m_folder;
@@ -108,7 +121,7 @@ namespace AICameraServer.Tests
                 SpecificConfiguration = specificConfiguration ?? SerializationHelper.SerializeToString(NewConfiguration())
             });
 
-            Plugin = Engine.LoadPlugin(new AICameraPluginDescriptor(), RoleGuid);
+            Plugin = VehicleRole == null ? Engine.LoadPlugin(new AICameraPluginDescriptor(), RoleGuid) : Engine.LoadPlugin(new HVVehicleManagementPluginDescriptor(), VehicleRole.Guid);
             Plugin.Start();
             // the start ends with the broadcast set-up, which adds the plug-in's custom event
             var customEvents = Engine.GetEntity<SystemConfiguration>(SdkGuids.SystemConfiguration).CustomEventService;
