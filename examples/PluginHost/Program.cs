@@ -201,7 +201,7 @@ namespace PluginHost
         private static string Text(object value)
         {
             string text = value is byte[] bytes ? $"<{bytes.Length} bytes>" : Convert.ToString(value);
-            return text != null && text.Length > 200 ? text.Substring(0, 200) + "..." : text;
+            return text != null && text.Length > 500 ? text.Substring(0, 500) + "..." : text;
         }
     }
 }

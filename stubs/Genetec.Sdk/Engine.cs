@@ -1,6 +1,6 @@
 // Stand-in for the Genetec Security Center SDK (Genetec.Sdk), which no package registry serves.
 // The Engine does Security Center's plain work in memory: it holds the entities, hands out the
-// report and action managers, tells the plug-ins when an entity changed, and loads plug-ins
+// report and action managers, tells the plug-ins when an entity changed or an action came, and loads plug-ins
 // through their descriptors as the host does. No logic of the product lives here.
 using System;
 using System.Collections.Generic;
@@ -9,6 +9,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Genetec.Sdk.Entities;
+using Genetec.Sdk.EventsArgs;
 using Genetec.Sdk.Plugin;
 using Genetec.Sdk.WeakEventManagers;
 using Genetec.Sdk.Workflows;
@@ -20,6 +21,8 @@ namespace Genetec.Sdk
         IReportManager ReportManager { get; }
 
         ActionManager ActionManager { get; }
+
+        event EventHandler<ActionReceivedEventArgs> ActionReceived;
 
         Entity GetEntity(Guid entityGuid);
 
@@ -42,6 +45,7 @@ namespace Genetec.Sdk
         public Engine(string systemId = null)
         {
             m_reportManager = new ReportManager(this);
+            ActionManager = new ActionManager(this);
             AddEntity(new SystemConfiguration(systemId ?? Environment.MachineName));
         }
 
@@ -49,7 +53,12 @@ namespace Genetec.Sdk
 
         public IReportManager ReportManager => m_reportManager;
 
-        public ActionManager ActionManager { get; } = new ActionManager();
+        public ActionManager ActionManager { get; }
+
+        public event EventHandler<ActionReceivedEventArgs> ActionReceived;
+
+        /// <summary>Security Center hands a client's action to the plug-ins.</summary>
+        internal void ReceiveAction(ActionReceivedEventArgs args) => ActionReceived?.Invoke(this, args);
 
         #region Entities
 

@@ -8,8 +8,10 @@
  * and, when it is there, reports Connected (event 0), then delivers its files once, in name order:
  * each *.xml through the meta callback and each *.jpg / *.jpeg through the meta-image callback
  * (codec 3 = JPEG, width and height from the JPEG's SOF header; the object id is the number after
- * the last '_' of the file name, or the whole name: 42.jpg, 0001_42.jpg). Then it holds the stream
- * until it is closed or released. No such folder: it reports ConnectFailed (event 1).
+ * the last '_' of the file name, or the whole name: 42.jpg, 0001_42.jpg). Then, until the stream is
+ * closed or released, it looks at the folder every half second and delivers the files added there
+ * whose names sort after the last one delivered, as a live stream does. No such folder: it reports
+ * ConnectFailed (event 1).
  */
 #include <dirent.h>
 #include <pthread.h>
@@ -126,6 +128,24 @@ static void deliver(Media *m, const char *dir, const char *name)
     free(data);
 }
 
+/* waits until the stream is stopped or the time passed; true when it is stopped */
+static bool wait_stopped(Media *m, long milliseconds)
+{
+    struct timespec until;
+    clock_gettime(CLOCK_REALTIME, &until);
+    until.tv_sec += milliseconds / 1000;
+    until.tv_nsec += milliseconds % 1000 * 1000000L;
+    if (until.tv_nsec >= 1000000000L) {
+        until.tv_sec++;
+        until.tv_nsec -= 1000000000L;
+    }
+    pthread_mutex_lock(&g_lock);
+    if (!m->stop) pthread_cond_timedwait(&g_stopped, &g_lock, &until);
+    bool stop = m->stop;
+    pthread_mutex_unlock(&g_lock);
+    return stop;
+}
+
 static int by_name(const struct dirent **a, const struct dirent **b)
 {
     return strcmp((*a)->d_name, (*b)->d_name);
@@ -134,15 +154,22 @@ static int by_name(const struct dirent **a, const struct dirent **b)
 static void *stream(void *arg)
 {
     Media *m = arg;
-    char dir[1024];
+    char dir[1024], last[256] = "";
     struct dirent **names = NULL;
     int n = stream_folder(m->url, dir, sizeof dir) ? scandir(dir, &names, NULL, by_name) : -1;
     if (m->onEventFromMedia) m->onEventFromMedia(n < 0 ? 1 : 0, NULL);
-    for (int i = 0; i < n; i++) {
-        if (!stopping(m)) deliver(m, dir, names[i]->d_name);
-        free(names[i]);
+    while (n >= 0) {
+        for (int i = 0; i < n; i++) {
+            if (!stopping(m) && strcmp(names[i]->d_name, last) > 0) {
+                deliver(m, dir, names[i]->d_name);
+                snprintf(last, sizeof last, "%s", names[i]->d_name);
+            }
+            free(names[i]);
+        }
+        free(names);
+        names = NULL;
+        n = wait_stopped(m, 500) ? -1 : scandir(dir, &names, NULL, by_name);
     }
-    free(names);
 
     pthread_mutex_lock(&g_lock);
     while (!m->stop) pthread_cond_wait(&g_stopped, &g_lock);

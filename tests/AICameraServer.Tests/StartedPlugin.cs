@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using AICameraCommon;
@@ -90,9 +91,10 @@ namespace AICameraServer.Tests
 
             Plugin = Engine.LoadPlugin(new AICameraPluginDescriptor(), RoleGuid);
             Plugin.Start();
-            // the start ends with the broadcast set-up, which adds the plug-in's custom event
+            // the start sets up the broadcast, which adds the plug-in's custom event, and ends with the worker threads
             var customEvents = Engine.GetEntity<SystemConfiguration>(SdkGuids.SystemConfiguration).CustomEventService;
-            if (!WaitFor(() => customEvents.CustomEvents.Any(x => x.Name == Globals.PluginCustomEvent)))
+            var threadUpdate = Plugin.GetType().GetField("_threadUpdate", BindingFlags.NonPublic | BindingFlags.Instance);
+            if (!WaitFor(() => customEvents.CustomEvents.Any(x => x.Name == Globals.PluginCustomEvent) && threadUpdate.GetValue(Plugin) != null))
             {
                 throw new TimeoutException("the plug-in did not start");
             }

@@ -33,6 +33,8 @@ namespace PriviTec.CommandExecutor
 
             var sb = new StringBuilder($"{uri.Scheme}://{uri.Host}");
 
+            // no port given: the one the address names, if any
+            port = port != 0 || uri.IsDefaultPort ? port : uri.Port;
             if (port != 0)
             {
                 sb.Append($":{port}");

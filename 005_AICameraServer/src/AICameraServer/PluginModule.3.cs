@@ -4,6 +4,7 @@ using AICameraServer.LiveEventMonitor;
 using AICameraServer.Modules;
 using AICameraServer.Services;
 using Genetec.Sdk;
+using Genetec.Sdk.Actions.CustomAction;
 using Genetec.Sdk.Entities;
 using Genetec.Sdk.Entities.Utilities;
 using Genetec.Sdk.EventsArgs;
@@ -70,6 +71,7 @@ namespace AICameraServer
             Language.GetInstance().SetLanguage(Genetec.Sdk.Language.CurrentCulture);
 
             Engine.EntitiesInvalidated += EngineOnEntitiesInvalidated;
+            Engine.ActionReceived += EngineOnActionReceived;
         }
 
         private void RegisterDependencies()
@@ -100,6 +102,9 @@ namespace AICameraServer
             m_dbLocationManagerSound.SetBasePath(dbPath);
             m_logger.WriteInfo($"Database path: {dbPath}");
 
+            // Broadcasting Initialization: before the cameras open, so that their live events and the configuration changes reach the clients
+            m_broadcastManager.Initialize();
+
             await InitCameraList();
 
             // disposed while its cameras were being opened: no worker threads for it
@@ -109,15 +114,13 @@ namespace AICameraServer
             }
 
             RunWorkerThreads();
-
-            // Broadcasting Initialization
-            m_broadcastManager.Initialize();
         }
 
         /// <inheritdoc />
         protected override void Dispose(bool disposing)
         {
             Engine.EntitiesInvalidated -= EngineOnEntitiesInvalidated;
+            Engine.ActionReceived -= EngineOnActionReceived;
 
             _cleanUpDBTimer?.Dispose();
             _DBAnalyzerTimer?.Dispose();
@@ -189,6 +192,17 @@ namespace AICameraServer
             LoadPluginConfiguration();
 
             bModifiedPluginSetting = true;
+        }
+
+        /// <summary>
+        /// A client's custom action: the IP speaker actions play their sound (the module ignores the other types).
+        /// </summary>
+        private void EngineOnActionReceived(object sender, ActionReceivedEventArgs e)
+        {
+            if (e.Action is CustomAction action)
+            {
+                DispatchIpSpeakerActionModule.TryHandleAction(action, Engine, PluginGuid);
+            }
         }
 
         /// <summary>
