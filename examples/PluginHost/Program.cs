@@ -7,6 +7,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Xml;
+using System.Xml.Linq;
+using System.Xml.Serialization;
 using Genetec.Sdk;
 using Genetec.Sdk.Actions.CustomAction;
 using Genetec.Sdk.Entities;
@@ -61,7 +64,7 @@ namespace PluginHost
 
     public static class Program
     {
-        private const string Commands = "commands: query <report guid> <filter file> [<from (UTC)> <time span>] | action <custom action type guid> <payload file> | events | quit";
+        private const string Commands = "commands: query <report guid> <filter file> [<from (UTC)> <time span>] | action <custom action type guid> <payload file> | configure <role guid> <configuration file> | request <role guid> <request file> | events | quit";
 
         public static int Main(string[] args)
         {
@@ -137,6 +140,10 @@ namespace PluginHost
                         engine.ActionManager.SendAction(new CustomAction { CustomActionType = Guid.Parse(parts[1]), Payload = File.ReadAllText(parts[2]) });
                         Console.WriteLine("[host] action sent");
                     }
+                    else if ((parts[0] == "configure" || parts[0] == "request") && parts.Length == 3)
+                    {
+                        ToRole(engine, plugins, parts[0], Guid.Parse(parts[1]), File.ReadAllText(parts[2]));
+                    }
                     else if (parts[0] == "events")
                     {
                         PrintEvents(engine, raisedEvents);
@@ -146,7 +153,7 @@ namespace PluginHost
                         Console.WriteLine(Commands);
                     }
                 }
-                catch (Exception ex) when (ex is FormatException || ex is IOException)
+                catch (Exception ex) when (ex is FormatException || ex is IOException || ex is XmlException || ex is InvalidOperationException)
                 {
                     Console.WriteLine($"[host] {ex.Message}");
                 }
@@ -186,7 +193,35 @@ namespace PluginHost
             }
             foreach (DataRow row in result.Data.Rows)
             {
-                Console.WriteLine(string.Join(" | ", row.ItemArray.Select(Text)));
+                Console.WriteLine(string.Join(" | ", row.ItemArray.Select(x => x as string ?? Text(x))));
+            }
+        }
+
+        /// <summary>
+        /// configure: sets the role's configuration to the text, as Config Tool saves it (the plug-ins are told through EntitiesInvalidated).
+        /// request: hands a client's request (the text: the request object as SerializationHelper serializes it, its root element names
+        /// its type) to the plug-in of the role and prints the response's public properties.
+        /// </summary>
+        private static void ToRole(Engine engine, List<Plugin> plugins, string command, Guid roleGuid, string text)
+        {
+            var plugin = plugins.FirstOrDefault(x => x.PluginGuid == roleGuid);
+            if (plugin == null)
+            {
+                Console.WriteLine($"[host] no plug-in has the role {roleGuid}");
+            }
+            else if (command == "configure")
+            {
+                engine.GetEntity<Role>(roleGuid).SpecificConfiguration = text;
+                Console.WriteLine($"[host] role {roleGuid} configured");
+            }
+            else
+            {
+                string typeName = XDocument.Parse(text).Root.Name.LocalName;
+                var requestType = typeof(AICameraCommon.Globals).Assembly.GetTypes().FirstOrDefault(x => x.Name == typeName)
+                    ?? throw new InvalidOperationException($"no request type {typeName}");
+                object response = plugin.HandleRequest(new XmlSerializer(requestType).Deserialize(new StringReader(text)));
+                Console.WriteLine(response == null ? $"[host] {plugin.GetType().Name} has no handler for {typeName}" :
+                    $"[host] {response.GetType().Name}: " + string.Join(", ", response.GetType().GetProperties().Select(x => $"{x.Name}={Text(x.GetValue(response))}")));
             }
         }
 

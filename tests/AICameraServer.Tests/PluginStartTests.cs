@@ -52,5 +52,21 @@ namespace AICameraServer.Tests
             Thread.Sleep(3000);
             Assert.Empty(started.Events(notAICamera));
         }
+
+        [Fact]
+        public void CameraWhoseAISearchIsTurnedOffClosesItsStreamAndOpensItAgainWhenTurnedOn()
+        {
+            using var started = new StartedPlugin();
+            Guid camera = started.AddCamera(isAICamera: true);
+            started.Start();
+            Assert.True(StartedPlugin.WaitFor(() => started.Events(camera).Count > 0));
+            int Streams() => started.Field<System.Collections.ICollection>("lstAICameraMetadataModule").Count;
+
+            started.Reconfigure(x => x.lstActivateCamera[0].UseAISearch = false);
+            Assert.True(StartedPlugin.WaitFor(() => Streams() == 0));
+
+            started.Reconfigure(x => x.lstActivateCamera[0].UseAISearch = true);
+            Assert.True(StartedPlugin.WaitFor(() => Streams() == 1));
+        }
     }
 }

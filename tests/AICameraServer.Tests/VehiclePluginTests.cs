@@ -120,5 +120,32 @@ namespace AICameraServer.Tests
             Assert.False(stale.Success);
             Assert.Equal(saved.InternalVersion, SerializationHelper.DeserializeFromString<PluginVehicleConfig>(role.SpecificConfiguration).InternalVersion);
         }
+
+        [Fact]
+        public void ChangedConfigurationRaisesTheNewGroupsEventForTheNextPlate()
+        {
+            using var started = new StartedPlugin();
+            int rtspPort = 0;
+            Guid camera = started.AddCamera(isAICamera: true, port => WritePlateStream(rtspPort = port));
+            var raised = new List<Event>();
+            StartVehicle(started, PluginVehicleConfig.GetDefaultConfig(), raised);
+
+            var config = PluginVehicleConfig.GetDefaultConfig();
+            config.GroupItems.Add(Group("Visitors", camera, "99ZZ9999"));
+            started.VehicleRole.SpecificConfiguration = SerializationHelper.SerializeToString(config);
+            Assert.True(StartedPlugin.WaitFor(() => started.Field<PluginVehicleConfig>("m_pluginVehicleConfig").GroupItems.Count == 1));
+            // the camera sees the plate again
+            string plate = Path.Combine(started.Folder, "0005.xml");
+            File.WriteAllText(plate, string.Format(PlateXml, 9, "99ZZ9999"));
+            File.Move(plate, Path.Combine(MetadataStreamTests.MetadataRoot, $"127.0.0.1_{rtspPort}", "0005.xml"));
+
+            Assert.True(StartedPlugin.WaitFor(() =>
+            {
+                lock (raised)
+                {
+                    return raised.OfType<CustomEventInstance>().Any(x => x.Id.ToString() == CustomEvent(started, "Visitors Detected")?.Id.ToString());
+                }
+            }));
+        }
     }
 }
