@@ -117,6 +117,19 @@ namespace AICameraServer.Tests
         }
 
         [Fact]
+        public void BigEndianReIdVectorReadsAsTheLittleEndianOne()
+        {
+            var module = new AICameraMetadataModule(new CameraInfo { Guid = Guid.NewGuid(), Address = "127.0.0.1" }, null, null, new SoundFolder());
+            var repositories = RepositoriesOf(module);
+
+            // the same two halves as ADwAOA== (1.0, 0.5), high byte first
+            repositories.PushRawMeta(Meta(PersonAndFace.Replace(@"Endianness=""Little"">ADwAOA==", @"Endianness=""Big"">PAA4AA==")));
+            repositories.PushRawImage(Image(42, 16, 32));
+
+            Assert.Equal(new[] { 1.0f, 0.5f }, Assert.Single(module.QueueEvent).ReIDFeatures);
+        }
+
+        [Fact]
         public void DetectionShotIsCroppedToTheObject()
         {
             var module = new AICameraMetadataModule(new CameraInfo { Guid = Guid.NewGuid(), Address = "127.0.0.1" }, null, null, new SoundFolder());

@@ -1847,7 +1847,7 @@ namespace PriviTec.MetadataModule
                 ushort half;
                 if (doSwap)
                 {
-                    half = (ushort)((bytItem[i + 1] << 8) | bytItem[i]);
+                    half = (ushort)(LittleEndian ? (bytItem[i + 1] << 8) | bytItem[i] : (bytItem[i] << 8) | bytItem[i + 1]);
                 }
                 else
                 {
@@ -1862,7 +1862,7 @@ namespace PriviTec.MetadataModule
                 ushort half;
                 if (doSwap)
                 {
-                    half = (ushort)((bytItem[bytItem.Length - 1] << 8) | bytItem[bytItem.Length - 2]);
+                    half = (ushort)(LittleEndian ? (bytItem[bytItem.Length - 1] << 8) | bytItem[bytItem.Length - 2] : (bytItem[bytItem.Length - 2] << 8) | bytItem[bytItem.Length - 1]);
                 }
                 else
                 {
