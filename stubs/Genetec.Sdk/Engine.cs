@@ -1,7 +1,8 @@
 // Stand-in for the Genetec Security Center SDK (Genetec.Sdk), which no package registry serves.
 // The Engine does Security Center's plain work in memory: it holds the entities, hands out the
-// report and action managers, tells the plug-ins when an entity changed or an action came, and loads plug-ins
-// through their descriptors as the host does. No logic of the product lives here.
+// report and action managers, tells the plug-ins when an entity changed or an action came, loads plug-ins
+// through their descriptors as the host does, and federates another Engine (another system) into this one as
+// Security Center's federation does. No logic of the product lives here.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -39,6 +40,7 @@ namespace Genetec.Sdk
         private readonly object m_lock = new object();
         private readonly Dictionary<Guid, Entity> m_entities = new Dictionary<Guid, Entity>();
         private readonly ReportManager m_reportManager;
+        private readonly Dictionary<Guid, Engine> m_federatedSystems = new Dictionary<Guid, Engine>();
         #endregion
 
         /// <param name="systemId">The licence's system id (the directory's identity in a federation).</param>
@@ -111,6 +113,37 @@ namespace Genetec.Sdk
         {
             var args = new EntitiesInvalidatedEventArgs(new[] { new EntityUpdateInfo(entity.Guid, entity.Kind.Value) });
             Task.Run(() => EntitiesInvalidated?.Invoke(this, args));
+        }
+
+        #endregion
+
+        #region Federation
+
+        /// <summary>
+        /// Federates another system into this one: its cameras appear here as synchronised entities (with their own Guids)
+        /// under the federate root, an area the federation owns, and a custom query that names the root reaches that
+        /// system's plug-ins, whose answers come back to the sender.
+        /// </summary>
+        public void Federate(Engine system, Guid federateRoot, string name)
+        {
+            AddEntity(new Area { Guid = federateRoot, Name = name, OwnerRoleType = RoleType.SecurityCenterFederation });
+            foreach (Camera camera in system.GetEntities(EntityType.Camera))
+            {
+                AddEntity(new Camera { Guid = camera.Guid, Name = camera.Name, OwnerRoleType = RoleType.SecurityCenterFederation, Synchronised = true });
+            }
+            lock (m_lock)
+            {
+                m_federatedSystems[federateRoot] = system;
+            }
+        }
+
+        /// <summary>The system federated under the root; null for any other entity.</summary>
+        internal Engine GetFederatedSystem(Guid federateRoot)
+        {
+            lock (m_lock)
+            {
+                return m_federatedSystems.TryGetValue(federateRoot, out var system) ? system : null;
+            }
         }
 
         #endregion

@@ -2,7 +2,8 @@
 // It creates report queries, hands each custom query to every loaded plug-in (OnQueryReceived),
 // collects the result batches they send back (SendQueryResult) until each of them reports the
 // query completed (SendQueryCompleted), and cancels (OnQueryCancelled) what is still running when
-// the query's timeout passes.
+// the query's timeout passes. A query that names only federate roots goes, as through the federation, to the
+// report managers of the federated systems, and their answers come back together.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -132,6 +133,12 @@ namespace Genetec.Sdk
 
         internal Task<QueryCompletedEventArgs> Send(CustomQuery query, Action onResult)
         {
+            var systems = query.QueryEntities.Select(Engine.GetFederatedSystem).Distinct().ToList();
+            if (systems.Count > 0 && !systems.Contains(null))
+            {
+                return Forward(query, systems.Select(x => ((ReportManager)x.ReportManager).Send(query, onResult)));
+            }
+
             var running = new RunningQuery { Query = query, OnResult = onResult };
             lock (m_lock)
             {
@@ -157,6 +164,24 @@ namespace Genetec.Sdk
                 Task.Delay(query.QueryTimeout).ContinueWith(_ => TimeOut(running));
             }
             return running.Completion.Task;
+        }
+
+        private static async Task<QueryCompletedEventArgs> Forward(CustomQuery query, IEnumerable<Task<QueryCompletedEventArgs>> sent)
+        {
+            var results = await Task.WhenAll(sent);
+            var data = new DataTable();
+            foreach (var result in results)
+            {
+                data.Merge(result.Data, false, MissingSchemaAction.Add);
+            }
+            return new QueryCompletedEventArgs
+            {
+                QueryId = query.QueryId,
+                Data = data,
+                Success = results.All(x => x.Success),
+                Error = results.Select(x => x.Error).FirstOrDefault(x => x != ReportError.NoError),
+                TimedOut = results.Any(x => x.TimedOut)
+            };
         }
 
         private void TimeOut(RunningQuery running)

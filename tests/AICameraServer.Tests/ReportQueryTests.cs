@@ -25,12 +25,13 @@ namespace AICameraServer.Tests
     /// </summary>
     internal sealed class ReportSite : IDisposable
     {
-        public readonly StartedPlugin Started = new StartedPlugin();
+        public readonly StartedPlugin Started;
         public readonly Guid Cam1, Cam2;
         private readonly DbManager m_writer = new DbManager(DBLocationManager.Instance, DatabaseVersion.Instance);
 
-        public ReportSite(Action<PluginConfig> configure = null)
+        public ReportSite(Action<PluginConfig> configure = null, string systemId = null)
         {
+            Started = new StartedPlugin { Engine = new Engine(systemId) };
             Cam1 = Started.AddCamera(isAICamera: true);
             Cam2 = Started.AddCamera(isAICamera: true);
             Started.Start(configure);
@@ -231,6 +232,27 @@ namespace AICameraServer.Tests
 
             // the streamed person of each camera of the plan (again when the plug-in reopened a stream)
             Assert.Equal(new[] { m_site.Cam1, m_site.Cam2 }, cameras.Distinct());
+        }
+
+        [Fact]
+        public void ParentReportReadsTheFederatedSiteHourByHourWithinTheQueryRange()
+        {
+            using var child = new ReportSite(systemId: "CHILD-SITE");
+            DateTime from = StartedPlugin.EventHour.AddHours(5).AddMinutes(30);
+            var before = ReportSite.Event(child.Cam1, "Person", from.AddMinutes(-20), 1);
+            var first = ReportSite.Event(child.Cam1, "Person", from.AddMinutes(20), 2);
+            var second = ReportSite.Event(child.Cam2, "Person", from.AddMinutes(40), 3);
+            child.Write(before, first, second);
+            var root = Guid.NewGuid();
+            m_site.Started.Engine.Federate(child.Started.Engine, root, "child site");
+            var filter = Filter(m_site.Cam1);
+            filter.CameraGuidsByFederateRoot.Add(root, new List<Guid> { child.Cam1, child.Cam2 });
+            filter.IsCheckedPerson = true;
+
+            var rows = ReportSite.Rows(m_site.Query(Globals.AICameraReportGUID, SerializationHelper.SerializeToString(filter), from, TimeSpan.FromHours(1)));
+
+            // one child session per hour, newest first, each within the range: every child event in it once
+            Assert.Equal(new[] { (child.Cam2, second.EventDateTime), (child.Cam1, first.EventDateTime) }, rows.Select(x => (Camera(x), (DateTime)x["EventTime"])));
         }
     }
 }

@@ -33,7 +33,7 @@ namespace AICameraServer.Tests
         private readonly List<CameraInfo> m_cameras = new List<CameraInfo>();
         private DbManager m_reader;
 
-        public Engine Engine { get; } = new Engine();
+        public Engine Engine { get; init; } = new Engine();
 
         public Guid RoleGuid { get; } = Guid.NewGuid();
 

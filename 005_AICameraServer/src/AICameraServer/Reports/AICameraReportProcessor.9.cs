@@ -111,16 +111,16 @@ namespace AICameraServer.Reports
         {
             var transport = new ReportFederationParentTransport(
                 async request => ToChildResponse(await CustomQueryAsync(queryId, Globals.AICameraFederateReportGUID, query,
-                    BuildReportFederationFilter(filter, request, pluginDirectory, false), new List<Guid> { request.FederateRoot })),
+                    BuildReportFederationFilter(filter, request, pluginDirectory, false), new List<Guid> { request.FederateRoot }, request.StartDateTime, request.EndDateTime)),
                 request => CustomQueryAsync(queryId, Globals.AICameraFederateReportGUID, query,
-                    BuildReportFederationFilter(filter, request, pluginDirectory, true), new List<Guid> { request.FederateRoot }));
+                    BuildReportFederationFilter(filter, request, pluginDirectory, true), new List<Guid> { request.FederateRoot }, request.StartDateTime, request.EndDateTime));
 
             DateTime lowerBound = query.TimeRange.DateTime;
             DateTime upperBound = lowerBound.Add(query.TimeRange.TimeSpan);
 
             foreach (var federationRoot in federationCameraList)
             {
-                // hour buckets newest first, as the local report reads them
+                // hour buckets newest first, as the local report reads them; each session reads its hour clipped to the query's range
                 for (var hour = new DateTime(upperBound.Year, upperBound.Month, upperBound.Day, upperBound.Hour, 0, 0, upperBound.Kind);
                      hour.AddHours(1) > lowerBound; hour = hour.AddHours(-1))
                 {
@@ -129,8 +129,9 @@ namespace AICameraServer.Reports
                         SessionId = Guid.NewGuid(),
                         FederateRoot = federationRoot.Key,
                         HourBucket = DbManager.GetHourlyBucketLabel(hour),
-                        StartDateTime = lowerBound,
-                        EndDateTime = upperBound,
+                        StartDateTime = hour > lowerBound ? hour : lowerBound,
+                        EndDateTime = hour.AddHours(1).AddSeconds(-1) < upperBound ? hour.AddHours(1).AddSeconds(-1) : upperBound,
+                        CurrentCameraGuid = federationRoot.Value.FirstOrDefault(),
                         CameraPlan = federationRoot.Value,
                         Filter = filter
                     };

@@ -361,7 +361,8 @@ namespace AICameraServer.Reports
             Guid id, 
             CustomQuery queryOrigin, 
             string filterData = "",
-            IList<Guid> queryEntities = null)
+            IList<Guid> queryEntities = null,
+            DateTime? from = null, DateTime? to = null)
         {
             var query = (CustomQuery)m_engine.ReportManager.CreateReportQuery(ReportType.Custom);
 
@@ -382,8 +383,8 @@ namespace AICameraServer.Reports
             }
 
             query.QueryTimeout = queryOrigin.QueryTimeout * 1000;
-            query.TimeRange.DateTime = queryOrigin.TimeRange.DateTime;
-            query.TimeRange.TimeSpan = queryOrigin.TimeRange.TimeSpan; 
+            query.TimeRange.DateTime = from ?? queryOrigin.TimeRange.DateTime;
+            query.TimeRange.TimeSpan = from.HasValue ? to.Value - from.Value : queryOrigin.TimeRange.TimeSpan; 
             query.MaximumResultCount = queryOrigin.MaximumResultCount;
 
             return await Task.Factory.FromAsync(
