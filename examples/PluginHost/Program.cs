@@ -1,7 +1,8 @@
 // The example host: it plays Security Center's part for the plug-ins and no more. It reads a configuration
 // file (video units, cameras, plug-in roles with their specific configuration), fills the stand-in Engine,
 // loads each plug-in through its descriptor (OnPluginLoaded), starts it (OnPluginStart), then reads commands
-// from its standard input until "quit" (or the end of the input), which disposes the plug-ins.
+// from its standard input until "quit" (or the end of the input), which disposes the plug-ins. A federated site
+// (FederatedSites) gets an Engine of its own, filled and loaded the same way, and is federated into the first.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -21,6 +22,14 @@ namespace PluginHost
 {
     public class HostConfiguration
     {
+        /// <summary>The site's system id (its licence's); the machine's name when empty.</summary>
+        public string SystemId { get; set; }
+
+        /// <summary>For a federated site: the federate root it appears under in the first site.</summary>
+        public Guid FederateRoot { get; set; }
+
+        public List<HostConfiguration> FederatedSites { get; set; } = new List<HostConfiguration>();
+
         public List<VideoUnitConfiguration> VideoUnits { get; set; } = new List<VideoUnitConfiguration>();
 
         public List<CameraConfiguration> Cameras { get; set; } = new List<CameraConfiguration>();
@@ -61,14 +70,14 @@ namespace PluginHost
 
     public static class Program
     {
-        private const string Commands = "commands: query <report guid> <filter file> [<from (UTC)> <time span>] | action <custom action type guid> <payload file> | events | quit";
+        private const string Commands = "commands: query <report guid> <filter file> [<from (UTC)> <time span>] | report <report guid> <filter file> <from (UTC)> <time span> | action <custom action type guid> <payload file> | events | quit";
 
         public static int Main(string[] args)
         {
             string configurationFile = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine("examples", "PluginHost", "sample", "host.json"));
             var configuration = JsonConvert.DeserializeObject<HostConfiguration>(File.ReadAllText(configurationFile));
 
-            var engine = new Engine();
+            var engine = new Engine(configuration.SystemId);
             var raisedEvents = new List<(DateTime Time, Event Event)>();
             engine.ActionManager.EventRaised += (sender, e) =>
             {
@@ -78,28 +87,13 @@ namespace PluginHost
                 }
             };
 
-            foreach (var unit in configuration.VideoUnits)
+            var plugins = LoadSite(engine, configuration, configurationFile);
+            foreach (var site in configuration.FederatedSites)
             {
-                engine.AddEntity(new VideoUnit { Guid = unit.Guid, Name = unit.Name, IPAddress = unit.IPAddress, CommandPort = unit.CommandPort });
-            }
-            foreach (var camera in configuration.Cameras)
-            {
-                engine.AddEntity(new Camera { Guid = camera.Guid, Name = camera.Name, Unit = camera.Unit });
-            }
-
-            var plugins = new List<Plugin>();
-            foreach (var role in configuration.Plugins)
-            {
-                var descriptor = (PluginDescriptor)Activator.CreateInstance(typeof(AICameraServer.AICameraPluginDescriptor).Assembly.GetType(role.Descriptor, true));
-                engine.AddEntity(new Role
-                {
-                    Guid = role.RoleGuid, Name = descriptor.Name, Type = RoleType.Plugin, SubType = descriptor.PluginGuid,
-                    SpecificConfiguration = File.ReadAllText(Path.Combine(Path.GetDirectoryName(configurationFile), role.SpecificConfigurationFile))
-                });
-
-                var plugin = engine.LoadPlugin(descriptor, role.RoleGuid);
-                Console.WriteLine($"[host] loaded {descriptor.Name} as role {role.RoleGuid}: {plugin.State?.Message}");
-                plugins.Add(plugin);
+                var siteEngine = new Engine(site.SystemId);
+                plugins.AddRange(LoadSite(siteEngine, site, configurationFile));
+                engine.Federate(siteEngine, site.FederateRoot, site.SystemId);
+                Console.WriteLine($"[host] federated site {site.SystemId} under {site.FederateRoot}");
             }
 
             // the plug-ins' own log (LogConfiguration) goes to its file; the host shows their Info lines too
@@ -132,6 +126,10 @@ namespace PluginHost
                     {
                         SendQuery(engine, configuration, Guid.Parse(parts[1]), File.ReadAllText(parts[2]), parts.Skip(3).ToArray());
                     }
+                    else if (parts[0] == "report" && parts.Length == 5)
+                    {
+                        SendQuery(engine, new HostConfiguration(), Guid.Parse(parts[1]), File.ReadAllText(parts[2]), parts.Skip(3).ToArray());
+                    }
                     else if (parts[0] == "action" && parts.Length == 3)
                     {
                         engine.ActionManager.SendAction(new CustomAction { CustomActionType = Guid.Parse(parts[1]), Payload = File.ReadAllText(parts[2]) });
@@ -161,7 +159,37 @@ namespace PluginHost
             return 0;
         }
 
-        /// <summary>Sends a custom report query over all cameras, as Security Desk does, and prints the rows that come back.</summary>
+        /// <summary>Fills the site's Engine with its video units, cameras and plug-in roles and loads each plug-in as its role.</summary>
+        private static List<Plugin> LoadSite(Engine engine, HostConfiguration configuration, string configurationFile)
+        {
+            foreach (var unit in configuration.VideoUnits)
+            {
+                engine.AddEntity(new VideoUnit { Guid = unit.Guid, Name = unit.Name, IPAddress = unit.IPAddress, CommandPort = unit.CommandPort });
+            }
+            foreach (var camera in configuration.Cameras)
+            {
+                engine.AddEntity(new Camera { Guid = camera.Guid, Name = camera.Name, Unit = camera.Unit });
+            }
+
+            var plugins = new List<Plugin>();
+            foreach (var role in configuration.Plugins)
+            {
+                var descriptor = (PluginDescriptor)Activator.CreateInstance(typeof(AICameraServer.AICameraPluginDescriptor).Assembly.GetType(role.Descriptor, true));
+                engine.AddEntity(new Role
+                {
+                    Guid = role.RoleGuid, Name = descriptor.Name, Type = RoleType.Plugin, SubType = descriptor.PluginGuid,
+                    SpecificConfiguration = File.ReadAllText(Path.Combine(Path.GetDirectoryName(configurationFile), role.SpecificConfigurationFile))
+                });
+
+                var plugin = engine.LoadPlugin(descriptor, role.RoleGuid);
+                Console.WriteLine($"[host] loaded {descriptor.Name} as role {role.RoleGuid}: {plugin.State?.Message}");
+                plugins.Add(plugin);
+            }
+            return plugins;
+        }
+
+        /// <summary>Sends a custom report query over the configuration's cameras (report: over none, as a report page of Security Desk
+        /// does, whose filter names the cameras), and prints the rows that come back.</summary>
         private static void SendQuery(Engine engine, HostConfiguration configuration, Guid reportGuid, string filter, string[] timeRange)
         {
             var query = (CustomQuery)engine.ReportManager.CreateReportQuery(ReportType.Custom);
