@@ -120,7 +120,7 @@ namespace Genetec.Sdk
         #region Federation
 
         /// <summary>
-        /// Federates another system into this one: its cameras appear here as synchronised entities (with their own Guids)
+        /// Federates another system into this one: its cameras appear here as synchronised entities (keeping their Guids)
         /// under the federate root, an area the federation owns, and a custom query that names the root reaches that
         /// system's plug-ins, whose answers come back to the sender.
         /// </summary>
