@@ -7,15 +7,22 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using AICameraCommon;
+using AICameraCommon.Filters;
+using AICameraCommon.Search;
 using Genetec.Sdk;
 using Genetec.Sdk.Actions.CustomAction;
 using Genetec.Sdk.Entities;
+using Genetec.Sdk.Entities.Utilities;
 using Genetec.Sdk.Events;
 using Genetec.Sdk.Plugin;
 using Genetec.Sdk.Queries;
 using Newtonsoft.Json;
 using NLog;
 using NLog.Targets;
+using ObmeLia.Persistence.Modules;
 
 namespace PluginHost
 {
@@ -59,9 +66,30 @@ namespace PluginHost
         public string SpecificConfigurationFile { get; set; }
     }
 
+    /// <summary>A page of a search session as the client reads it: the answer's rows and the completion its protocol column carried.</summary>
+    public class SearchPage : ISearchPage, ISearchPageCompletion
+    {
+        public DataTable Table { get; set; }
+
+        public SearchPageMetadata Metadata { get; set; }
+
+        public int Count => Table.Rows.Count;
+
+        public int LastRowId => Count == 0 ? 0 : (int)Table.Rows[Count - 1]["Id"];
+
+        public DateTime LastEventTime => Count == 0 ? default : (DateTime)Table.Rows[Count - 1]["EventTime"];
+
+        public bool IsCameraComplete => Metadata.IsCameraComplete;
+
+        public bool IsSessionComplete => Metadata.IsSessionComplete;
+
+        /// <summary>The search session keeps its cursor on the server: the client asks again until the camera is complete.</summary>
+        public bool ServerOwnsCursor => true;
+    }
+
     public static class Program
     {
-        private const string Commands = "commands: query <report guid> <filter file> [<from (UTC)> <time span>] | action <custom action type guid> <payload file> | events | quit";
+        private const string Commands = "commands: query <report guid> <filter file> [<from (UTC)> <time span>] | search <filter file> <from (UTC)> <time span> | action <custom action type guid> <payload file> | events | quit";
 
         public static int Main(string[] args)
         {
@@ -132,6 +160,10 @@ namespace PluginHost
                     {
                         SendQuery(engine, configuration, Guid.Parse(parts[1]), File.ReadAllText(parts[2]), parts.Skip(3).ToArray());
                     }
+                    else if (parts[0] == "search" && parts.Length == 4)
+                    {
+                        Search(engine, File.ReadAllText(parts[1]), DateTime.Parse(parts[2], null, System.Globalization.DateTimeStyles.AdjustToUniversal), TimeSpan.Parse(parts[3]));
+                    }
                     else if (parts[0] == "action" && parts.Length == 3)
                     {
                         engine.ActionManager.SendAction(new CustomAction { CustomActionType = Guid.Parse(parts[1]), Payload = File.ReadAllText(parts[2]) });
@@ -188,6 +220,58 @@ namespace PluginHost
             {
                 Console.WriteLine(string.Join(" | ", row.ItemArray.Select(Text)));
             }
+        }
+
+        /// <summary>
+        /// Walks a search session (AICameraSearchGUID) as the client does: camera after camera of the filter's plan, page after
+        /// page until the camera is complete, until the session is complete; prints each page's flags and its rows not delivered before.
+        /// </summary>
+        private static void Search(Engine engine, string filterData, DateTime from, TimeSpan timeSpan)
+        {
+            var filter = SerializationHelper.DeserializeFromString<AICameraReportFilter>(filterData);
+            filter.SearchSessionId = Guid.NewGuid();
+            filter.SearchSessionHourBucket = DbManager.GetHourlyBucketLabel(from);
+            var tracker = new SearchPageDeliveryTracker();
+            SearchPage last = null;
+            int pages = 0, events = 0;
+            foreach (var camera in filter.SearchSessionCameraPlan)
+            {
+                filter.SearchSessionCameraGuid = camera;
+                filter.CameraGuidsByFederateRoot = new SerializableDictionary<Guid, List<Guid>> { { camera, new List<Guid> { camera } } };
+                // the plug-in answers at most 1000 rows a page
+                events += SearchPaginationDriver.PaginateAsync(from, from + timeSpan, 1000, int.MaxValue, (start, end, toRowId, max) =>
+                {
+                    var query = (CustomQuery)engine.ReportManager.CreateReportQuery(ReportType.Custom);
+                    query.CustomReportId = Globals.AICameraSearchGUID;
+                    query.FilterData = SerializationHelper.SerializeToString(filter);
+                    query.TimeRange.DateTime = start;
+                    query.TimeRange.TimeSpan = end - start;
+                    query.MaximumResultCount = max;
+                    var table = query.Query().Data;
+                    var page = new SearchPage { Table = table, Metadata = SearchPageProtocol.ParseAndRemove(table) };
+                    tracker.RemoveAlreadyDeliveredRows(table);
+                    return Task.FromResult<ISearchPage>(page);
+                }, page =>
+                {
+                    last = (SearchPage)page;
+                    var flags = last.Metadata;
+                    Console.WriteLine($"[host] search page {++pages}, camera {camera}: rows={page.Count}, cameraComplete={flags.IsCameraComplete}, sessionComplete={flags.IsSessionComplete}, " +
+                        $"cameraFailure={flags.IsCameraFailure}, sessionFailure={flags.IsSessionFailure}, reason={flags.CompletionReason}");
+                    if (page.Count > 0)
+                    {
+                        Console.WriteLine(string.Join(" | ", last.Table.Columns.Cast<DataColumn>().Select(x => x.ColumnName)));
+                    }
+                    foreach (DataRow row in last.Table.Rows)
+                    {
+                        Console.WriteLine(string.Join(" | ", row.ItemArray.Select(Text)));
+                    }
+                }, CancellationToken.None).GetAwaiter().GetResult();
+                if (last.IsSessionComplete)
+                {
+                    break;
+                }
+            }
+            Console.WriteLine($"[host] search {(last?.IsSessionComplete == true ? "complete" : "incomplete")}: {events} event(s) in {pages} page(s)");
         }
 
         private static void PrintEvents(Engine engine, List<(DateTime Time, Event Event)> raisedEvents)

@@ -4,8 +4,11 @@ using System.Data;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using AICameraCommon;
 using AICameraCommon.Filters;
+using AICameraCommon.Search;
 using AICameraServer.Migration;
 using AICameraServer.Modules;
 using Genetec.Sdk;
@@ -168,6 +171,32 @@ namespace AICameraServer.Tests
             Assert.Equal(false, first.Data.ExtendedProperties["SearchSessionCameraComplete"]);
             Assert.Equal(new long[] { 1 }, ReportSite.Rows(second).Select(x => (long)x["ObjectId"]));
             Assert.Equal(true, second.Data.ExtendedProperties["SearchSessionCameraComplete"]);
+        }
+
+        [Fact]
+        public async Task SearchSessionWalkedByTheClientReadsEachCameraOfThePlanUntilTheSessionIsComplete()
+        {
+            DateTime hour = StartedPlugin.EventHour.AddHours(4);
+            m_site.Write(ReportSite.Event(m_site.Cam1, "Person", hour.AddMinutes(10), 1), ReportSite.Event(m_site.Cam1, "Person", hour.AddMinutes(20), 2),
+                ReportSite.Event(m_site.Cam1, "Person", hour.AddMinutes(30), 3));
+            var filter = SearchSession(hour);
+            filter.SearchSessionCameraPlan.Add(m_site.Cam2);
+            var pages = new List<SearchPagingTests.Page>();
+
+            // camera 2 has no event in the hour: its page is the protocol's control row alone
+            foreach (var camera in filter.SearchSessionCameraPlan)
+            {
+                filter.SearchSessionCameraGuid = camera;
+                filter.CameraGuidsByFederateRoot = new SerializableDictionary<Guid, List<Guid>> { { camera, new List<Guid> { camera } } };
+                await SearchPaginationDriver.PaginateAsync(hour, hour.AddMinutes(59), 2, 100, (from, to, toRowId, max) =>
+                {
+                    var table = m_site.Query(Globals.AICameraSearchGUID, SerializationHelper.SerializeToString(filter), from, to - from, max).Data;
+                    return Task.FromResult<ISearchPage>(new SearchPagingTests.Page(table, SearchPageProtocol.ParseAndRemove(table), true));
+                }, page => pages.Add((SearchPagingTests.Page)page), CancellationToken.None);
+            }
+
+            Assert.Equal(new long[] { 3, 2, 1 }, pages.SelectMany(x => x.Table.Rows.Cast<DataRow>()).Select(x => (long)x["ObjectId"]));
+            Assert.Equal(new[] { (2, false, false), (1, true, false), (0, true, true) }, pages.Select(x => (x.Count, x.IsCameraComplete, x.IsSessionComplete)));
         }
 
         [Fact]

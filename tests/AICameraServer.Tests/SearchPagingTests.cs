@@ -15,7 +15,7 @@ namespace AICameraServer.Tests
         private static readonly DateTime From = new DateTime(2026, 1, 1, 10, 0, 0);
 
         // A search page as the client reads it: the rows of the server's table and the metadata the protocol carried.
-        private sealed class Page : ISearchPage, ISearchPageCompletion
+        internal sealed class Page : ISearchPage, ISearchPageCompletion
         {
             private readonly SearchPageMetadata m_metadata;
 

@@ -16,6 +16,7 @@ using Genetec.Sdk.Queries;
 using Newtonsoft.Json;
 using AICameraCommon;
 using AICameraCommon.Filters;
+using AICameraCommon.Search;
 using AICameraServer.Reports;
 using AICameraServer.Reports.ResultProcessor;
 using ObmeLia.Persistence;
@@ -386,7 +387,7 @@ namespace AICameraServer.Reports
                     dataTable.ExtendedProperties.Add("LastResultRowId", (int)lastRow["Id"]);
                     dataTable.ExtendedProperties.Add("LastResultEventTime", ((DateTime)lastRow["EventTime"]).ToString("o"));
                 }
-                else
+                else if (searchPageResult == null)
                 {
                     dataTable.Rows.Add(dataTable.NewRow());
                 }
@@ -402,6 +403,9 @@ namespace AICameraServer.Reports
                     dataTable.ExtendedProperties.Add(
                         "SearchSessionFailure",
                         searchPageResult.IsRejected || searchPageResult.IsConnectionFailure || searchPageResult.IsReadFailure);
+                    // the page's completion also travels in its protocol column, which the client reads with SearchPageProtocol.ParseAndRemove
+                    SearchPageProtocol.Attach(dataTable, new SearchPageMetadata(searchPageResult.IsCameraComplete, searchPageResult.IsSessionComplete,
+                        searchPageResult.IsCameraFailure, (bool)dataTable.ExtendedProperties["SearchSessionFailure"], searchPageResult.CompletionReason));
                 }
 
                 if (defaultResult)
