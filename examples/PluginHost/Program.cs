@@ -178,7 +178,7 @@ namespace PluginHost
                         Console.WriteLine(Commands);
                     }
                 }
-                catch (Exception ex) when (ex is FormatException || ex is IOException)
+                catch (Exception ex) when (ex is FormatException || ex is IOException || ex is InvalidDataException)
                 {
                     Console.WriteLine($"[host] {ex.Message}");
                 }
@@ -271,7 +271,7 @@ namespace PluginHost
                     break;
                 }
             }
-            Console.WriteLine($"[host] search {(last?.IsSessionComplete == true ? "complete" : "incomplete")}: {events} event(s) in {pages} page(s)");
+            Console.WriteLine($"[host] search ended: {events} event(s) in {pages} page(s)");
         }
 
         private static void PrintEvents(Engine engine, List<(DateTime Time, Event Event)> raisedEvents)
