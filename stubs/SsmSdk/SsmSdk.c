@@ -5,7 +5,9 @@
  * It keeps the callbacks that SsmSdkWrapper.InitializeMedia registers, per media id. Opening a
  * medium starts a thread for the stream that looks for the folder
  *   $SSM_METADATA_ROOT/<host>_<port>/      (host and port of rtsp://host:port/..., port 554 if none)
- * and, when it is there, reports Connected (event 0), then delivers its files once, in name order:
+ * and, when it is there, reports Connected (event 0), then delivers its files once, in name order
+ * (a stream that takes up where a closed stream of the folder stopped starts after the last file that
+ * one delivered: a camera's live stream sends only what happens after it is opened):
  * each *.xml through the meta callback and each *.jpg / *.jpeg through the meta-image callback
  * (codec 3 = JPEG, width and height from the JPEG's SOF header; the object id is the number after
  * the last '_' of the file name, or the whole name: 42.jpg, 0001_42.jpg). Then, until the stream is
@@ -43,9 +45,16 @@ typedef struct Media {
     struct Media *next;
 } Media;
 
+/* where a closed stream of a folder stopped, kept for this process; the next stream opened on the folder takes it up */
+typedef struct Resume {
+    char dir[1024], last[256];
+    struct Resume *next;
+} Resume;
+
 static pthread_mutex_t g_lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t g_stopped = PTHREAD_COND_INITIALIZER;
 static Media *g_media = NULL;
+static Resume *g_resume = NULL;
 static uint32_t g_lastId = 0;
 
 static Media *find(uint32_t id)
@@ -157,6 +166,17 @@ static void *stream(void *arg)
     char dir[1024], last[256] = "";
     struct dirent **names = NULL;
     int n = stream_folder(m->url, dir, sizeof dir) ? scandir(dir, &names, NULL, by_name) : -1;
+    pthread_mutex_lock(&g_lock);
+    for (Resume **p = &g_resume; n >= 0 && *p; p = &(*p)->next) {
+        if (strcmp((*p)->dir, dir) == 0) {
+            Resume *r = *p;
+            *p = r->next;
+            snprintf(last, sizeof last, "%s", r->last);
+            free(r);
+            break;
+        }
+    }
+    pthread_mutex_unlock(&g_lock);
     if (m->onEventFromMedia) m->onEventFromMedia(n < 0 ? 1 : 0, NULL);
     while (n >= 0) {
         for (int i = 0; i < n; i++) {
@@ -173,6 +193,13 @@ static void *stream(void *arg)
 
     pthread_mutex_lock(&g_lock);
     while (!m->stop) pthread_cond_wait(&g_stopped, &g_lock);
+    if (last[0]) {
+        Resume *r = calloc(1, sizeof *r);
+        snprintf(r->dir, sizeof r->dir, "%s", dir);
+        snprintf(r->last, sizeof r->last, "%s", last);
+        r->next = g_resume;
+        g_resume = r;
+    }
     pthread_mutex_unlock(&g_lock);
     return NULL;
 }

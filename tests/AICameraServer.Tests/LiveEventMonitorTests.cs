@@ -20,7 +20,7 @@ namespace AICameraServer.Tests
     public class LiveEventMonitorTests
     {
         /// <summary>A new person (object 43) in the camera's metadata stream, each file moved in whole.</summary>
-        private static void StreamNewPerson(int rtspPort)
+        internal static void StreamNewPerson(int rtspPort)
         {
             string folder = Path.Combine(MetadataStreamTests.MetadataRoot, $"127.0.0.1_{rtspPort}"), written = Path.GetTempFileName();
             File.Copy(Path.Combine(folder, "0001_42.jpg"), written, true);

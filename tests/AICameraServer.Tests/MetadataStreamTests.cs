@@ -89,6 +89,29 @@ namespace AICameraServer.Tests
         }
 
         [Fact]
+        public async Task ReopenedStreamGoesOnAfterTheLastFileItDelivered()
+        {
+            int cameraPort = CameraCgiTests.FreePort(), rtspPort = CameraCgiTests.FreePort();
+            using var standIn = new CameraServer(cameraPort, CameraCgiTests.RepoFolder("stubs", "Camera", "sample"), TextWriter.Null);
+            WriteStreamFolder(rtspPort);
+            var service = new OscarSdkService();
+            var first = await Module(cameraPort, service);
+            await first.OpenRtsp(Rtsp(rtspPort), true);
+            Assert.True(WaitFor(() => !first.QueueEvent.IsEmpty));
+            first.Dispose();
+
+            // the camera's module made anew, as the plug-in does when a connection setting changed
+            var reopened = await Module(cameraPort, service);
+            await reopened.OpenRtsp(Rtsp(rtspPort), true);
+            LiveEventMonitorTests.StreamNewPerson(rtspPort);
+
+            Assert.True(WaitFor(() => !reopened.QueueEvent.IsEmpty));
+            reopened.QueueEvent.TryDequeue(out var person);
+            Assert.Equal(43, person.ObjectId);
+            reopened.Dispose();
+        }
+
+        [Fact]
         public async Task StreamWithoutFolderStaysDisconnectedAndIsRetried()
         {
             int cameraPort = CameraCgiTests.FreePort(), rtspPort = CameraCgiTests.FreePort();

@@ -82,7 +82,13 @@ namespace AICameraServer.Tests
         [InlineData(false)]
         public void SecondSearchRescoresWithTheFaceOfTheChosenResultUnlessFaceReIDIsBlocked(bool faceReID)
         {
-            using var site = new ReportSite(c => c.REIDFaceModeInfo.REIDFaceMode = faceReID ? REIDFaceMode.Consented_On : REIDFaceMode.NotConsented_Off);
+            var faceMode = faceReID ? REIDFaceMode.Consented_On : REIDFaceMode.NotConsented_Off;
+            // the cameras hold the role's face mode as the start saves it (another one would re-open their streams)
+            using var site = new ReportSite(c =>
+            {
+                c.REIDFaceModeInfo.REIDFaceMode = faceMode;
+                c.lstActivateCamera.ForEach(x => x.REIDFaceMode = faceMode);
+            });
             var key = Person(site.Cam1, 10, 1, Vector((0, 1f)));
             // body less similar than the next one, but the same face
             var sameFace = Person(site.Cam2, 20, 2, Vector((0, 0.8f), (1, 0.6f)));

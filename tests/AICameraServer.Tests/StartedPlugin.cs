@@ -63,7 +63,7 @@ namespace AICameraServer.Tests
             (writeStreamFolder ?? (port => MetadataStreamTests.WriteStreamFolder(port)))(rtspPort);
 
             var unit = new VideoUnit { Guid = Guid.NewGuid(), Name = "unit" + httpPort, IPAddress = "127.0.0.1", CommandPort = httpPort };
-            var camera = new Camera { Guid = Guid.Parse("000000" + Guid.NewGuid().ToString("N").Substring(6)), Name = "camera" + httpPort, Unit = unit.Guid };
+            var camera = new Camera { Guid = Guid.Parse("00000000" + Guid.NewGuid().ToString("N").Substring(8)), Name = "camera" + httpPort, Unit = unit.Guid };
             Engine.AddEntity(unit);
             Engine.AddEntity(camera);
             m_cameras.Add(new CameraInfo
