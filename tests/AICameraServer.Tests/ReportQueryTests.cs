@@ -4,8 +4,11 @@ using System.Data;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using AICameraCommon;
 using AICameraCommon.Filters;
+using AICameraCommon.Search;
 using AICameraServer.Migration;
 using AICameraServer.Modules;
 using Genetec.Sdk;
@@ -25,12 +28,13 @@ namespace AICameraServer.Tests
     /// </summary>
     internal sealed class ReportSite : IDisposable
     {
-        public readonly StartedPlugin Started = new StartedPlugin();
+        public readonly StartedPlugin Started;
         public readonly Guid Cam1, Cam2;
         private readonly DbManager m_writer = new DbManager(DBLocationManager.Instance, DatabaseVersion.Instance);
 
-        public ReportSite(Action<PluginConfig> configure = null)
+        public ReportSite(Action<PluginConfig> configure = null, string systemId = null)
         {
+            Started = new StartedPlugin { Engine = new Engine(systemId) };
             Cam1 = Started.AddCamera(isAICamera: true);
             Cam2 = Started.AddCamera(isAICamera: true);
             Started.Start(configure);
@@ -171,6 +175,32 @@ namespace AICameraServer.Tests
         }
 
         [Fact]
+        public async Task SearchSessionWalkedByTheClientReadsEachCameraOfThePlanUntilTheSessionIsComplete()
+        {
+            DateTime hour = StartedPlugin.EventHour.AddHours(4);
+            m_site.Write(ReportSite.Event(m_site.Cam1, "Person", hour.AddMinutes(10), 1), ReportSite.Event(m_site.Cam1, "Person", hour.AddMinutes(20), 2),
+                ReportSite.Event(m_site.Cam1, "Person", hour.AddMinutes(30), 3));
+            var filter = SearchSession(hour);
+            filter.SearchSessionCameraPlan.Add(m_site.Cam2);
+            var pages = new List<SearchPagingTests.Page>();
+
+            // camera 2 has no event in the hour: its page is the protocol's control row alone
+            foreach (var camera in filter.SearchSessionCameraPlan)
+            {
+                filter.SearchSessionCameraGuid = camera;
+                filter.CameraGuidsByFederateRoot = new SerializableDictionary<Guid, List<Guid>> { { camera, new List<Guid> { camera } } };
+                await SearchPaginationDriver.PaginateAsync(hour, hour.AddMinutes(59), 2, 100, (from, to, toRowId, max) =>
+                {
+                    var table = m_site.Query(Globals.AICameraSearchGUID, SerializationHelper.SerializeToString(filter), from, to - from, max).Data;
+                    return Task.FromResult<ISearchPage>(new SearchPagingTests.Page(table, SearchPageProtocol.ParseAndRemove(table), true));
+                }, page => pages.Add((SearchPagingTests.Page)page), CancellationToken.None);
+            }
+
+            Assert.Equal(new long[] { 3, 2, 1 }, pages.SelectMany(x => x.Table.Rows.Cast<DataRow>()).Select(x => (long)x["ObjectId"]));
+            Assert.Equal(new[] { (2, false, false), (1, true, false), (0, true, true) }, pages.Select(x => (x.Count, x.IsCameraComplete, x.IsSessionComplete)));
+        }
+
+        [Fact]
         public void BestshotQueryReturnsTheImageOfTheEvent()
         {
             var request = new AICameraBestshotRequest { EventType = "Person", CameraName = m_site.Cam1, EventDateTime = StartedPlugin.EventHour, ObjectId = 42 };
@@ -231,6 +261,27 @@ namespace AICameraServer.Tests
 
             // the streamed person of each camera of the plan (again when the plug-in reopened a stream)
             Assert.Equal(new[] { m_site.Cam1, m_site.Cam2 }, cameras.Distinct());
+        }
+
+        [Fact]
+        public void ParentReportReadsTheFederatedSiteHourByHourWithinTheQueryRange()
+        {
+            using var child = new ReportSite(systemId: "CHILD-SITE");
+            DateTime from = StartedPlugin.EventHour.AddHours(5).AddMinutes(30);
+            var before = ReportSite.Event(child.Cam1, "Person", from.AddMinutes(-20), 1);
+            var first = ReportSite.Event(child.Cam1, "Person", from.AddMinutes(20), 2);
+            var second = ReportSite.Event(child.Cam2, "Person", from.AddMinutes(40), 3);
+            child.Write(before, first, second);
+            var root = Guid.NewGuid();
+            m_site.Started.Engine.Federate(child.Started.Engine, root, "child site");
+            var filter = Filter(m_site.Cam1);
+            filter.CameraGuidsByFederateRoot.Add(root, new List<Guid> { child.Cam1, child.Cam2 });
+            filter.IsCheckedPerson = true;
+
+            var rows = ReportSite.Rows(m_site.Query(Globals.AICameraReportGUID, SerializationHelper.SerializeToString(filter), from, TimeSpan.FromHours(1)));
+
+            // one child session per hour, newest first, each within the range: every child event in it once
+            Assert.Equal(new[] { (child.Cam2, second.EventDateTime), (child.Cam1, first.EventDateTime) }, rows.Select(x => (Camera(x), (DateTime)x["EventTime"])));
         }
     }
 }
