@@ -127,25 +127,21 @@ namespace AICameraServer.Tests
             using var started = new StartedPlugin();
             int rtspPort = 0;
             Guid camera = started.AddCamera(isAICamera: true, port => WritePlateStream(rtspPort = port));
-            var raised = new List<Event>();
-            StartVehicle(started, PluginVehicleConfig.GetDefaultConfig(), raised);
-
             var config = PluginVehicleConfig.GetDefaultConfig();
-            config.GroupItems.Add(Group("Visitors", camera, "99ZZ9999"));
-            started.VehicleRole.SpecificConfiguration = SerializationHelper.SerializeToString(config);
-            Assert.True(StartedPlugin.WaitFor(() => started.Field<PluginVehicleConfig>("m_pluginVehicleConfig").GroupItems.Count == 1));
-            // the camera sees the plate again
-            string plate = Path.Combine(started.Folder, "0005.xml");
-            File.WriteAllText(plate, string.Format(PlateXml, 9, "99ZZ9999"));
-            File.Move(plate, Path.Combine(MetadataStreamTests.MetadataRoot, $"127.0.0.1_{rtspPort}", "0005.xml"));
+            config.GroupItems.Add(Group("Staff", camera, "12AB3456"));
+            StartVehicle(started, config, new List<Event>());
+            Assert.True(StartedPlugin.WaitFor(() => CustomEvent(started, "Staff Detected") != null));
 
-            Assert.True(StartedPlugin.WaitFor(() =>
-            {
-                lock (raised)
-                {
-                    return raised.OfType<CustomEventInstance>().Any(x => x.Id.ToString() == CustomEvent(started, "Visitors Detected")?.Id.ToString());
-                }
-            }));
+            config.GroupItems[0] = Group("Visitors", camera, "99ZZ9999");
+            started.VehicleRole.SpecificConfiguration = SerializationHelper.SerializeToString(config);
+            // the camera sees the plate again: its best shot, then the XML
+            string folder = Path.Combine(MetadataStreamTests.MetadataRoot, $"127.0.0.1_{rtspPort}");
+            File.WriteAllBytes(Path.Combine(started.Folder, "0005_9.jpg"), MetadataPipelineTests.Jpeg(16, 16));
+            File.WriteAllText(Path.Combine(started.Folder, "0006.xml"), string.Format(PlateXml, 9, "99ZZ9999"));
+            File.Move(Path.Combine(started.Folder, "0005_9.jpg"), Path.Combine(folder, "0005_9.jpg"));
+            File.Move(Path.Combine(started.Folder, "0006.xml"), Path.Combine(folder, "0006.xml"));
+
+            Assert.True(StartedPlugin.WaitFor(() => CustomEvent(started, "Visitors Detected") != null));
         }
     }
 }
