@@ -140,6 +140,38 @@ namespace AICameraServer.Tests
             Assert.Equal(m_site.Cam2, Camera(Assert.Single(ReportSite.Rows(m_site.Query(Globals.AICameraReportGUID, filter)))));
         }
 
+        // the event report of both cameras: each camera's streamed person, with its stored best shot as thumbnail
+        private void AssertReportShowsTheBestShotsOfBothCameras()
+        {
+            var filter = Filter(m_site.Cam1, m_site.Cam2);
+            filter.IsCheckedPerson = true;
+
+            var rows = ReportSite.Rows(m_site.Query(Globals.AICameraReportGUID, filter));
+
+            Assert.Equal(new[] { m_site.Cam1, m_site.Cam2 }.OrderBy(x => x), rows.Select(Camera).Distinct().OrderBy(x => x));
+            Assert.All(rows, x => Assert.Equal(MetadataPipelineTests.Jpeg(16, 32), (byte[])x["Snapshot"]));
+        }
+
+        [Fact]
+        public void EventReportWhosePreviousRootIsTheCurrentRootShowsTheBestShotsOfBothCameras()
+        {
+            // as in the sample configuration and the default PluginConfig
+            m_site.Started.Reconfigure(x => x.dBSettings.PreviousDBPath = x.dBSettings.DBPath);
+
+            AssertReportShowsTheBestShotsOfBothCameras();
+        }
+
+        [Fact]
+        public void EventReportReadsTheEventsLeftUnderThePreviousRootWithTheirBestShots()
+        {
+            // the hour's databases and best shot files left under the previous root
+            string previousRoot = Path.Combine(m_site.Started.Folder, "previous");
+            StartedPlugin.CopyFolder(m_site.Started.DbRoot, previousRoot);
+            m_site.Started.Reconfigure(x => x.dBSettings.PreviousDBPath = previousRoot);
+
+            AssertReportShowsTheBestShotsOfBothCameras();
+        }
+
         [Fact]
         public void ReportWhoseFilterNamesNoCameraCompletesWithoutRows()
         {

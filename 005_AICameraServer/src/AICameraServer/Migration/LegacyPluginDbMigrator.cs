@@ -76,6 +76,8 @@ namespace AICameraServer.Migration
                 legacyDbManager.SetDBPath(previousDbPath);
                 foreach (var events in legacyDbManager.GetReportEventsWithFilters(new List<Guid> { cameraId }, from, to, filter, CancellationToken.None))
                 {
+                    // the read resolves each best shot's "snapshot/<file>.bin:offset:length" into Base64, as for the current root
+                    events.ForEach(x => x.SnapshotData = string.IsNullOrEmpty(x.Snapshot) ? null : Convert.FromBase64String(x.Snapshot));
                     result.Events.AddRange(events);
                 }
             }

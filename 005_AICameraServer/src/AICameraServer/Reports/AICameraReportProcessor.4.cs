@@ -1,6 +1,7 @@
 using AICameraCommon;
 using AICameraCommon.Filters;
 using AICameraServer.Migration;
+using AICameraServer.Modules;
 using static AICameraServer.Modules.QueryManager;
 using AICameraServer.Reports.ResultProcessor;
 using Genetec.Sdk;
@@ -171,7 +172,8 @@ namespace AICameraServer.Reports
                 string currentDbPath = pluginConfig?.dBSettings?.DBPath;
                 var enableLegacyDbMigrationRead = !string.IsNullOrWhiteSpace(previousDbPath)
                     && !string.IsNullOrWhiteSpace(currentDbPath)
-                    && Directory.Exists(previousDbPath);
+                    && Directory.Exists(previousDbPath)
+                    && !StorageRootTreeMover.AreSameRoot(previousDbPath, currentDbPath);
                 var reportLegacyEventDeduplication = new ReportLegacyEventDeduplication();
 
                 if (enableLegacyDbMigrationRead)
