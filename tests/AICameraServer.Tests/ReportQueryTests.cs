@@ -164,11 +164,15 @@ namespace AICameraServer.Tests
         [Fact]
         public void EventReportReadsTheEventsLeftUnderThePreviousRootWithTheirBestShots()
         {
-            // the hour's databases and best shot files left under the previous root
+            // the hour's databases and best shot files left under the previous root, none in the current root
             string previousRoot = Path.Combine(m_site.Started.Folder, "previous");
-            StartedPlugin.CopyFolder(m_site.Started.DbRoot, previousRoot);
+            Directory.Move(m_site.Started.DbRoot, previousRoot);
             m_site.Started.Reconfigure(x => x.dBSettings.PreviousDBPath = previousRoot);
 
+            AssertReportShowsTheBestShotsOfBothCameras();
+
+            // the report moved the hour it read into the current root, where the next report reads it
+            Assert.True(StartedPlugin.WaitFor(() => File.Exists(DBLocationManager.Instance.GetDBPathName(m_site.Started.DbRoot, Guid.Empty, StartedPlugin.EventHour))));
             AssertReportShowsTheBestShotsOfBothCameras();
         }
 

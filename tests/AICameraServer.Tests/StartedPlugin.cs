@@ -46,7 +46,12 @@ namespace AICameraServer.Tests
         {
             int httpPort = CameraCgiTests.FreePort(), rtspPort = CameraCgiTests.FreePort();
             string cameraFolder = Path.Combine(m_folder, "camera" + httpPort);
-            CopyFolder(CameraCgiTests.RepoFolder("stubs", "Camera", "sample"), cameraFolder);
+            foreach (string file in Directory.GetFiles(CameraCgiTests.RepoFolder("stubs", "Camera", "sample"), "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(cameraFolder, Path.GetRelativePath(CameraCgiTests.RepoFolder("stubs", "Camera", "sample"), file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
             File.WriteAllText(Path.Combine(cameraFolder, "stw-cgi", "network.cgi", "rtsp.view"), $"Port={rtspPort}\r\n");
             if (!isAICamera)
             {
@@ -70,17 +75,6 @@ namespace AICameraServer.Tests
                 CameraSupportFeatureCollection = new CameraSupportFeatureCollection()
             });
             return camera.Guid;
-        }
-
-        /// <summary>Copies the files of a folder, with its sub-folders, into another.</summary>
-        public static void CopyFolder(string source, string destination)
-        {
-            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-            {
-                string copy = Path.Combine(destination, Path.GetRelativePath(source, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                File.Copy(file, copy);
-            }
         }
 
         /// <summary>The vehicle management plug-in's role: once added, Start loads that plug-in beside the AI camera plug-in role instead of the AI camera plug-in.</summary>

@@ -46,16 +46,19 @@ namespace AICameraServer.Migration
                 return result;
             }
 
-            // the hour databases of the range that are still under the previous root
+            // the hour databases of the range that are still under the previous root; an hour database holds all cameras,
+            // so one that an earlier camera of the report (or another report) claimed for its move is read all the same
+            var isAnyHourLeft = false;
             for (var hour = new DateTime(from.Year, from.Month, from.Day, from.Hour, 0, 0, from.Kind); hour <= to; hour = hour.AddHours(1))
             {
                 var filePath = DBLocationManager.Instance.GetDBPathName(previousDbPath, cameraId, hour);
+                isAnyHourLeft |= File.Exists(filePath);
                 if (File.Exists(filePath) && m_claimedFiles.TryAdd(filePath, true))
                 {
                     result.FileResults.Add(new LegacyFileReadResult { FilePath = filePath, Hour = hour });
                 }
             }
-            if (!result.FileResults.Any())
+            if (!isAnyHourLeft)
             {
                 return result;
             }
@@ -145,6 +148,18 @@ namespace AICameraServer.Migration
                                  || Path.GetFileName(x).StartsWith("vectorDB" + hourSuffix, StringComparison.OrdinalIgnoreCase)))
                     {
                         File.Move(source, Path.Combine(targetDirectory, Path.GetFileName(source)));
+                    }
+                    // the day's rolling best shot files that the moved events point at ("snapshot/<file>.bin:offset:length"),
+                    // copied: the day's other hours under the previous root point at them too
+                    var snapshotDirectory = Path.Combine(Path.GetDirectoryName(fileResult.FilePath), "snapshot");
+                    foreach (var source in Directory.Exists(snapshotDirectory) ? Directory.GetFiles(snapshotDirectory, "*.bin") : new string[0])
+                    {
+                        var target = Path.Combine(targetDirectory, "snapshot", Path.GetFileName(source));
+                        Directory.CreateDirectory(Path.GetDirectoryName(target));
+                        if (!File.Exists(target))
+                        {
+                            File.Copy(source, target);
+                        }
                     }
                     m_logger.WriteInfo($"Legacy hour database migrated: {fileResult.FilePath} -> {targetDirectory}");
                 }
