@@ -144,6 +144,42 @@ namespace AICameraServer.Tests
             Assert.Equal(m_site.Cam2, Camera(Assert.Single(ReportSite.Rows(m_site.Query(Globals.AICameraReportGUID, filter)))));
         }
 
+        // the event report of both cameras: each camera's streamed person, with its stored best shot as thumbnail
+        private void AssertReportShowsTheBestShotsOfBothCameras()
+        {
+            var filter = Filter(m_site.Cam1, m_site.Cam2);
+            filter.IsCheckedPerson = true;
+
+            var rows = ReportSite.Rows(m_site.Query(Globals.AICameraReportGUID, filter));
+
+            Assert.Equal(new[] { m_site.Cam1, m_site.Cam2 }.OrderBy(x => x), rows.Select(Camera).Distinct().OrderBy(x => x));
+            Assert.All(rows, x => Assert.Equal(MetadataPipelineTests.Jpeg(16, 32), (byte[])x["Snapshot"]));
+        }
+
+        [Fact]
+        public void EventReportWhosePreviousRootIsTheCurrentRootShowsTheBestShotsOfBothCameras()
+        {
+            // as in the sample configuration and the default PluginConfig
+            m_site.Started.Reconfigure(x => x.dBSettings.PreviousDBPath = x.dBSettings.DBPath);
+
+            AssertReportShowsTheBestShotsOfBothCameras();
+        }
+
+        [Fact]
+        public void EventReportReadsTheEventsLeftUnderThePreviousRootWithTheirBestShots()
+        {
+            // the hour's databases and best shot files left under the previous root, none in the current root
+            string previousRoot = Path.Combine(m_site.Started.Folder, "previous");
+            Directory.Move(m_site.Started.DbRoot, previousRoot);
+            m_site.Started.Reconfigure(x => x.dBSettings.PreviousDBPath = previousRoot);
+
+            AssertReportShowsTheBestShotsOfBothCameras();
+
+            // the report moved the hour it read into the current root, where the next report reads it
+            Assert.True(StartedPlugin.WaitFor(() => File.Exists(DBLocationManager.Instance.GetDBPathName(m_site.Started.DbRoot, Guid.Empty, StartedPlugin.EventHour))));
+            AssertReportShowsTheBestShotsOfBothCameras();
+        }
+
         [Fact]
         public void ReportWhoseFilterNamesNoCameraCompletesWithoutRows()
         {
