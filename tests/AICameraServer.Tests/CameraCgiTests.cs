@@ -21,13 +21,19 @@ namespace AICameraServer.Tests
     {
         private const string Realm = "cam", Nonce = "n0nce", Opaque = "0paque";
 
+        private static readonly HashSet<int> s_ports = new HashSet<int>();
+
+        /// <summary>A free port, never the same twice in a test run: a stream folder is named after its port, and the media SDK stand-in resumes a folder after the last file a closed stream of it delivered.</summary>
         internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            return port;
+            lock (s_ports)
+            {
+                return s_ports.Add(port) ? port : FreePort();
+            }
         }
 
         internal static string RepoFolder(params string[] parts)
