@@ -111,5 +111,37 @@ namespace AICameraServer.Tests
                 Assert.All(rows, x => Assert.Equal(Guid.Empty, (Guid)x["ChildGuid"]));
             }
         }
+
+        [Fact]
+        public void SecondSearchWhoseMainQueryIsOnTheFederatedSiteGetsTheLocalPathsProxyFace()
+        {
+            Action<PluginConfig> consented = c => { c.REIDFaceModeInfo.REIDFaceMode = REIDFaceMode.Consented_On; c.lstActivateCamera.ForEach(x => x.REIDFaceMode = REIDFaceMode.Consented_On); };
+            using var parent = new ReportSite(consented);
+            using var child = new ReportSite(consented, "CHILD-SITE");
+            var root = Guid.NewGuid();
+            parent.Started.Engine.Federate(child.Started.Engine, root, "child site");
+
+            // the same persons on a site's camera: P (the main query) shows no face; three persons close to P show the
+            // same frontal face, S shows it in other clothes, R is another person
+            GenetecSimilaritySearchFilter Stream(ReportSite site, Guid searchRoot)
+            {
+                var key = Person(site.Cam1, 10, 1, Vector((0, 1f)));
+                var faces = new[] { Person(site.Cam1, 20, 2, Vector((0, 0.95f), (1, 0.3122f))), Person(site.Cam1, 25, 3, Vector((0, 0.94f), (2, 0.3412f))),
+                    Person(site.Cam1, 30, 4, Vector((0, 0.93f), (3, 0.3676f))), Person(site.Cam1, 40, 5, Vector((0, 0.7f), (4, 0.7141f))) };
+                site.Write(faces.Select(x => Face(x, Vector((9, 1f)))).Concat(faces).Append(key).Append(Person(site.Cam1, 50, 6, Vector((0, 0.55f), (5, 0.8352f)))).ToArray());
+                site.EnablePersonReID();
+                var filter = Filter(site, key, null);
+                filter.CameraGuidsByFederateRoot = new SerializableDictionary<Guid, List<Guid>> { { searchRoot, new List<Guid> { site.Cam1 } } };
+                return filter;
+            }
+            static List<(long, float, float, int)> Results(List<DataRow> rows) => rows.Select(x => ((long)x["ObjectId"], (float)x["Similarity"], (float)x["FaceSimilarity"], (int)x["QueryType"])).ToList();
+
+            var local = Results(ReportSite.Rows(parent.Query(Globals.ReID2ndSearchQuery, Stream(parent, parent.Cam1), Hour)));
+            var federated = Results(ReportSite.Rows(parent.Query(Globals.ReID2ndSearchQuery, Stream(child, root), Hour)));
+
+            // the main query's results rescored with the proxy face, on either site
+            Assert.All(local, x => Assert.Equal(2, x.Item4));
+            Assert.Equal(local, federated);
+        }
     }
 }

@@ -165,7 +165,7 @@ namespace AICameraServer.Reports
             // 로컬 카메라 중 REIDident 옵션이 True인 카메라가 하나라도 존재하는지 확인.
             if (validCameraGuid.Any() && validCamera)
             {
-                var (needCheckProxyFace, startDate, endDate) = NeedCheckProxyFace(ReIDFeaturesFace, ReIDFeaturesPerson, eventDateTimeOfMainQuery);
+                var (needCheckProxyFace, startDate, endDate) = NeedCheckProxyFace(ReIDFeaturesPerson, ReIDFeaturesFace, eventDateTimeOfMainQuery);
                 // valid proxy face는 person 30개만 가지고 제공됨.
                 PersonFaceVectorSearchDto validProxyFace = null;
 

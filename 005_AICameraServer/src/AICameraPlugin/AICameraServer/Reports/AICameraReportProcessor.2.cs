@@ -98,7 +98,7 @@ namespace AICameraServer.Reports
             }
             else
             {
-                return new QueryResultError { ErrorType = ErrorType.Unknown };
+                return new QueryResultError { ErrorType = qr.Success ? ErrorType.None : ErrorType.Unknown };
             }
         }
 
