@@ -286,8 +286,8 @@ namespace PluginHost
         }
 
         /// <summary>
-        /// Walks a search session (AICameraSearchGUID) as the client does: camera after camera of the filter's plan, page after
-        /// page until the camera is complete, until the session is complete; prints each page's flags and its rows not delivered before.
+        /// Walks a search session (AICameraSearchGUID) as the client does: site by site, camera after camera of the filter's plan, page after
+        /// page until the camera is complete, until the site's session is complete; prints each page's flags and its rows not delivered before.
         /// </summary>
         private static void Search(Engine engine, string filterData, DateTime from, TimeSpan timeSpan)
         {
@@ -297,10 +297,16 @@ namespace PluginHost
             var tracker = new SearchPageDeliveryTracker();
             SearchPage last = null;
             int pages = 0, events = 0;
-            foreach (var camera in filter.SearchSessionCameraPlan)
+            var camerasByFederateRoot = filter.CameraGuidsByFederateRoot;
+            // a session reads the cameras of one site (a site's plug-in reads its plan from its first camera), so the plan is walked
+            // site by site, in its order: its local cameras, and those of each federate root that the file names
+            foreach (var site in filter.SearchSessionCameraPlan.GroupBy(x => camerasByFederateRoot?.FirstOrDefault(y => y.Key != x && y.Value.Contains(x)).Key ?? Guid.Empty))
+            foreach (var camera in site)
             {
+                filter.SearchSessionCameraPlan = site.ToList();
                 filter.SearchSessionCameraGuid = camera;
-                filter.CameraGuidsByFederateRoot = new SerializableDictionary<Guid, List<Guid>> { { camera, new List<Guid> { camera } } };
+                // the camera under the federate root that the file names for it (a local camera under itself)
+                filter.CameraGuidsByFederateRoot = new SerializableDictionary<Guid, List<Guid>> { { site.Key == Guid.Empty ? camera : site.Key, new List<Guid> { camera } } };
                 // the plug-in answers at most 1000 rows a page
                 events += SearchPaginationDriver.PaginateAsync(from, from + timeSpan, 1000, int.MaxValue, (start, end, toRowId, max) =>
                 {

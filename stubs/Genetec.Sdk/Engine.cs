@@ -121,8 +121,9 @@ namespace Genetec.Sdk
 
         /// <summary>
         /// Federates another system into this one: its cameras appear here as synchronised entities (keeping their Guids)
-        /// under the federate root, an area the federation owns, and a custom query that names the root reaches that
-        /// system's plug-ins, whose answers come back to the sender.
+        /// under the federate root, an area the federation owns; a custom query that names the root or those cameras reaches
+        /// that system's plug-ins, whose answers come back to the sender, and the events raised on that system reach this
+        /// system's EventRaised subscribers.
         /// </summary>
         public void Federate(Engine system, Guid federateRoot, string name)
         {
@@ -130,19 +131,24 @@ namespace Genetec.Sdk
             foreach (Camera camera in system.GetEntities(EntityType.Camera))
             {
                 AddEntity(new Camera { Guid = camera.Guid, Name = camera.Name, OwnerRoleType = RoleType.SecurityCenterFederation, Synchronised = true });
+                lock (m_lock)
+                {
+                    m_federatedSystems[camera.Guid] = system;
+                }
             }
             lock (m_lock)
             {
                 m_federatedSystems[federateRoot] = system;
             }
+            system.ActionManager.EventRaised += (sender, e) => ActionManager.RaiseEvent(e);
         }
 
-        /// <summary>The system federated under the root; null for any other entity.</summary>
-        internal Engine GetFederatedSystem(Guid federateRoot)
+        /// <summary>The system federated under the root, or owning the synchronised camera; null for any other entity.</summary>
+        internal Engine GetFederatedSystem(Guid entityGuid)
         {
             lock (m_lock)
             {
-                return m_federatedSystems.TryGetValue(federateRoot, out var system) ? system : null;
+                return m_federatedSystems.TryGetValue(entityGuid, out var system) ? system : null;
             }
         }
 

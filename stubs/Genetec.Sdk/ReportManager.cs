@@ -2,8 +2,8 @@
 // It creates report queries, hands each custom query to every loaded plug-in (OnQueryReceived),
 // collects the result batches they send back (SendQueryResult) until each of them reports the
 // query completed (SendQueryCompleted), and cancels (OnQueryCancelled) what is still running when
-// the query's timeout passes. A query that names only federate roots goes, as through the federation, to the
-// report managers of the federated systems, and their answers come back together.
+// the query's timeout passes. A query that names only federate roots or cameras of federated systems goes, as through
+// the federation, to the report managers of those systems, and their answers come back together.
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -46,6 +46,19 @@ namespace AICameraServer.Tests
         }
 
         [Fact]
+        public void CgiRequestAboutAFederatedCameraReachesItsSite()
+        {
+            using var child = new ReportSite(systemId: "CHILD-SITE");
+            m_site.Started.Engine.Federate(child.Started.Engine, Guid.NewGuid(), "child site");
+            var request = new CgiRequest { Guid = child.Cam1, Url = "stw-cgi/network.cgi?msubmenu=rtsp&action=view" };
+
+            var relayed = Assert.Single(ReportSite.Rows(m_site.Query(Globals.GetCgiResponseOfCameraQuery, request)));
+
+            Assert.Equal(child.Cam1, relayed["CameraGuid"]);
+            Assert.True((bool)relayed["IsSuccess"]);
+        }
+
+        [Fact]
         public void AudioClipSavedForAnEventIsReturnedByNameAndTime()
         {
             var role = (Role)m_site.Started.Engine.GetEntity(m_site.Started.RoleGuid);
