@@ -37,6 +37,20 @@ namespace AICameraServer.Tests
             return folder;
         }
 
+        /// <summary>An hourly database of version 0 with the per-type tables of the time, in a day folder of the database root.</summary>
+        private static string OlderVersionDatabase(string root, int days)
+        {
+            string database = Path.Combine(DayFolder(root, days), "eventDB-00.db");
+            File.Delete(database);
+            using (var connection = new SQLiteConnection("Data Source=" + database))
+            {
+                connection.Open();
+                new SQLiteCommand("CREATE TABLE Person (Id INTEGER PRIMARY KEY, CameraName TEXT, EventDateTime INTEGER, CustomTag TEXT);" +
+                    "CREATE TABLE Face (Id INTEGER PRIMARY KEY, CameraName TEXT, EventDateTime INTEGER, CustomTag TEXT);", connection).ExecuteNonQuery();
+            }
+            return database;
+        }
+
         [Fact]
         public void CleanupRemovesTheDaysPastTheRetentionThenTheOldestDaysOverTheMaximumSize()
         {
@@ -81,18 +95,50 @@ namespace AICameraServer.Tests
         }
 
         [Fact]
+        public void MoveAfterAFailedOneStartsFromTheRootInUse()
+        {
+            using var started = new StartedPlugin();
+            Guid camera = started.AddCamera(isAICamera: true);
+            started.Start();
+            Assert.True(StartedPlugin.WaitFor(() => started.Events(camera).Count > 0));
+
+            // a root below a regular file cannot be created: the move fails and the plug-in goes on under its root
+            File.WriteAllText(Path.Combine(started.Folder, "file"), "");
+            started.Reconfigure(x => { x.dBSettings.PreviousDBPath = x.dBSettings.DBPath; x.dBSettings.DBPath = Path.Combine(started.Folder, "file", "db"); });
+            Assert.True(StartedPlugin.WaitFor(() => started.Configuration.dBSettings.IsDBError));
+
+            // the corrected root: the databases move there from the root in use
+            started.Reconfigure(x => x.dBSettings.DBPath = Path.Combine(started.Folder, "db3"));
+            Assert.True(StartedPlugin.WaitFor(() => started.Configuration.dBSettings.DBMovingProgress == 100));
+            IDbManager pluginDb = started.Field<DbManager>("m_pluginDbManager");
+            var events = pluginDb.GetReportEventsWithFilters(new List<Guid> { camera }, StartedPlugin.EventHour, StartedPlugin.EventHour.AddMinutes(59),
+                new AIEventsGeneralSearchFilter { IsCheckedPerson = true }, CancellationToken.None).SelectMany(x => x);
+            Assert.Contains(events, x => x.ObjectId == 42);
+        }
+
+        [Fact]
+        public void CleanupAskedWhileTheStartMigratesTheOtherDaysRunsAfterTheMigration()
+        {
+            using var started = new StartedPlugin();
+            // ten older-version hour databases a day in 60 days past 20 days: the start migrates them for a few seconds
+            var expired = Enumerable.Range(21, 60).Select(x => Path.GetDirectoryName(OlderVersionDatabase(started.DbRoot, -x))).ToList();
+            expired.ForEach(x => Enumerable.Range(1, 9).ToList().ForEach(h => File.Copy(Path.Combine(x, "eventDB-00.db"), Path.Combine(x, $"eventDB-{h:00}.db"))));
+            // the start waits for thread pool threads (the broadcast's custom entity query) that the busy migration would hold up
+            ThreadPool.SetMinThreads(16, 16);
+            started.Start();
+
+            // a lower retention saved meanwhile: the cleanup is retried after the migration, and no migrated database comes back
+            started.Reconfigure(x => x.dBSettings.DBAutoCleanupAfterDays = 20);
+            var migration = started.Field<System.Threading.Tasks.Task>("m_postMigrationTask");
+            Assert.False(migration.IsCompleted);
+            Assert.True(StartedPlugin.WaitFor(() => migration.IsCompleted && expired.All(x => !Directory.Exists(x)), 60));
+        }
+
+        [Fact]
         public void DatabaseOfAnOlderVersionIsMigratedAtTheStart()
         {
             using var started = new StartedPlugin();
-            // a day database of version 0 with the per-type tables of the time
-            string database = Path.Combine(DayFolder(started.DbRoot, -3), "eventDB-00.db");
-            File.Delete(database);
-            using (var connection = new SQLiteConnection("Data Source=" + database))
-            {
-                connection.Open();
-                new SQLiteCommand("CREATE TABLE Person (Id INTEGER PRIMARY KEY, CameraName TEXT, EventDateTime INTEGER, CustomTag TEXT);" +
-                    "CREATE TABLE Face (Id INTEGER PRIMARY KEY, CameraName TEXT, EventDateTime INTEGER, CustomTag TEXT);", connection).ExecuteNonQuery();
-            }
+            string database = OlderVersionDatabase(started.DbRoot, -3);
 
             started.Start();
 

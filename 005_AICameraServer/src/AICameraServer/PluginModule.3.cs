@@ -104,7 +104,13 @@ namespace AICameraServer
             m_pluginDbManager.SetDBPath(dbPath);
             m_dbLocationManagerSound.SetBasePath(dbPath);
             m_logger.WriteInfo($"Database path: {dbPath}");
-            m_postMigrationTask = new Migration.DatabaseMigrationManager().MigrateAllDataBases(new List<string> { dbPath }, DBLocationManager.Instance);
+            // the other days are migrated in the background: no cleanup or move runs meanwhile (they are retried)
+            while (!m_storageOperationAdmission.TryEnterOnDemandMigration())
+            {
+                Thread.Sleep(UpdateSleepMilliseconds);
+            }
+            m_postMigrationTask = new Migration.DatabaseMigrationManager().MigrateAllDataBases(new List<string> { dbPath }, DBLocationManager.Instance)
+                .ContinueWith(_ => m_storageOperationAdmission.ExitOnDemandMigration());
             lock (m_lockPluginConfig)
             {
                 REIDFaceModeManager.Initialize(m_pluginDbManager, this, m_pluginConfig.REIDFaceModeInfo);

@@ -75,7 +75,7 @@ namespace AICameraServer
             var dbSettings = pluginConfig.dBSettings;
             if (!StorageRootTreeMover.AreSameRoot(previousSettings.DBPath, dbSettings.DBPath))
             {
-                RunThreadMoveDBFiles(previousSettings.DBPath, dbSettings.DBPath);
+                RunThreadMoveDBFiles(dbSettings.DBPath);
             }
 
             if (dbSettings.IsEnableAutoCleanUp &&
@@ -118,10 +118,11 @@ namespace AICameraServer
             }
         }
 
-        private void RunThreadMoveDBFiles(string sourcePath, string destinationPath)
+        private void RunThreadMoveDBFiles(string destinationPath)
         {
-            // one move after the other: the next one starts from where the previous one moved to
+            // one move after the other: the next one starts from the root the plug-in writes under once the previous one is done
             _threadMoveDBFiles?.Join();
+            string sourcePath = m_dbLocationManagerSound.GetBasePathWithLock();
 
             _threadMoveDBFiles = new Thread(() => RunMoveDBFiles(sourcePath, destinationPath));
             _threadMoveDBFiles.Name = "Move DB files";

@@ -36,7 +36,7 @@ namespace AICameraServer.AudioClip
             }
         }
 
-        private string GetBasePathWithLock()
+        internal string GetBasePathWithLock()
         {
             lock (m_lock)
             {
