@@ -181,6 +181,24 @@ namespace AICameraServer.Tests
         }
 
         [Fact]
+        public void ReportsReadEveryEventAfterAFailedMoveAndAfterTheCorrectedOneFromTheRootInUse()
+        {
+            // a root inside the root in use is refused: the plug-in goes on under its root, whose hour stays there
+            string failedRoot = Path.Combine(m_site.Started.DbRoot, "new");
+            m_site.Started.Reconfigure(x => { x.dBSettings.PreviousDBPath = x.dBSettings.DBPath; x.dBSettings.DBPath = failedRoot; });
+            Assert.True(StartedPlugin.WaitFor(() => m_site.Started.Configuration.dBSettings.IsDBError));
+            AssertReportShowsTheBestShotsOfBothCameras();
+            // the report's read-through does not move the hour into the failed root (given time to do it)
+            StartedPlugin.WaitFor(() => Directory.Exists(failedRoot), 3);
+            AssertReportShowsTheBestShotsOfBothCameras();
+
+            // the corrected root: the databases move there from the root in use
+            m_site.Started.Reconfigure(x => x.dBSettings.DBPath = Path.Combine(m_site.Started.Folder, "db3"));
+            Assert.True(StartedPlugin.WaitFor(() => m_site.Started.Configuration.dBSettings.DBMovingProgress == 100));
+            AssertReportShowsTheBestShotsOfBothCameras();
+        }
+
+        [Fact]
         public void ReportWhoseFilterNamesNoCameraCompletesWithoutRows()
         {
             var filter = Filter();

@@ -82,6 +82,7 @@ namespace AICameraServer
             m_oscarService = new OscarSdkService();
             m_featuresCheckTimer = new FeaturesCheckTimer(Engine, PluginGuid, SavePluginConfiguration);
             CreateStorageMaintenance();
+            m_queryManager.StorageOperationAdmission = m_storageOperationAdmission;
             CreateLiveEventSenderManager();
         }
 

@@ -89,9 +89,10 @@ namespace AICameraServer.Migration
 
         /// <summary>
         /// Queues the move of the claimed hour databases into the current root. A database whose hour the current root
-        /// already holds is not admitted: its claim is released, and it stays under the previous root.
+        /// already holds is not admitted: its claim is released, and it stays under the previous root. The move enters the
+        /// plug-in's storage admission (none given: the shared gate), so it waits while a failed root move is not corrected.
         /// </summary>
-        public static bool TryQueueMigrationBatch(string currentDbPath, List<LegacyFileReadResult> fileResults)
+        internal static bool TryQueueMigrationBatch(string currentDbPath, List<LegacyFileReadResult> fileResults, StorageOperationAdmission storageOperationAdmission = null)
         {
             var admitted = new List<LegacyFileReadResult>();
             var isAllAdmitted = true;
@@ -108,16 +109,15 @@ namespace AICameraServer.Migration
 
             if (admitted.Any())
             {
-                Task.Run(() => MoveHourDatabases(currentDbPath, admitted));
+                Task.Run(() => MoveHourDatabases(currentDbPath, admitted, storageOperationAdmission ?? new StorageOperationAdmission(new object(), new StorageMaintenanceGate())));
             }
             return isAllAdmitted;
         }
 
-        private static void MoveHourDatabases(string currentDbPath, List<LegacyFileReadResult> fileResults)
+        private static void MoveHourDatabases(string currentDbPath, List<LegacyFileReadResult> fileResults, StorageOperationAdmission storageOperationAdmission)
         {
-            // not while the storage root moves or a cleanup runs: the claims are released and a later report moves them
-            var storageMaintenanceGate = new StorageMaintenanceGate();
-            if (!storageMaintenanceGate.TryEnterOnDemandMigration())
+            // not while the storage root moves, a failed move waits for its correction or a cleanup runs: the claims are released and a later report moves them
+            if (!storageOperationAdmission.TryEnterOnDemandMigration())
             {
                 fileResults.ForEach(x => m_claimedFiles.TryRemove(x.FilePath, out _));
                 return;
@@ -129,7 +129,7 @@ namespace AICameraServer.Migration
             }
             finally
             {
-                storageMaintenanceGate.ExitOnDemandMigration();
+                storageOperationAdmission.ExitOnDemandMigration();
             }
         }
 

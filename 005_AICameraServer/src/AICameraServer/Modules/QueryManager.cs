@@ -35,6 +35,8 @@ namespace AICameraServer.Modules
             this.m_aiCameraReportProcessor = new Reports.AICameraReportProcessor(engine, dbManager, licensePlateDbManager, liveEventMonitorModule);
         }
 
+        internal StorageOperationAdmission StorageOperationAdmission { set => m_aiCameraReportProcessor.StorageOperationAdmission = value; }
+
         public async Task OnQueryReceived(ReportQueryReceivedEventArgs args)
         {
             m_logger.WriteDebug($"id: {args.Query.QueryId} Start");

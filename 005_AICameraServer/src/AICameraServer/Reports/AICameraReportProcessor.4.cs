@@ -285,7 +285,7 @@ namespace AICameraServer.Reports
                     }
                     finally
                     {
-                        if (!LegacyPluginDbMigrator.TryQueueMigrationBatch(currentDbPath, claimedLegacyFileResults))
+                        if (!LegacyPluginDbMigrator.TryQueueMigrationBatch(currentDbPath, claimedLegacyFileResults, StorageOperationAdmission))
                         {
                             m_logger.WriteDebug(
                                 $"id: {queryId} Legacy migration batch was not admitted; locks were released for retry.",

@@ -26,6 +26,9 @@ namespace AICameraServer.Reports
         private byte[] m_soundClassificationImage;
         private static readonly NLog.Logger m_logger = NLog.LogManager.GetCurrentClassLogger();
 
+        /// <summary>The plug-in's storage admission, which the read-through's move of the previous root's hour databases enters.</summary>
+        internal Modules.StorageOperationAdmission StorageOperationAdmission { get; set; }
+
         /// <summary>Stable signature of person search filters (excludes mutable routing fields).</summary>
         private static string BuildSearchSessionFilterFingerprint(AICameraReportFilter filter)
         {
