@@ -180,11 +180,13 @@ namespace AICameraServer.Tests
             AssertReportShowsTheBestShotsOfBothCameras();
         }
 
-        [Fact]
-        public void ReportsReadEveryEventAfterAFailedMoveAndAfterTheCorrectedOneFromTheRootInUse()
+        [Theory]
+        [InlineData("new")]
+        [InlineData("")]
+        public void ReportsReadEveryEventAfterAFailedMoveAndAfterTheCorrectedOneFromTheRootInUse(string failedFolder)
         {
-            // a root inside the root in use is refused: the plug-in goes on under its root, whose hour stays there
-            string failedRoot = Path.Combine(m_site.Started.DbRoot, "new");
+            // a root inside the root in use, or an empty one, is refused: the plug-in goes on under its root, whose hour stays there
+            string failedRoot = failedFolder == "" ? "" : Path.Combine(m_site.Started.DbRoot, failedFolder);
             m_site.Started.Reconfigure(x => { x.dBSettings.PreviousDBPath = x.dBSettings.DBPath; x.dBSettings.DBPath = failedRoot; });
             Assert.True(StartedPlugin.WaitFor(() => m_site.Started.Configuration.dBSettings.IsDBError));
             AssertReportShowsTheBestShotsOfBothCameras();

@@ -73,7 +73,9 @@ namespace AICameraServer
 
             var previousSettings = previousConfig.dBSettings;
             var dbSettings = pluginConfig.dBSettings;
-            if (!StorageRootTreeMover.AreSameRoot(previousSettings.DBPath, dbSettings.DBPath))
+            // an empty root is not compared: the move refuses it as a failed move, and the failure's own save (still empty) starts none
+            bool previousEmpty = string.IsNullOrWhiteSpace(previousSettings.DBPath), empty = string.IsNullOrWhiteSpace(dbSettings.DBPath);
+            if ((previousEmpty || empty) ? previousEmpty != empty : !StorageRootTreeMover.AreSameRoot(previousSettings.DBPath, dbSettings.DBPath))
             {
                 RunThreadMoveDBFiles(dbSettings.DBPath);
             }
