@@ -116,7 +116,7 @@ namespace AICameraServer.Persistence.Handlers
             using (var conn = m_factory.GetNewConnection())
             {
                 string query =
-                    String.Format("SELECT TOP({0}) [Id], [CameraName], [EventTime], [CustomTag], [Snapshot], [Hitmap], [ObjectId] FROM {1} ", maxResultCount, tableName) +
+                    String.Format("SELECT TOP({0}) [Id], [CameraName], [EventTime], [CustomTag], [Snapshot], [Hitmap] FROM {1} ", maxResultCount, tableName) +
                     "WHERE CameraName in (" + cameraGuids + ") AND EventTime >= '" + startDateTime.ToString("yyyy-MM-dd HH:mm:ss") +
                     "' AND EventTime <= '" + endDateTime.ToString("yyyy-MM-dd HH:mm:ss") + "' ORDER BY Id DESC";
                 return conn.Query<TDbModel>(query).ToList();
