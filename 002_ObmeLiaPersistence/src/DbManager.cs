@@ -339,8 +339,9 @@ namespace ObmeLia.Persistence.Modules
                 return;
             }
 
-            m_routingSidecarWriteQueue = new BlockingCollection<RoutingSidecarWriteWorkItem>(new ConcurrentQueue<RoutingSidecarWriteWorkItem>());
-            m_routingSidecarWriteThread = new Thread(RunRoutingSidecarWriteLane)
+            var queue = new BlockingCollection<RoutingSidecarWriteWorkItem>(new ConcurrentQueue<RoutingSidecarWriteWorkItem>());
+            m_routingSidecarWriteQueue = queue;
+            m_routingSidecarWriteThread = new Thread(() => RunRoutingSidecarWriteLane(queue))
             {
                 Name = "DbManager Routing Sidecar Write Lane",
                 IsBackground = true
@@ -367,9 +368,8 @@ namespace ObmeLia.Persistence.Modules
             }
         }
 
-        private void RunRoutingSidecarWriteLane()
+        private void RunRoutingSidecarWriteLane(BlockingCollection<RoutingSidecarWriteWorkItem> queue)
         {
-            var queue = m_routingSidecarWriteQueue;
             if (queue == null)
             {
                 return;

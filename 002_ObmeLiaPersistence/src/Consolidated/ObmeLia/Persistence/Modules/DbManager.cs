@@ -700,7 +700,7 @@ namespace ObmeLia.Persistence.Modules
                 return new EventTableSegmentSelection(
                     nextSegmentNumber,
                     GetEventTableSegmentName(configuredBaseTableName, nextSegmentNumber),
-                    lastSegmentRowCount,
+                    0L,
                     "advance-to-next-segment");
             }
 
