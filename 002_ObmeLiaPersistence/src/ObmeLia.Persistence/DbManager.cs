@@ -693,7 +693,7 @@ namespace ObmeLia.Persistence.Modules
                         new EventTableSegmentSelection(
                             nextTableSegment,
                             GetEventTableSegmentName(configuredBaseTableName, nextTableSegment),
-                            storedRecord.RowCount,
+                            0,
                             "advance-to-next-segment"),
                         "sidecar",
                         true);
