@@ -101,7 +101,12 @@ namespace ObmeLia.Persistence.Handlers
                     return -1;
                 }
 
-                _manager.ExecuteNonQuery(command);
+                if (_manager.ExecuteNonQuery(command) < 0)
+                {
+                    if (!wasAlreadyInTransaction)
+                        _manager.RollbackTransaction();
+                    return -1;
+                }
                 CommitImplicitTransaction(wasAlreadyInTransaction);
 
             }
@@ -678,10 +683,16 @@ namespace ObmeLia.Persistence.Handlers
                                 // ✅ Set the decoded value correctly
                                 type.GetProperty(propertyName).SetValue(model, value, null);
                             }
-                            else
+                            else if (propertyType == typeof(float[]) && value is byte[] bytes)
+                            {
+                                float[] floatArray = new float[bytes.Length / 4];
+                                Buffer.BlockCopy(bytes, 0, floatArray, 0, bytes.Length);
+                                type.GetProperty(propertyName).SetValue(model, floatArray, null);
+                            }
+                            else if (value != DBNull.Value)
                             {
 
-                                type.GetProperty(propertyName).SetValue(model, Convert.ChangeType(value, propertyType), null);
+                                type.GetProperty(propertyName).SetValue(model, Convert.ChangeType(value, Nullable.GetUnderlyingType(propertyType) ?? propertyType), null);
                             }
                         }
 
@@ -752,12 +763,18 @@ namespace ObmeLia.Persistence.Handlers
                                 {
                                     value = DateTimeOffset.FromUnixTimeMilliseconds(unixTimestamp).UtcDateTime;
                                 }
-                                else
+                                else if (propertyType == typeof(float[]) && value is byte[] bytes)
                                 {
-                                    value = Convert.ChangeType(value, propertyType);
+                                    float[] floatArray = new float[bytes.Length / 4];
+                                    Buffer.BlockCopy(bytes, 0, floatArray, 0, bytes.Length);
+                                    value = floatArray;
+                                }
+                                else if (value != DBNull.Value)
+                                {
+                                    value = Convert.ChangeType(value, Nullable.GetUnderlyingType(propertyType) ?? propertyType);
                                 }
 
-                                if (propertyType == typeof(DateTime))
+                                if (propertyType == typeof(DateTime) && value != DBNull.Value)
                                 {
                                     if (((DateTime)value).Kind == DateTimeKind.Local)
                                     {
@@ -765,7 +782,10 @@ namespace ObmeLia.Persistence.Handlers
                                     }
                                 }
 
-                                type.GetProperty(propertyName).SetValue(model, value, null);
+                                if (value != DBNull.Value)
+                                {
+                                    type.GetProperty(propertyName).SetValue(model, value, null);
+                                }
                             }
 
                             if (isValidRecord)
@@ -1004,7 +1024,7 @@ namespace ObmeLia.Persistence.Handlers
                                 }
                                 else if (value != DBNull.Value)
                                 {
-                                    value = Convert.ChangeType(value, propertyType);
+                                    value = Convert.ChangeType(value, Nullable.GetUnderlyingType(propertyType) ?? propertyType);
                                 }
 
                                 if (value != DBNull.Value)
