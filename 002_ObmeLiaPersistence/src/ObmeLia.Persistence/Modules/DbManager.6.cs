@@ -98,7 +98,7 @@ WHERE HourBucket = @HourBucket
             m_logger.WriteDebug(
                 $"Vector table routing sidecar dropped {staleRecords.Count} stale routing rows with missing vector database files. sidecarPath={sidecarPath}");
 
-            var groupedRecords = records.GroupBy(
+            var groupedRecords = records.Where(record => !staleRecords.Contains(record)).GroupBy(
                 record => $"{record.HourBucket}|{record.VectorTableName}",
                 StringComparer.Ordinal);
             foreach (var recordGroup in groupedRecords)
