@@ -529,9 +529,9 @@ namespace ObmeLia.Persistence.Modules
          
             SQLiteCommand cmd = new SQLiteCommand(_db);
 
+            bool alreadyInTransaction = IsTransaction;
             try
             {
-                bool alreadyInTransaction = IsTransaction;
                 if (!alreadyInTransaction)
                     BeginTransaction();
 
@@ -544,6 +544,8 @@ namespace ObmeLia.Persistence.Modules
             catch (System.Exception ex)
             {
                 m_logger.WriteError($"Exception {ex}");
+                if (!alreadyInTransaction)
+                    RollbackTransaction();
             }
             finally
             {
@@ -632,9 +634,9 @@ namespace ObmeLia.Persistence.Modules
             m_logger.WriteDebug("CreateTable Query : " + query);
             SQLiteCommand cmd = new SQLiteCommand(_db);
             
+            bool alreadyInTransaction = IsTransaction;
             try
             {
-                bool alreadyInTransaction = IsTransaction;
                 if (!alreadyInTransaction)
                     BeginTransaction();
                 
@@ -647,6 +649,8 @@ namespace ObmeLia.Persistence.Modules
             catch (System.Exception ex)
             {
                 m_logger.WriteError($"Exception {ex}");
+                if (!alreadyInTransaction)
+                    RollbackTransaction();
                 return -1;
             }
             finally
