@@ -126,6 +126,10 @@ namespace PriviTec.Network
             {
                 cgiResponseMessage = Process(aggEx, cgiRequestMessage, attemptType, stopWatch.ElapsedMilliseconds);
             }
+            catch (TaskCanceledException canceledEx)
+            {
+                cgiResponseMessage = Process(new AggregateException(canceledEx), cgiRequestMessage, attemptType, stopWatch.ElapsedMilliseconds);
+            }
             catch (Exception exception)
             {
                 cgiResponseMessage = Process(exception, cgiRequestMessage, attemptType, stopWatch.ElapsedMilliseconds);
