@@ -77,6 +77,7 @@ namespace PriviTec.Models
             RtspPort = rtspPort;
             Channel = channel;
             CameraName = cameraName;
+            AuxCommands = auxCommands;
             CameraSupportFeatureCollection = cameraSupportFeatures;
             IsAIChannel = isAIChannel;
             UseAISearch = useAISearch;
