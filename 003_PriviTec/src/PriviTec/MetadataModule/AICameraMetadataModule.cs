@@ -158,7 +158,7 @@ namespace PriviTec.MetadataModule
 
         public void ParseXmlObjForHitmap()
         {
-            DateTime utcNow = DateTime.Now;
+            DateTime utcNow = DateTime.UtcNow;
             int countQueueXml = QueueXmlForHitmap.Count;
             List<List<XmlObjectEnv>> lstXmlObj = new List<List<XmlObjectEnv>>(countQueueXml > 0 ? countQueueXml : 16);
             while(QueueXmlForHitmap.TryDequeue(out List<XmlObjectEnv> xmlObjEnv))
@@ -207,6 +207,9 @@ namespace PriviTec.MetadataModule
                         m_logger.WriteError("tt:Appearance/tt:Shape/tt:BoundingBox exception " + ex.ToString());
                         return;
                     }
+                    if (boundingBox == null || boundingBox.Attributes == null || boundingBox.Attributes["left"] == null || boundingBox.Attributes["top"] == null
+                        || boundingBox.Attributes["right"] == null || boundingBox.Attributes["bottom"] == null)
+                        continue;
                     string leftStr = boundingBox.Attributes["left"].Value;
                     obbox.left = double.Parse(leftStr, CultureInfo.InvariantCulture);
                     string topStr = boundingBox.Attributes["top"].Value;
