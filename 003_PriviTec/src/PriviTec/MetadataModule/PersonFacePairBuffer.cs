@@ -104,56 +104,62 @@ namespace PriviTec.MetadataModule
 
         public void SaveOrMatch_Person(long personObjectId, XmlObjectEnv personObjectEnv, MetaImageInfo personImageInfo, XmlNode personAppearanceNode)
         {
-            var bufferLock = m_bufferLocks.GetOrAdd(personObjectId, _ => new object());
-            lock (bufferLock)
+            while (true)
             {
-                try
+                var bufferLock = m_bufferLocks.GetOrAdd(personObjectId, _ => new object());
+                lock (bufferLock)
                 {
-                    if (m_buffer.TryRemove(personObjectId, out var bufferedData))
+                    if (!m_bufferLocks.TryGetValue(personObjectId, out var currentLock) || currentLock != bufferLock)
+                        continue;
+                    try
                     {
-                        if (bufferedData.parentContext == null && bufferedData.childContext == null)
+                        if (m_buffer.TryRemove(personObjectId, out var bufferedData))
                         {
-                            m_logger.WriteError("Both parent and child context cannot be null at the same time");
-                            return;
+                            if (bufferedData.parentContext == null && bufferedData.childContext == null)
+                            {
+                                m_logger.WriteError("Both parent and child context cannot be null at the same time");
+                                return;
+                            }
+
+                            if (bufferedData.childContext != null) // Face
+                            {
+                                var faceGenerateAICameraMetadataParam = CreateGenerateAICameraMetadataParam("Face", bufferedData.childContext.Content.Xml, bufferedData.childContext.Content.Image, 
+                                    bufferedData.childContext.Guid, Guid.Empty, 
+                                    bufferedData.childContext.Content.ObjectId, personObjectId, bufferedData.childContext.Content.AppearanceNode, -1);
+                                m_savePersonFaceEvent(faceGenerateAICameraMetadataParam);
+
+                                var personGenerateAICameraMetadataParam = CreateGenerateAICameraMetadataParam("Person", personObjectEnv, personImageInfo, 
+                                    Guid.NewGuid(), bufferedData.childContext.Guid, 
+                                    personObjectId, 0, personAppearanceNode, faceGenerateAICameraMetadataParam?.FrontalScore ?? -1);
+                                m_savePersonFaceEvent(personGenerateAICameraMetadataParam);
+
+                                m_logger.WriteDebug($"Matched using Person: {m_ipAddress}, PersonObjectId: {personGenerateAICameraMetadataParam?.ObjId}, FaceObjectId: {faceGenerateAICameraMetadataParam?.ObjId}");
+                                return;
+                            }
+                            else // Person -> update data only
+                            {
+                                var content = new XmlWithImage(personObjectEnv, personImageInfo, personObjectId, personAppearanceNode);
+                                var newPerson = (new ParentContext(Guid.NewGuid(), content), (ChildContext)null, DateTime.Now);
+                                m_buffer.AddOrUpdate(personObjectId, newPerson, (k, v) => newPerson);
+                            }
+
+                            m_logger.WriteDebug($"Person updated, {m_ipAddress}, ObjectId: {personObjectId}");
                         }
-
-                        if (bufferedData.childContext != null) // Face
-                        {
-                            var faceGenerateAICameraMetadataParam = CreateGenerateAICameraMetadataParam("Face", bufferedData.childContext.Content.Xml, bufferedData.childContext.Content.Image, 
-                                bufferedData.childContext.Guid, Guid.Empty, 
-                                bufferedData.childContext.Content.ObjectId, personObjectId, bufferedData.childContext.Content.AppearanceNode, -1);
-                            m_savePersonFaceEvent(faceGenerateAICameraMetadataParam);
-
-                            var personGenerateAICameraMetadataParam = CreateGenerateAICameraMetadataParam("Person", personObjectEnv, personImageInfo, 
-                                Guid.NewGuid(), bufferedData.childContext.Guid, 
-                                personObjectId, 0, personAppearanceNode, faceGenerateAICameraMetadataParam?.FrontalScore ?? -1);
-                            m_savePersonFaceEvent(personGenerateAICameraMetadataParam);
-
-                            m_logger.WriteDebug($"Matched using Person: {m_ipAddress}, PersonObjectId: {personGenerateAICameraMetadataParam?.ObjId}, FaceObjectId: {faceGenerateAICameraMetadataParam?.ObjId}");
-                            return;
-                        }
-                        else // Person -> update data only
+                        else
                         {
                             var content = new XmlWithImage(personObjectEnv, personImageInfo, personObjectId, personAppearanceNode);
                             var newPerson = (new ParentContext(Guid.NewGuid(), content), (ChildContext)null, DateTime.Now);
-                            m_buffer.AddOrUpdate(personObjectId, newPerson, (k, v) => newPerson);
+                            m_buffer.TryAdd(personObjectId, newPerson);
+
+                            m_logger.WriteDebug($"Person added, {m_ipAddress}, ObjectId: {personObjectId}");
                         }
-
-                        m_logger.WriteDebug($"Person updated, {m_ipAddress}, ObjectId: {personObjectId}");
                     }
-                    else
+                    finally
                     {
-                        var content = new XmlWithImage(personObjectEnv, personImageInfo, personObjectId, personAppearanceNode);
-                        var newPerson = (new ParentContext(Guid.NewGuid(), content), (ChildContext)null, DateTime.Now);
-                        m_buffer.TryAdd(personObjectId, newPerson);
-
-                        m_logger.WriteDebug($"Person added, {m_ipAddress}, ObjectId: {personObjectId}");
+                        m_bufferLocks.TryRemove(personObjectId, out _);
                     }
                 }
-                finally
-                {
-                    m_bufferLocks.TryRemove(personObjectId, out _);
-                }
+                return;
             }
         }
 
@@ -170,58 +176,64 @@ namespace PriviTec.MetadataModule
             }
 
             var parentId = Convert.ToInt64(parentAttr);
-            var bufferLock = m_bufferLocks.GetOrAdd(parentId, _ => new object());
-            lock (bufferLock)
+            while (true)
             {
-                try
+                var bufferLock = m_bufferLocks.GetOrAdd(parentId, _ => new object());
+                lock (bufferLock)
                 {
-                    // No coordinates for faces, so expect that a frontal score will always arrive and operate based on that
-                    if (m_buffer.TryRemove(parentId, out var bufferedData))
+                    if (!m_bufferLocks.TryGetValue(parentId, out var currentLock) || currentLock != bufferLock)
+                        continue;
+                    try
                     {
-                        if (bufferedData.parentContext == null && bufferedData.childContext == null)
+                        // No coordinates for faces, so expect that a frontal score will always arrive and operate based on that
+                        if (m_buffer.TryRemove(parentId, out var bufferedData))
                         {
-                            m_logger.WriteError("Both parent and child context cannot be null at the same time");
-                            return;
+                            if (bufferedData.parentContext == null && bufferedData.childContext == null)
+                            {
+                                m_logger.WriteError("Both parent and child context cannot be null at the same time");
+                                return;
+                            }
+
+                            if (bufferedData.parentContext != null) // When the person arrives first.
+                            {
+                                var thisGuid = Guid.NewGuid();
+                                var faceGenerateAICameraMetadataParam = CreateGenerateAICameraMetadataParam("Face", faceObjectEnv, faceImageInfo, 
+                                    thisGuid, Guid.Empty, 
+                                    faceObjectId, parentId, faceAppearanceNode, -1);
+                                m_savePersonFaceEvent(faceGenerateAICameraMetadataParam);
+
+                                var personGenerateAICameraMetadataParam = CreateGenerateAICameraMetadataParam("Person", bufferedData.parentContext.Content.Xml, bufferedData.parentContext.Content.Image, 
+                                    bufferedData.parentContext.Guid, thisGuid, 
+                                    bufferedData.parentContext.Content.ObjectId, 0, bufferedData.parentContext.Content.AppearanceNode, faceGenerateAICameraMetadataParam.FrontalScore);
+                                m_savePersonFaceEvent(personGenerateAICameraMetadataParam);
+
+                                m_logger.WriteDebug($"Match using Face: {m_ipAddress}, PersonObjectId: {personGenerateAICameraMetadataParam.ObjId}, FaceObjectId: {faceGenerateAICameraMetadataParam.ObjId}");
+                                return;
+                            }
+                            else // Face only
+                            {
+                                var content = new XmlWithImage(faceObjectEnv, faceImageInfo, faceObjectId, faceAppearanceNode);
+                                var newFace = ((ParentContext)null, new ChildContext(Guid.NewGuid(), content, parentId), DateTime.Now);
+                                m_buffer.AddOrUpdate(parentId, newFace, (k, v) => newFace);
+                            }
+
+                            m_logger.WriteDebug($"Face updated, {m_ipAddress}, ObjectId: {faceObjectId}");
                         }
-
-                        if (bufferedData.parentContext != null) // When the person arrives first.
-                        {
-                            var thisGuid = Guid.NewGuid();
-                            var faceGenerateAICameraMetadataParam = CreateGenerateAICameraMetadataParam("Face", faceObjectEnv, faceImageInfo, 
-                                thisGuid, Guid.Empty, 
-                                faceObjectId, parentId, faceAppearanceNode, -1);
-                            m_savePersonFaceEvent(faceGenerateAICameraMetadataParam);
-
-                            var personGenerateAICameraMetadataParam = CreateGenerateAICameraMetadataParam("Person", bufferedData.parentContext.Content.Xml, bufferedData.parentContext.Content.Image, 
-                                bufferedData.parentContext.Guid, thisGuid, 
-                                bufferedData.parentContext.Content.ObjectId, 0, bufferedData.parentContext.Content.AppearanceNode, faceGenerateAICameraMetadataParam.FrontalScore);
-                            m_savePersonFaceEvent(personGenerateAICameraMetadataParam);
-
-                            m_logger.WriteDebug($"Match using Face: {m_ipAddress}, PersonObjectId: {personGenerateAICameraMetadataParam.ObjId}, FaceObjectId: {faceGenerateAICameraMetadataParam.ObjId}");
-                            return;
-                        }
-                        else // Face only
+                        else
                         {
                             var content = new XmlWithImage(faceObjectEnv, faceImageInfo, faceObjectId, faceAppearanceNode);
                             var newFace = ((ParentContext)null, new ChildContext(Guid.NewGuid(), content, parentId), DateTime.Now);
-                            m_buffer.AddOrUpdate(parentId, newFace, (k, v) => newFace);
+                            m_buffer.TryAdd(parentId, newFace);
+
+                            m_logger.WriteDebug($"Face added, {m_ipAddress}, ObjectId: {faceObjectId}");
                         }
-
-                        m_logger.WriteDebug($"Face updated, {m_ipAddress}, ObjectId: {faceObjectId}");
                     }
-                    else
+                    finally
                     {
-                        var content = new XmlWithImage(faceObjectEnv, faceImageInfo, faceObjectId, faceAppearanceNode);
-                        var newFace = ((ParentContext)null, new ChildContext(Guid.NewGuid(), content, parentId), DateTime.Now);
-                        m_buffer.TryAdd(parentId, newFace);
-
-                        m_logger.WriteDebug($"Face added, {m_ipAddress}, ObjectId: {faceObjectId}");
+                        m_bufferLocks.TryRemove(parentId, out _);
                     }
                 }
-                finally
-                {
-                    m_bufferLocks.TryRemove(parentId, out _);
-                }
+                return;
             }
         }
 
@@ -294,43 +306,49 @@ namespace PriviTec.MetadataModule
                 var dtThreshold = DateTime.Now.AddSeconds(-10);
                 foreach (var item in m_buffer.Where(x => x.Value.dt < dtThreshold).ToList())
                 {
-                    var bufferLock = m_bufferLocks.GetOrAdd(item.Key, _ => new object());
-                    lock (bufferLock)
+                    while (true)
                     {
-                        try
+                        var bufferLock = m_bufferLocks.GetOrAdd(item.Key, _ => new object());
+                        lock (bufferLock)
                         {
-                            if (m_buffer.TryRemove(item.Key, out var bufferedData))
+                            if (!m_bufferLocks.TryGetValue(item.Key, out var currentLock) || currentLock != bufferLock)
+                                continue;
+                            try
                             {
-                                if (bufferedData.parentContext == null && bufferedData.childContext == null)
+                                if (m_buffer.TryRemove(item.Key, out var bufferedData))
                                 {
-                                    m_logger.WriteError("Both parent and child context cannot be null at the same time");
-                                    return;
-                                }
+                                    if (bufferedData.parentContext == null && bufferedData.childContext == null)
+                                    {
+                                        m_logger.WriteError("Both parent and child context cannot be null at the same time");
+                                        return;
+                                    }
 
-                                if (bufferedData.parentContext != null)
-                                {
-                                    GenerateAICameraMetadataParam personGenerateAICameraMetadataParam = CreateGenerateAICameraMetadataParam("Person", bufferedData.parentContext.Content.Xml, bufferedData.parentContext.Content.Image, 
-                                        bufferedData.parentContext.Guid, Guid.Empty, 
-                                        bufferedData.parentContext.Content.ObjectId, 0, bufferedData.parentContext.Content.AppearanceNode, -1);
-                                    m_savePersonFaceEvent(personGenerateAICameraMetadataParam);
+                                    if (bufferedData.parentContext != null)
+                                    {
+                                        GenerateAICameraMetadataParam personGenerateAICameraMetadataParam = CreateGenerateAICameraMetadataParam("Person", bufferedData.parentContext.Content.Xml, bufferedData.parentContext.Content.Image, 
+                                            bufferedData.parentContext.Guid, Guid.Empty, 
+                                            bufferedData.parentContext.Content.ObjectId, 0, bufferedData.parentContext.Content.AppearanceNode, -1);
+                                        m_savePersonFaceEvent(personGenerateAICameraMetadataParam);
 
-                                    m_logger.WriteDebug($"Remove old Person data : {m_ipAddress}, ObjectId : {item.Key}, DT : {bufferedData.dt}");
-                                }
-                                else if (bufferedData.childContext != null)
-                                {
-                                    GenerateAICameraMetadataParam faceGenerateAICameraMetadataParam = CreateGenerateAICameraMetadataParam("Face", bufferedData.childContext.Content.Xml, bufferedData.childContext.Content.Image, 
-                                        bufferedData.childContext.Guid, Guid.Empty, 
-                                        bufferedData.childContext.Content.ObjectId, bufferedData.childContext.ParentId, bufferedData.childContext.Content.AppearanceNode, -1);
-                                    m_savePersonFaceEvent(faceGenerateAICameraMetadataParam);
+                                        m_logger.WriteDebug($"Remove old Person data : {m_ipAddress}, ObjectId : {item.Key}, DT : {bufferedData.dt}");
+                                    }
+                                    else if (bufferedData.childContext != null)
+                                    {
+                                        GenerateAICameraMetadataParam faceGenerateAICameraMetadataParam = CreateGenerateAICameraMetadataParam("Face", bufferedData.childContext.Content.Xml, bufferedData.childContext.Content.Image, 
+                                            bufferedData.childContext.Guid, Guid.Empty, 
+                                            bufferedData.childContext.Content.ObjectId, bufferedData.childContext.ParentId, bufferedData.childContext.Content.AppearanceNode, -1);
+                                        m_savePersonFaceEvent(faceGenerateAICameraMetadataParam);
 
-                                    m_logger.WriteDebug($"Remove old Face data : {m_ipAddress}, ObjectId : {item.Key}, DT : {bufferedData.dt}");
+                                        m_logger.WriteDebug($"Remove old Face data : {m_ipAddress}, ObjectId : {item.Key}, DT : {bufferedData.dt}");
+                                    }
                                 }
                             }
+                            finally
+                            {
+                                m_bufferLocks.TryRemove(item.Key, out _);
+                            }
                         }
-                        finally
-                        {
-                            m_bufferLocks.TryRemove(item.Key, out _);
-                        }
+                        break;
                     }
                 }
             }
