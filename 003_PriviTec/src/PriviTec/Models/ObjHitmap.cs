@@ -83,12 +83,12 @@ namespace PriviTec.Models
 			int iRight = (int)(right * 32);
 			int iBottom = (int)(bottom * 16);
 
-			if ((iRight - iLeft) <= 0)
+			if ((iRight - iLeft) < 0)
 			{
 				return;
 			}
 
-			if ((iBottom - iTop) <= 0)
+			if ((iBottom - iTop) < 0)
 			{
 				return;
 			}
