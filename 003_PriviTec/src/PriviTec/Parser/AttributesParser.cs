@@ -1332,7 +1332,7 @@ namespace PriviTec.Parser
                         break;
 
                     default:
-                        return null;
+                        break;
                 }
 
             }
