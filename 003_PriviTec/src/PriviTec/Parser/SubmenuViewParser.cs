@@ -141,9 +141,10 @@ namespace PriviTec.Parser
                         var keyValue = splitEquals[1];
 
                         var splitDot = readOneline.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries)[0].Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
-                        if (splitDot.Length != 0)
+                        var profileKey = splitDot.Length != 0 ? GetProfileValue(splitDot) : null;
+                        if (profileKey != null && !keyDic.ContainsKey(profileKey))
                         {
-                            keyDic.Add(GetProfileValue(splitDot),
+                            keyDic.Add(profileKey,
                                 Tuple.Create(keyValue,
                                     GetEncodingValue(splitDot, keyStr)));
                         }
@@ -152,7 +153,7 @@ namespace PriviTec.Parser
                     if (readOneline.IndexOf(keyCheck, StringComparison.InvariantCultureIgnoreCase) >= 0)
                     {
                         var splitEquals = readOneline.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
-                        if (splitEquals[1] != keyCheckValue) continue;
+                        if (splitEquals.Length != 2 || splitEquals[1] != keyCheckValue) continue;
                     
                         cntProfile++;
                         if (keyCheckProfile != cntProfile) continue;
