@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -36,6 +37,19 @@ namespace AICameraServer.Tests
             Assert.True(WorkerThreads(plugin).Count(x => x.IsAlive) >= 9);
             started.DisposePlugin();
             Assert.DoesNotContain(WorkerThreads(plugin), x => x.IsAlive);
+        }
+
+        [Fact]
+        public void AICameraThatListsItsAppsAsTextWritesItsPersonEvent()
+        {
+            using var started = new StartedPlugin();
+            Guid camera = started.AddCamera(isAICamera: true);
+            // the app list in the line-based text format: "<appId>.Status=<status>"
+            File.WriteAllText(Directory.GetFiles(started.Folder, "apps.view", SearchOption.AllDirectories).Single(), "WiseAI.Status=Running\r\n");
+
+            started.Start();
+
+            Assert.True(StartedPlugin.WaitFor(() => started.Events(camera).Count > 0));
         }
 
         [Fact]

@@ -428,6 +428,15 @@ namespace PriviTec.Utils
       catch (Exception e)
       {
         m_logger.WriteError($"Exception {e} while processing camera {m_ipAddr}");
+        var textAppIds = ParseAllInstalledAppIdsFromCgiText(contents);
+        foreach (var supported in OpenPlatformAiSupportStrings)
+        {
+          OpenAppIdEnum textId;
+          if (textAppIds.Any(a => string.Equals(a, supported, StringComparison.OrdinalIgnoreCase)) && Enum.TryParse(supported, out textId))
+          {
+            return new Tuple<OpenAppStatus, OpenAppIdEnum>(OpenAppStatus.Installed, textId);
+          }
+        }
       }
 
       return new Tuple<OpenAppStatus, OpenAppIdEnum>(OpenAppStatus.NotInstalled, OpenAppIdEnum.None);
