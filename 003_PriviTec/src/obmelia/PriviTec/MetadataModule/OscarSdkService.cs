@@ -80,7 +80,12 @@ namespace PriviTec.MetadataModule
                 return mediaId;
             }
 
-            core.OpenRtsp();
+            lock (m_lock)
+            {
+                if (!m_idCoreMap.TryGetValue(mediaId, out OscarSdkCore currentCore) || currentCore != core) { return mediaId; }
+
+                core.OpenRtsp();
+            }
 
             return mediaId;
         }
