@@ -47,53 +47,60 @@ namespace PriviTec.MetadataModule
 
         public void GetOrAddMeta(MetaImageKey key, XmlObjectEnv xmlObjectEnv, MetaImageInfo metaImageInfo, Action<(XmlObjectEnv Value, MetaImageInfo ValueOfImage)> OnTakeXmlObjEventImage)
         {
-            lock (m_locks.GetOrAdd(key.ObjectId, _ => new object()))
+            while (true)
             {
-                try
+                var bufferLock = m_locks.GetOrAdd(key.ObjectId, _ => new object());
+                lock (bufferLock)
                 {
-                    var entry = m_buffer.GetOrAdd(key.ObjectId, _ => new MetaBufferEntry());
-
-                    if (xmlObjectEnv != null)
+                    if (!m_locks.TryGetValue(key.ObjectId, out var currentLock) || currentLock != bufferLock)
+                        continue;
+                    try
                     {
-                        if (entry.XmlQueue.Count >= MAX_QUEUE_SIZE)
+                        var entry = m_buffer.GetOrAdd(key.ObjectId, _ => new MetaBufferEntry());
+
+                        if (xmlObjectEnv != null)
                         {
-                            var dropped = entry.XmlQueue.Dequeue();
-                            m_logger.WriteDebug($"Dropped oldest XML for ObjectId {key.ObjectId} (queue full), DT: {dropped.Value.DateTimeStamp}");
+                            if (entry.XmlQueue.Count >= MAX_QUEUE_SIZE)
+                            {
+                                var dropped = entry.XmlQueue.Dequeue();
+                                m_logger.WriteDebug($"Dropped oldest XML for ObjectId {key.ObjectId} (queue full), DT: {dropped.Value.DateTimeStamp}");
+                            }
+
+                            entry.XmlQueue.Enqueue((xmlObjectEnv, DateTime.Now));
+                            m_logger.WriteDebug($"Enqueued XML for ObjectId {key.ObjectId}, Queue size: {entry.XmlQueue.Count}");
                         }
 
-                        entry.XmlQueue.Enqueue((xmlObjectEnv, DateTime.Now));
-                        m_logger.WriteDebug($"Enqueued XML for ObjectId {key.ObjectId}, Queue size: {entry.XmlQueue.Count}");
-                    }
-
-                    if (metaImageInfo != null)
-                    {
-                        if (entry.ImageQueue.Count >= MAX_QUEUE_SIZE)
+                        if (metaImageInfo != null)
                         {
-                            var dropped = entry.ImageQueue.Dequeue();
-                            m_logger.WriteError($"Dropped oldest Image for ObjectId {key.ObjectId} (queue full), DT: {dropped.Value.DateTimeStamp}");
+                            if (entry.ImageQueue.Count >= MAX_QUEUE_SIZE)
+                            {
+                                var dropped = entry.ImageQueue.Dequeue();
+                                m_logger.WriteError($"Dropped oldest Image for ObjectId {key.ObjectId} (queue full), DT: {dropped.Value.DateTimeStamp}");
+                            }
+
+                            entry.ImageQueue.Enqueue((metaImageInfo, DateTime.Now));
+                            m_logger.WriteDebug($"Enqueued Image for ObjectId {key.ObjectId}, Queue size: {entry.ImageQueue.Count}");
                         }
 
-                        entry.ImageQueue.Enqueue((metaImageInfo, DateTime.Now));
-                        m_logger.WriteDebug($"Enqueued Image for ObjectId {key.ObjectId}, Queue size: {entry.ImageQueue.Count}");
-                    }
+                        while (entry.XmlQueue.Count > 0 && entry.ImageQueue.Count > 0)
+                        {
+                            var xmlItem = entry.XmlQueue.Dequeue();
+                            var imageItem = entry.ImageQueue.Dequeue();
+                            m_logger.WriteDebug($"Paired ObjectId {key.ObjectId}: XML DT={xmlItem.Value.DateTimeStamp}, Image DT={imageItem.Value.DateTimeStamp}");
+                            OnTakeXmlObjEventImage((xmlItem.Value, imageItem.Value));
+                        }
 
-                    while (entry.XmlQueue.Count > 0 && entry.ImageQueue.Count > 0)
-                    {
-                        var xmlItem = entry.XmlQueue.Dequeue();
-                        var imageItem = entry.ImageQueue.Dequeue();
-                        m_logger.WriteDebug($"Paired ObjectId {key.ObjectId}: XML DT={xmlItem.Value.DateTimeStamp}, Image DT={imageItem.Value.DateTimeStamp}");
-                        OnTakeXmlObjEventImage((xmlItem.Value, imageItem.Value));
+                        if (entry.XmlQueue.Count == 0 && entry.ImageQueue.Count == 0)
+                        {
+                            m_buffer.TryRemove(key.ObjectId, out _);
+                        }
                     }
-
-                    if (entry.XmlQueue.Count == 0 && entry.ImageQueue.Count == 0)
+                    finally
                     {
-                        m_buffer.TryRemove(key.ObjectId, out _);
+                        m_locks.TryRemove(key.ObjectId, out _);
                     }
                 }
-                finally
-                {
-                    m_locks.TryRemove(key.ObjectId, out _);
-                }
+                return;
             }
         }
 
@@ -111,42 +118,49 @@ namespace PriviTec.MetadataModule
 
                 foreach (var entry in m_buffer.ToList())
                 {
-                    lock (m_locks.GetOrAdd(entry.Key, _ => new object()))
+                    while (true)
                     {
-                        try
+                        var bufferLock = m_locks.GetOrAdd(entry.Key, _ => new object());
+                        lock (bufferLock)
                         {
-                            var value = entry.Value;
-
-                            int removedXmlCount = 0;
-                            while (value.XmlQueue.Count > 0 && value.XmlQueue.Peek().Timestamp < thresholdTime)
+                            if (!m_locks.TryGetValue(entry.Key, out var currentLock) || currentLock != bufferLock)
+                                continue;
+                            try
                             {
-                                var removedItem = value.XmlQueue.Dequeue();
-                                removedXmlCount++;
-                                m_logger.WriteError($"Removed stale XML for ObjectId {entry.Key}, DT: {removedItem.Value.DateTimeStamp}");
+                                var value = entry.Value;
+
+                                int removedXmlCount = 0;
+                                while (value.XmlQueue.Count > 0 && value.XmlQueue.Peek().Timestamp < thresholdTime)
+                                {
+                                    var removedItem = value.XmlQueue.Dequeue();
+                                    removedXmlCount++;
+                                    m_logger.WriteError($"Removed stale XML for ObjectId {entry.Key}, DT: {removedItem.Value.DateTimeStamp}");
+                                }
+
+                                int removedImageCount = 0;
+                                while (value.ImageQueue.Count > 0 && value.ImageQueue.Peek().Timestamp < thresholdTime)
+                                {
+                                    var removedItem = value.ImageQueue.Dequeue();
+                                    removedImageCount++;
+                                    m_logger.WriteError($"Removed stale Image for ObjectId {entry.Key}, DT: {removedItem.Value.DateTimeStamp}");
+                                }
+
+                                if (removedXmlCount > 0 || removedImageCount > 0)
+                                {
+                                    m_logger.WriteError($"ObjectId {entry.Key}: Removed {removedXmlCount} XML, {removedImageCount} Images due to timeout");
+                                }
+
+                                if (value.XmlQueue.Count == 0 && value.ImageQueue.Count == 0)
+                                {
+                                    m_buffer.TryRemove(entry.Key, out _ );
+                                }
                             }
-
-                            int removedImageCount = 0;
-                            while (value.ImageQueue.Count > 0 && value.ImageQueue.Peek().Timestamp < thresholdTime)
+                            finally
                             {
-                                var removedItem = value.ImageQueue.Dequeue();
-                                removedImageCount++;
-                                m_logger.WriteError($"Removed stale Image for ObjectId {entry.Key}, DT: {removedItem.Value.DateTimeStamp}");
-                            }
-
-                            if (removedXmlCount > 0 || removedImageCount > 0)
-                            {
-                                m_logger.WriteError($"ObjectId {entry.Key}: Removed {removedXmlCount} XML, {removedImageCount} Images due to timeout");
-                            }
-
-                            if (value.XmlQueue.Count == 0 && value.ImageQueue.Count == 0)
-                            {
-                                m_buffer.TryRemove(entry.Key, out _ );
+                                m_locks.TryRemove(entry.Key, out _);
                             }
                         }
-                        finally
-                        {
-                            m_locks.TryRemove(entry.Key, out _);
-                        }
+                        break;
                     }
                 }
             }
