@@ -36,6 +36,17 @@ namespace AICameraServer.Tests
             File.WriteAllText(Path.Combine(folder, "0004.xml"), string.Format(PlateXml, 8, "12AB3456"));
         }
 
+        /// <summary>A licence plate camera's stream: one frame with two vehicles, the plate in no group first, then the plate of the group "Staff".</summary>
+        private static void WriteTwoVehicleFrame(int rtspPort)
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(MetadataStreamTests.MetadataRoot, $"127.0.0.1_{rtspPort}")).FullName;
+            File.WriteAllBytes(Path.Combine(folder, "0001_7.jpg"), MetadataPipelineTests.Jpeg(16, 16));
+            File.WriteAllBytes(Path.Combine(folder, "0002_8.jpg"), MetadataPipelineTests.Jpeg(16, 16));
+            string first = string.Format(PlateXml, 7, "99ZZ9999"), second = string.Format(PlateXml, 8, "12AB3456");
+            int objectStart = first.IndexOf("<tt:Object", StringComparison.Ordinal), objectEnd = first.IndexOf("</tt:Frame>", StringComparison.Ordinal);
+            File.WriteAllText(Path.Combine(folder, "0003.xml"), first.Insert(objectEnd, second.Substring(objectStart, objectEnd - objectStart)));
+        }
+
         private static GroupItem Group(string name, Guid camera, string plate) => new GroupItem
         {
             GroupName = name, CameraIds = { camera }, LicensePlates = { new LicensePlate { LicensePlateNumber = plate } }
@@ -80,6 +91,19 @@ namespace AICameraServer.Tests
 
             started.DisposePlugin();
             Assert.Null(CustomEvent(started, "Staff Detected"));
+        }
+
+        [Fact]
+        public void EachVehicleOfAFrameIsReadWithItsOwnPlate()
+        {
+            using var started = new StartedPlugin();
+            Guid camera = started.AddCamera(isAICamera: true, WriteTwoVehicleFrame);
+            var config = PluginVehicleConfig.GetDefaultConfig();
+            config.GroupItems.Add(Group("Staff", camera, "12AB3456"));
+
+            StartVehicle(started, config, new List<Event>());
+
+            Assert.True(StartedPlugin.WaitFor(() => CustomEvent(started, "Staff Detected") != null));
         }
 
         [Fact]

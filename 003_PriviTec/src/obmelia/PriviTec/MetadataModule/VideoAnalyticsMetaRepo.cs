@@ -2018,7 +2018,7 @@ namespace PriviTec.MetadataModule
                     return accumulator += ";";
                 }
 
-                XmlNode vehicleTypeNode = objNode.SelectSingleNode(nextKv.Value, nsmgr);
+                XmlNode vehicleTypeNode = objNode.SelectSingleNode(nextKv.Value.Replace("//tt:VideoAnalytics/tt:Frame/tt:Object/tt:Appearance/", ""), nsmgr);
                 if (vehicleTypeNode != null)
                 {
                     var xmlInnerText = vehicleTypeNode.InnerText;
@@ -2526,7 +2526,8 @@ namespace PriviTec.MetadataModule
                  */
                 int startDegree = (int)(Math.Atan2(-1 * ((nCropTop + (nCropBottom - nCropTop) / 2) - height / 2), (nCropLeft + (nCropRight - nCropLeft) / 2) - width / 2) * (180 / Math.PI));
 
-                var rotatedImagebitmap = RotateImage(new Bitmap(tcanvasBitmap), startDegree - 90, (int)(nCropHeight > nCropWidth ? nCropHeight / 2 : nCropWidth / 2));
+                using var tCopiedBitmap = new Bitmap(tcanvasBitmap);
+                using var rotatedImagebitmap = RotateImage(tCopiedBitmap, startDegree - 90, (int)(nCropHeight > nCropWidth ? nCropHeight / 2 : nCropWidth / 2));
 
                 rotatedImagebitmap.Save(tResizedImageStream, System.Drawing.Imaging.ImageFormat.Jpeg);
                 tResizedImageStream.Position = 0;
