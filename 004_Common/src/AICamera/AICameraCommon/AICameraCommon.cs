@@ -29,6 +29,7 @@ namespace AICameraCommon
                 UserId = UserId,
                 Password = Password,
                 RtspPort = RtspPort,
+                AuxCommands = AuxCommands,
                 CameraSupportFeatureCollection = cameraSupportFeatureCollectionCopy,
                 IsAIChannel = IsAIChannel,
                 UseAISearch = UseAISearch,
