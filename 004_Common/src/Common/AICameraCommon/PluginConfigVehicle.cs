@@ -23,7 +23,7 @@ namespace AICameraCommon
         }
 
         public PluginVehicleConfig(PluginVehicleConfig other)
-            : this(other.Version, other.GroupItems, other.CustomEventId, other.InternalVersion)
+            : this(other.Version, other.GroupItems == null ? null : new List<GroupItem>(other.GroupItems), other.CustomEventId, other.InternalVersion)
         {
         }
 
