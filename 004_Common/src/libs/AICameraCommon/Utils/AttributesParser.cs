@@ -114,7 +114,7 @@ namespace AICameraCommon.Utils
 
 
                 // Parse IR led
-                var cgiImageElement = doc.XPathSelectElement(CgiImageQuery, namespaceManager).Elements();
+                var cgiImageElement = doc.XPathSelectElement(CgiImageQuery, namespaceManager)?.Elements() ?? Enumerable.Empty<XElement>();
                 foreach (var cgiElem in cgiImageElement)
                 {
                     var actionName = cgiElem.Attribute("name")?.Value ?? "";
@@ -324,7 +324,7 @@ namespace AICameraCommon.Utils
                         // Split the list of available options using ',' and remove options not valid for BackLightCompensation (WDR).
                         var backLightValues = new List<string>(valueAttribute.Value.Split(new[] {','}, StringSplitOptions.RemoveEmptyEntries))
                                                        .Where(x => x == "Off" || x == "WDR").ToList();
-                        if (backLightValues.Count == 1 && backLightValues.First() == "Off")
+                        if (backLightValues.Count == 0 || (backLightValues.Count == 1 && backLightValues.First() == "Off"))
                         {
                             continue;
                         }
@@ -434,7 +434,7 @@ namespace AICameraCommon.Utils
                 var attribtueName = attrElem.Attribute("name")?.Value ?? "";
                 if (attribtueName == "Zoom")
                 {
-                    if (featureCollection.FindFeature(Feature.RelativeZoom.Id) != null || TryGetMode(attrElem.Elements().FirstOrDefault(), Feature.RelativeZoom.Id, ref featureCollection))
+                    if (featureCollection.FindFeature(Feature.RelativeZoom.Id) == null || TryGetMode(attrElem.Elements().FirstOrDefault(), Feature.RelativeZoom.Id, ref featureCollection))
                     {
                         continue;
                     }
@@ -442,7 +442,7 @@ namespace AICameraCommon.Utils
                 }
                 else if (attribtueName == "Focus")
                 {
-                    if (featureCollection.FindFeature(Feature.RelativeFocus.Id) != null || TryGetMode(attrElem.Elements().FirstOrDefault(), Feature.RelativeFocus.Id, ref featureCollection))
+                    if (featureCollection.FindFeature(Feature.RelativeFocus.Id) == null || TryGetMode(attrElem.Elements().FirstOrDefault(), Feature.RelativeFocus.Id, ref featureCollection))
                     {
                         continue;
                     }
@@ -450,7 +450,7 @@ namespace AICameraCommon.Utils
                 }
                 else if (attribtueName == "ZoomContinuous")
                 {
-                    if (featureCollection.FindFeature(Feature.ContinuousZoom.Id) != null || TryGetMode(attrElem.Elements().FirstOrDefault(), Feature.ContinuousZoom.Id, ref featureCollection))
+                    if (featureCollection.FindFeature(Feature.ContinuousZoom.Id) == null || TryGetMode(attrElem.Elements().FirstOrDefault(), Feature.ContinuousZoom.Id, ref featureCollection))
                     {
                         continue;
                     }
@@ -458,7 +458,7 @@ namespace AICameraCommon.Utils
                 }
                 else if (attribtueName == "FocusContinuous")
                 {
-                    if (featureCollection.FindFeature(Feature.ContinuousFocus.Id) != null || TryGetMode(attrElem.Elements().FirstOrDefault(), Feature.ContinuousFocus.Id, ref featureCollection))
+                    if (featureCollection.FindFeature(Feature.ContinuousFocus.Id) == null || TryGetMode(attrElem.Elements().FirstOrDefault(), Feature.ContinuousFocus.Id, ref featureCollection))
                     {
                         continue;
                     }
