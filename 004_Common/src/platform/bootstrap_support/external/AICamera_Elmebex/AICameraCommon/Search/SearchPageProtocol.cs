@@ -173,7 +173,9 @@ namespace AICameraCommon.Search
                 foreach (DataColumn column in table.Columns)
                 {
                     if ((object)column != (object)protocolColumn &&
-                        !protocolRow.IsNull(column))
+                        !column.AutoIncrement &&
+                        !protocolRow.IsNull(column) &&
+                        !protocolRow[column].Equals(column.DefaultValue))
                     {
                         throw new InvalidDataException(
                             "Search response control row contains result data.");
