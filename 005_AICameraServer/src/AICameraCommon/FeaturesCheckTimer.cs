@@ -143,6 +143,10 @@ namespace AICameraServer
 
                 m_funcSavePluginConfiguration?.Invoke(role, newConfig, pluginConfigVersion);
             }
+            catch (Exception)
+            {
+                // The check is retried when the timer elapses again.
+            }
             finally
             {
                 lock (m_lock)
