@@ -412,7 +412,6 @@ public class PluginModuleVehicle : Plugin
                     m_liveEventMonitorHelperModule.RemoveLiveEventSender(camera.CameraConfigInfo.Guid);
 
                     m_logger.WriteDebug($"Delete Cam List - Deleted Camera");
-                    break;
                 }
             }
         }
@@ -631,11 +630,8 @@ public class PluginModuleVehicle : Plugin
             .Where(role => role.SpecificConfiguration != null)
             .ToList();
 
-        lock (m_lockPluginConfig)
-        {
-            // 기본 config로 초기화
-            m_pluginConfig = PluginConfig.GetDefaultConfig();
-        }
+        // 기본 config로 초기화
+        var pluginConfigNew = PluginConfig.GetDefaultConfig();
 
         if (allRoles.Any())
         {
@@ -669,7 +665,7 @@ public class PluginModuleVehicle : Plugin
             // 병합된 설정 적용
             lock (m_lockPluginConfig)
             {
-                m_pluginConfig.lstActivateCamera = mergedCameras;
+                pluginConfigNew.lstActivateCamera = mergedCameras;
             }
 
             m_logger.WriteDebug($"LoadPluginConfiguration - Found {allRoles.Count} AICameraPlugin role(s), total cameras: {mergedCameras.Count}");
@@ -678,6 +674,7 @@ public class PluginModuleVehicle : Plugin
         var entity = Engine.GetEntity(PluginGuid) as Role;
         lock (m_lockPluginConfig)
         {
+            m_pluginConfig = pluginConfigNew;
             if (entity?.SpecificConfiguration == null)
             {
                 m_pluginVehicleConfig = PluginVehicleConfig.GetDefaultConfig();
