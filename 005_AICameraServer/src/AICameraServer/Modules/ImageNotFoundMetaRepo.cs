@@ -19,6 +19,7 @@ namespace AICameraServer
         private readonly List<XmlObjectEnv> m_notFoundList;
         private readonly List<XmlObjectEnv> m_foundList;
         private System.Timers.Timer m_timer;
+        private bool m_isRunning;
 
 
         private readonly object m_notFoundDictLock = new object();
@@ -38,6 +39,10 @@ namespace AICameraServer
         public void Init()
         {
             Clear();
+            lock (m_timerLock)
+            {
+                m_isRunning = true;
+            }
             StartOldMetaTaskTimer();
         }
 
@@ -45,6 +50,7 @@ namespace AICameraServer
         {
             lock (m_timerLock)
             {
+                m_isRunning = false;
                 ClearTimer();
             }
 
@@ -181,7 +187,13 @@ namespace AICameraServer
             }
             finally
             {
-                StartOldMetaTaskTimer();
+                lock (m_timerLock)
+                {
+                    if (m_isRunning)
+                    {
+                        StartOldMetaTaskTimer();
+                    }
+                }
             }
 
         }
