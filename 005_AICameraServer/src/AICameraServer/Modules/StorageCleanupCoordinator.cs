@@ -115,6 +115,7 @@ namespace AICameraServer.Modules
 
         private void Run()
         {
+            bool ageFailed = false;
             while (true)
             {
                 DateTime cutoff = default(DateTime);
@@ -127,7 +128,7 @@ namespace AICameraServer.Modules
                         return;
                     }
 
-                    if (m_pendingAgeCutoffUtc.HasValue)
+                    if (m_pendingAgeCutoffUtc.HasValue && !(ageFailed && m_sizePending))
                     {
                         cutoff = m_pendingAgeCutoffUtc.Value;
                         m_pendingAgeCutoffUtc = null;
@@ -156,6 +157,7 @@ namespace AICameraServer.Modules
                     completed = false;
                 }
 
+                ageFailed = runAge && !completed;
                 if (!completed)
                 {
                     lock (m_sync)
