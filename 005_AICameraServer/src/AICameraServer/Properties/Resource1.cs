@@ -18,8 +18,9 @@ namespace AICameraServer.Properties
         private static Bitmap GetBitmap(string name)
         {
             using (var stream = typeof(Resource1).Assembly.GetManifestResourceStream("AICameraServer.Properties." + name + ".png"))
+            using (var source = new Bitmap(stream))
             {
-                return new Bitmap(stream);
+                return new Bitmap(source);
             }
         }
     }
