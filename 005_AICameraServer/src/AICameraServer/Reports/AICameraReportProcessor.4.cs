@@ -350,6 +350,7 @@ namespace AICameraServer.Reports
                         var AdditionalInfo = new StringBuilder();
                         AdditionalInfo.Clear();
                         string soundBasedDetectionTag = "";
+                        scIdchecked = false;
 
                         var resultProcessor = prcessList.FirstOrDefault((ISearchResultProcessor p) => p.CanHandle(filter));
                         if (resultProcessor != null && resultProcessor.ProcessSearchResult(queryId, queryItem, filter, AdditionalInfo))
