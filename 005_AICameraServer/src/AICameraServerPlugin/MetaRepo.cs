@@ -141,6 +141,11 @@ namespace AICameraServer
                 {
                     foreach (XmlAttribute attr in attrCollection)
                     {
+                        if (attr.LocalName == "xmlns" || attr.LocalName == "xml")
+                        {
+                            continue;
+                        }
+
                         nsmgr.AddNamespace(attr.LocalName, attr.Value);
                     }
                 }

@@ -435,6 +435,11 @@ namespace PriviTec.MetadataModule
                 {
                     foreach (XmlAttribute attr in attrCollection)
                     {
+                        if (attr.LocalName == "xmlns" || attr.LocalName == "xml")
+                        {
+                            continue;
+                        }
+
                         nsmgr.AddNamespace(attr.LocalName, attr.Value);
                     }
                 }
