@@ -1,275 +1,361 @@
+using AICameraCommon;
+using AICameraServer.LiveEventMonitor;
+using AICameraServer.Modules;
+using AICameraServer.Services;
+using Genetec.Sdk;
 using Genetec.Sdk.Entities;
-using Genetec.Sdk.Plugin;
+using ObmeLia.Persistence;
+using ObmeLia.Persistence.Models;
+using PriviTec.LiveEventMonitor;
 using PriviTec.Log;
+using PriviTec.MetadataModule;
 using PriviTec.Models;
+using PriviTec.Utils;
 using NLog;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
+using ILoggerExtensions = PriviTec.Log.PluginLoggerExtension;
+using SysPath = System.IO.Path;
 
 namespace AICameraServer
 {
-    public partial class PluginModule : Plugin, LiveEventMonitor.ILiveEventMonitorModule, Services.IDbOperationStatusProvider
+    [Genetec.Sdk.Plugin.PluginProperty(typeof(AICameraPluginDescriptor))]
+    public partial class PluginModule : Genetec.Sdk.Plugin.Plugin, ILiveEventMonitorModule, IDbOperationStatusProvider
     {
-        #region [Refresh Camera Attributes]
+        private HelperModule m_liveEventMonitorHelperModule = null!;
+
+        private bool _stop = false;
+
+        private Thread? _threadUpdate;
+        private Thread? _threadXmlParse;
+        private Thread? _threadEventSend;
+        private Thread? _threadEventWrite;
+        private Thread? _threadVectorWrite;
+        private Thread? _threadSnapshotWrite;
+        private Thread? _threadWatchdog;
+        private Thread? _threadDebugLog;
+        private Thread? _threadCleanupDB;
+        private Thread? _threadMoveDBFiles;
+
+        private System.Threading.Timer? _cleanUpDBTimer;
+        private System.Threading.Timer? _DBAnalyzerTimer;
+
+        private bool m_isThreadMoveDBFilesRunning = false;
+        private const int EventSendIdleSleepMilliseconds = 2000;
+        private const int DbWriteQueueCapacity = 1024;
+        private BlockingCollection<List<AICameraEvent>> _eventWriteQueue;
+        private BlockingCollection<List<AICameraEvent>> _vectorWriteQueue;
+        private BlockingCollection<Tuple<string, List<AICameraEvent>>> _snapshotWriteQueue;
+        private string? _activeEventWriteDbPath;
+        private string? _activeVectorWriteDbPath;
+        private string? _activeEventWriteTempDbPath;
+        private string? _activeVectorWriteTempDbPath;
+        private string? _latestEventHourBucket;
+        private string? _latestVectorHourBucket;
+        private string? _eventWritePendingOpenReason;
+        private string? _vectorWritePendingOpenReason;
+        private int _pendingDbWriteBatchCount;
+        private int _eventLaneInFlightCount;
+        private int _vectorLaneInFlightCount;
+        private int _snapshotLaneInFlightCount;
+        private const long RollingSnapshotMaxBytes = 50L * 1024L * 1024L;
+        private bool IsThreadMoveDBFilesRunning
+        {
+            get
+            {
+                bool _b = false;
+
+                lock (m_lockRunMoveDBFiles)
+                {
+                    _b = m_isThreadMoveDBFilesRunning;
+                }
+
+                return _b;
+            }
+            set
+            {
+                lock (m_lockRunMoveDBFiles)
+                {
+                    m_isThreadMoveDBFilesRunning = value;
+                }
+            }
+        }
+
+        private bool m_isCleanupDBTimerCallbackRunning = false;
+        private bool m_isCheckMaxSizeAndCleanupRunning = false;
+        private bool m_isWriteLaneWorkRunning = false;
+
+        private bool IsCleanupDBTimerCallbackRunning
+        {
+            get
+            {
+                bool val = false;
+                lock (m_lockCleanupOperations)
+                {
+                    val = m_isCleanupDBTimerCallbackRunning;
+                }
+                return val;
+            }
+            set
+            {
+                lock (m_lockCleanupOperations)
+                {
+                    m_isCleanupDBTimerCallbackRunning = value;
+                }
+            }
+        }
+
+        private bool IsCheckMaxSizeAndCleanupRunning
+        {
+            get
+            {
+                bool val = false;
+                lock (m_lockCleanupOperations)
+                {
+                    val = m_isCheckMaxSizeAndCleanupRunning;
+                }
+                return val;
+            }
+            set
+            {
+                lock (m_lockCleanupOperations)
+                {
+                    m_isCheckMaxSizeAndCleanupRunning = value;
+                }
+            }
+        }
+
+        private bool IsWriteLaneWorkRunning
+        {
+            get
+            {
+                bool val = false;
+                lock (m_lockCleanupOperations)
+                {
+                    val = m_isWriteLaneWorkRunning;
+                }
+                return val;
+            }
+            set
+            {
+                lock (m_lockCleanupOperations)
+                {
+                    m_isWriteLaneWorkRunning = value;
+                }
+            }
+        }
+        /***********************************************
+		 * Plugin module
+		 ***********************************************/
+        private OscarSdkService m_oscarService = null!;
+        private PluginConfig m_pluginConfig = null!;
+        private BroadcastManager m_broadcastManager = null!;
+        private QueryManager m_queryManager = null!;
+
+        public bool bModifiedPluginSetting = false;
+
+        private Task? m_postMigrationTask;
+
+        // Feature check services
+        private FeatureChecker m_featureChecker = null!;
+        private FeaturesCheckTimer m_featuresCheckTimer = null!;
+
+        private static Logger m_logger = null!;
+
+        [DllImport("kernel32", EntryPoint = "GetPrivateProfileString")]
+        private static extern int GetPrivateProfileString(string section, string key, string def,
+            StringBuilder retVal, int size, string filePath);
+
+        bool IDbOperationStatusProvider.IsThreadMoveDbFilesRunning => IsThreadMoveDBFilesRunning;
+        bool IDbOperationStatusProvider.IsCleanupDBTimerCallbackRunning => IsCleanupDBTimerCallbackRunning;
+        bool IDbOperationStatusProvider.IsCheckMaxSizeAndCleanupRunning => IsCheckMaxSizeAndCleanupRunning;
+        bool IDbOperationStatusProvider.IsREIDFaceVectorCleanupRunning => REIDFaceModeManager.IsREIDFaceVectorCleanupRunning;
+        bool IDbOperationStatusProvider.IsWriteLaneWorkRunning => IsWriteLaneWorkRunning;
+        int IDbOperationStatusProvider.EventWriteQueueDepth => GetEventWriteQueueDepth();
+        int IDbOperationStatusProvider.VectorWriteQueueDepth => GetVectorWriteQueueDepth();
+        int IDbOperationStatusProvider.EventWriteInFlightCount => GetEventLaneInFlightCount();
+        int IDbOperationStatusProvider.VectorWriteInFlightCount => GetVectorLaneInFlightCount();
+        object IDbOperationStatusProvider.GetGlobalDbOperationLock()
+        {
+            return m_globalDbOperationLock;
+        }
+        private void CreateLiveEventSenderManager()
+        {
+            m_liveEventMonitorHelperModule = new HelperModule(this.Engine, m_broadcastManager);
+        }
+
+        public Task<LiveEventMonitorResponse> RequestLiveEventMonitor(LiveEventMonitorConfigurationModel configuration, Guid requestClientId)
+        {
+            return m_liveEventMonitorHelperModule.RequestLiveEventMonitor(configuration, requestClientId);
+        }
 
         /// <summary>
-        /// Refresh single camera attributes and persist to PluginConfig.
+        /// Rechecks the features of activated cameras that have no metadata module
+        /// and saves the plugin configuration when any camera changed.
         /// </summary>
-        private async Task<CameraTypeGetResult> RefreshSingleCameraAttributesAsync(CameraInfo currentCamInfo)
+        private async Task RefreshNonAICameraFeatures(PluginConfig pluginConfig)
         {
-            var (refreshedCamInfo, cgiStatusCode, cameraTypeGetResult) = await m_featureChecker.CheckSingleCamera(
-                currentCamInfo, Engine, m_pluginConfig?.REIDFaceModeInfo?.REIDFaceMode ?? default(REIDFaceMode));
-
-            if (refreshedCamInfo == null)
+            try
             {
-                m_logger.WriteDebug($"[RefreshAttr] CGI failed ({cgiStatusCode}), skipping RTSP - Camera: {currentCamInfo?.CameraName}");
-                return new CameraTypeGetResult { Success = false, StatusCode = cgiStatusCode };
-            }
-
-            m_logger.WriteDebug($"[RefreshAttr] Camera: {refreshedCamInfo.CameraName}, IsAIChannel: {refreshedCamInfo.IsAIChannel}, IsREIDSupported: {refreshedCamInfo.IsREIDSupported}, RtspPort: {refreshedCamInfo.RtspPort}");
-
-            // AI 채널이 아닌데 UseAISearch가 true인 경우 보정
-            if (!refreshedCamInfo.IsAIChannel && refreshedCamInfo.UseAISearch)
-            {
-                m_logger.WriteDebug($"[RefreshAttr] Correcting UseAISearch: true → false (IsAIChannel=false) - Camera: {refreshedCamInfo.CameraName}");
-                refreshedCamInfo.UseAISearch = false;
-            }
-
-            // 감지된 속성을 PluginConfig에 영속화
-            var configRole = Engine.GetEntity(PluginGuid) as Role;
-            if (configRole != null)
-            {
-                AICameraCommon.PluginConfig updatedConfig = null;
-                Guid capturedInternalVersion = Guid.Empty;
-
-                lock (m_lockPluginConfig)
+                if (pluginConfig?.lstActivateCamera == null || pluginConfig.lstActivateCamera.Count == 0)
                 {
-                    if (m_pluginConfig?.lstActivateCamera != null)
+                    ILoggerExtensions.WriteDebug(m_logger, "[RefreshNonAI] No activated cameras");
+                    return;
+                }
+
+                HashSet<Guid> moduleCameraGuids;
+                lock (m_lockLstAICameraMetadataModule)
+                {
+                    moduleCameraGuids = new HashSet<Guid>(
+                        lstAICameraMetadataModule.Select(m => m.CameraConfigInfo.Guid));
+                }
+
+                var nonAICameras = pluginConfig.lstActivateCamera
+                    .Where(c => !moduleCameraGuids.Contains(c.Guid))
+                    .ToList();
+
+                if (nonAICameras.Count == 0)
+                {
+                    ILoggerExtensions.WriteDebug(m_logger, "[RefreshNonAI] All cameras have modules - skip");
+                    return;
+                }
+
+                ILoggerExtensions.WriteDebug(m_logger, $"[RefreshNonAI] Refreshing {nonAICameras.Count} non-module cameras");
+
+                var updatedCameras = new Dictionary<Guid, CameraInfo>();
+                bool anyChanged = false;
+
+                foreach (var camInfo in nonAICameras)
+                {
+                    try
                     {
-                        var existingConfigCam = m_pluginConfig.lstActivateCamera.FindIndex(
-                            c => c.Guid == refreshedCamInfo.Guid);
+                        var (checkResult, status, _) = await m_featureChecker.CheckSingleCamera(
+                            camInfo, this.Engine, pluginConfig.REIDFaceModeInfo?.REIDFaceMode ?? PriviTec.Models.REIDFaceMode.NotConsented_Off);
 
-                        if (existingConfigCam >= 0)
+                        if (checkResult != null)
                         {
-                            var existingCamInfo = m_pluginConfig.lstActivateCamera[existingConfigCam];
-
-                            m_logger.WriteDebug($"[RefreshAttr] Compare existing/new camera attributes - Camera: {refreshedCamInfo.CameraName}");
-
-                            if (IsCameraAttributeChanged(existingCamInfo, refreshedCamInfo))
+                            if (IsCameraAttributeChanged(camInfo, checkResult))
                             {
-                                var updatedCameras = new List<CameraInfo>(m_pluginConfig.lstActivateCamera);
-                                updatedCameras[existingConfigCam] = refreshedCamInfo;
-
-                                updatedConfig = new AICameraCommon.PluginConfig(
-                                    m_pluginConfig.Version,
-                                    updatedCameras,
-                                    m_pluginConfig.lstExternalDevice,
-                                    m_pluginConfig.CustomEventId,
-                                    m_pluginConfig.dBSettings,
-                                    m_pluginConfig.REIDFaceModeInfo,
-                                    Guid.NewGuid());
-                                capturedInternalVersion = m_pluginConfig.InternalVersion;
+                                updatedCameras[camInfo.Guid] = checkResult;
+                                anyChanged = true;
+                                ILoggerExtensions.WriteDebug(m_logger, $"[RefreshNonAI] Camera changed - Camera={camInfo.CameraName}");
                             }
                             else
                             {
-                                m_logger.WriteDebug($"[RefreshAttr] No attribute change, skipping save - Camera: {refreshedCamInfo.CameraName}");
+                                ILoggerExtensions.WriteDebug(m_logger, $"[RefreshNonAI] No changes detected - Camera={camInfo.CameraName}");
                             }
                         }
                         else
                         {
-                            m_logger.WriteDebug($"[RefreshAttr] Camera not found in config - Guid: {refreshedCamInfo.Guid}");
+                            ILoggerExtensions.WriteDebug(m_logger, $"[RefreshNonAI] Refresh failed (status={status}) - Camera={camInfo.CameraName}");
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ILoggerExtensions.WriteError(m_logger, $"[RefreshNonAI] Exception - Camera={camInfo.CameraName}: {ex}");
+                    }
+                }
+
+                if (anyChanged)
+                {
+                    var role = this.Engine.GetEntity(this.PluginGuid) as Role;
+                    if (role != null)
+                    {
+                        var mergedCameras = new List<CameraInfo>(pluginConfig.lstActivateCamera.Count);
+                        foreach (var cam in pluginConfig.lstActivateCamera)
+                        {
+                            if (updatedCameras.TryGetValue(cam.Guid, out var updatedCam))
+                                mergedCameras.Add(updatedCam);
+                            else
+                                mergedCameras.Add(cam);
+                        }
+
+                        Guid internalGuid;
+                        lock (m_lockPluginConfig)
+                        {
+                            internalGuid = m_pluginConfig.InternalVersion;
+                        }
+                        var saveConfig = new PluginConfig(
+                            pluginConfig.Version,
+                            mergedCameras,
+                            pluginConfig.lstExternalDevice,
+                            pluginConfig.CustomEventId,
+                            pluginConfig.dBSettings,
+                            pluginConfig.REIDFaceModeInfo,
+                            Guid.NewGuid());
+
+                        if (SavePluginConfiguration(role, saveConfig, internalGuid))
+                        {
+                            bModifiedPluginSetting = true;
+                            ILoggerExtensions.WriteDebug(m_logger, "[RefreshNonAI] Config saved, bModifiedPluginSetting=true");
+                        }
+                        else
+                        {
+                            ILoggerExtensions.WriteDebug(m_logger, "[RefreshNonAI] Config save failed (version mismatch)");
                         }
                     }
                 }
-
-                if (updatedConfig != null)
+                else
                 {
-                    m_logger.WriteDebug($"[RefreshAttr] Attribute changed, saving config - Camera: {refreshedCamInfo.CameraName}");
-                    if (!SavePluginConfiguration(configRole, updatedConfig, capturedInternalVersion))
-                    {
-                        m_logger.WriteDebug($"[RefreshAttr] Save skipped (version mismatch - another save occurred concurrently) - Camera: {refreshedCamInfo.CameraName}");
-                    }
+                    ILoggerExtensions.WriteDebug(m_logger, "[RefreshNonAI] No changes detected - skip save");
                 }
+            }
+            catch (Exception ex)
+            {
+                ILoggerExtensions.WriteError(m_logger, $"[RefreshNonAI] Exception: {ex}");
+            }
+        }
+
+        private RtspInfo? GetRtspInfo(VideoUnit? videoUnit, CameraInfo camInfo)
+        {
+
+            if (videoUnit == null || string.IsNullOrWhiteSpace(videoUnit.IPAddress))
+            {
+                ILoggerExtensions.WriteDebug(m_logger, $"Failed to make rtsp info");
+                return null;
+            }
+            if (camInfo.Guid.ToString().Length < 8)
+            {
+                ILoggerExtensions.WriteDebug(m_logger, $"Abnormal camera Guid");
+                return null;
+            }
+
+            if (!SDKHelper.SDKExtensions.TryGetChannel(camInfo.Guid, out uint channel))
+            {
+                ILoggerExtensions.WriteDebug(m_logger, $"Failed to parse channel");
+                return null;
+            }
+            string rtsp_url = $"rtsp://{videoUnit.IPAddress}:{camInfo.RtspPort}/{channel}/profile2/media.smp";
+
+            string faceRecognition;
+            if (camInfo.REIDFaceMode == PriviTec.Models.REIDFaceMode.Consented_Off || camInfo.REIDFaceMode == PriviTec.Models.REIDFaceMode.NotConsented_Off)
+            {
+                faceRecognition = "Off";
             }
             else
             {
-                m_logger.WriteDebug($"[RefreshAttr] Role is null, cannot persist config - Camera: {refreshedCamInfo.CameraName}");
+                faceRecognition = "On";
             }
 
-            return cameraTypeGetResult;
+            ILoggerExtensions.WriteDebug(m_logger, $"FaceRecognition: {faceRecognition}, Url: rtsp://{videoUnit.IPAddress}:{camInfo.RtspPort}/{channel}/profile2/media.smp");
+
+            return new RtspInfo()
+            {
+                RtspUrl = rtsp_url,
+                Id = StrongPW.DecryptPassword(camInfo.UserId, null),
+                Password = StrongPW.DecryptPassword(camInfo.Password, null),
+                Title = videoUnit.Name,
+                ReIDPersonMode = camInfo.REIDPersonMode,
+                ReIDFaceMode = camInfo.REIDFaceMode
+            };
         }
-        #endregion
-        #region [Comparison Helper]
-
-        /// <summary>
-        /// Configuration comparison - true if any attribute changed
-        /// </summary>
-        private bool IsCameraAttributeChanged(CameraInfo existing, CameraInfo updated)
-        {
-            // Basic attributes
-            if (existing.IsAIChannel != updated.IsAIChannel)
-            {
-                return true;
-            }
-
-            if (existing.UseAISearch != updated.UseAISearch)
-            {
-                return true;
-            }
-
-            if (existing.IsREIDSupported != updated.IsREIDSupported)
-            {
-                return true;
-            }
-
-            if (existing.RtspPort != updated.RtspPort)
-            {
-                return true;
-            }
-
-            if (existing.UseFisheyeRotation != updated.UseFisheyeRotation)
-            {
-                return true;
-            }
-
-            if (existing.FisheyeRotateDegree != updated.FisheyeRotateDegree)
-            {
-                return true;
-            }
-
-            // InstalledOpenAppIds (order-agnostic comparison)
-            var existingAppIds = existing.InstalledOpenAppIds ?? new List<string>();
-            var updatedAppIds = updated.InstalledOpenAppIds ?? new List<string>();
-            if (!existingAppIds.OrderBy(x => x).SequenceEqual(updatedAppIds.OrderBy(x => x)))
-            {
-                return true;
-            }
-
-            // CameraSupportFeature comparison (order-agnostic)
-            var existingFeatures = existing.CameraSupportFeatureCollection?.CameraSupportFeatureList ?? new List<CameraSupportFeature>();
-            var updatedFeatures = updated.CameraSupportFeatureCollection?.CameraSupportFeatureList ?? new List<CameraSupportFeature>();
-
-            var existingFeatureIds = existingFeatures.Select(f => f.Id).OrderBy(id => id).ToList();
-            var updatedFeatureIds = updatedFeatures.Select(f => f.Id).OrderBy(id => id).ToList();
-            if (!existingFeatureIds.SequenceEqual(updatedFeatureIds))
-            {
-                return true;
-            }
-
-            // Compare Values of each Id
-            foreach (var updFeature in updatedFeatures)
-            {
-                var exsFeature = existingFeatures.FirstOrDefault(f => f.Id == updFeature.Id);
-                var exsValues = exsFeature?.Values?.OrderBy(x => x) ?? Enumerable.Empty<string>();
-                var updValues = updFeature.Values?.OrderBy(x => x) ?? Enumerable.Empty<string>();
-
-                if (!exsValues.SequenceEqual(updValues))
-                {
-                    return true;
-                }
-            }
-
-            // AppImageTransferEntries comparison (order-agnostic, case-insensitive on AppName)
-            var existingAppEntries = existing.AppImageTransferEntries ?? new List<AppImageTransferEntry>();
-            var updatedAppEntries = updated.AppImageTransferEntries ?? new List<AppImageTransferEntry>();
-
-            var existingAppNames = existingAppEntries.Select(e => e.AppName).OrderBy(x => x).ToList();
-            var updatedAppNames = updatedAppEntries.Select(e => e.AppName).OrderBy(x => x).ToList();
-            if (!existingAppNames.SequenceEqual(updatedAppNames))
-            {
-                return true;
-            }
-
-            foreach (var updEntry in updatedAppEntries)
-            {
-                var exsEntry = existingAppEntries.FirstOrDefault(
-                    e => string.Equals(e.AppName, updEntry.AppName, StringComparison.OrdinalIgnoreCase));
-
-                var exsTypes = exsEntry?.SupportedObjectTypes?.OrderBy(x => x) ?? Enumerable.Empty<string>();
-                var updTypes = updEntry.SupportedObjectTypes?.OrderBy(x => x) ?? Enumerable.Empty<string>();
-
-                if (!exsTypes.SequenceEqual(updTypes))
-                {
-                    return true;
-                }
-            }
-
-            // AppSoundClassificationEntries comparison (order-agnostic, case-insensitive on AppName)
-            var existingSoundEntries = existing.AppSoundClassificationEntries ?? new List<AppSoundClassificationEntry>();
-            var updatedSoundEntries = updated.AppSoundClassificationEntries ?? new List<AppSoundClassificationEntry>();
-
-            var existingSoundAppNames = existingSoundEntries.Select(e => e.AppName).OrderBy(x => x).ToList();
-            var updatedSoundAppNames = updatedSoundEntries.Select(e => e.AppName).OrderBy(x => x).ToList();
-            if (!existingSoundAppNames.SequenceEqual(updatedSoundAppNames))
-            {
-                return true;
-            }
-
-            foreach (var updEntry in updatedSoundEntries)
-            {
-                var exsEntry = existingSoundEntries.FirstOrDefault(
-                    e => string.Equals(e.AppName, updEntry.AppName, StringComparison.OrdinalIgnoreCase));
-
-                var exsTypes = exsEntry?.SupportedSoundTypes?.OrderBy(x => x) ?? Enumerable.Empty<string>();
-                var updTypes = updEntry.SupportedSoundTypes?.OrderBy(x => x) ?? Enumerable.Empty<string>();
-
-                if (!exsTypes.SequenceEqual(updTypes))
-                {
-                    return true;
-                }
-            }
-
-            return false;
-        }
-        /// <summary>
-        /// Decides whether RTSP reconnect is required (true if connection-related settings changed).
-        /// </summary>
-        private bool IsRtspReconnectNeeded(CameraInfo existing, CameraInfo updated)
-        {
-            if (existing.RtspPort != updated.RtspPort)
-            {
-                return true;
-            }
-
-            if (existing.UserId != updated.UserId)
-            {
-                return true;
-            }
-
-            if (existing.Password != updated.Password)
-            {
-                return true;
-            }
-
-            if (existing.IsAIChannel != updated.IsAIChannel)
-            {
-                return true;
-            }
-
-            if (existing.UseAISearch != updated.UseAISearch)
-            {
-                return true;
-            }
-
-            if (existing.IsREIDSupported != updated.IsREIDSupported)
-            {
-                return true;
-            }
-
-            if (existing.REIDFaceMode != updated.REIDFaceMode)
-            {
-                return true;
-            }
-
-            if (existing.REIDPersonMode != updated.REIDPersonMode)
-            {
-                return true;
-            }
-
-            return false;
-        }
-        #endregion
     }
 }

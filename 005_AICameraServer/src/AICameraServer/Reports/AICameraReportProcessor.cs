@@ -1,121 +1,130 @@
-using System;
 using AICameraCommon.Filters;
-using Genetec.Sdk;
-using Genetec.Sdk.Entities.Utilities;
-using Genetec.Sdk.Queries;
-using ObmeLia.Persistence.Models;
-using PriviTec.Network;
 using AICameraServer.LiveEventMonitor;
-using static AICameraServer.Modules.QueryManager;
+using AICameraServer.Properties;
+using Genetec.Sdk;
 using ObmeLia.Persistence.Contracts;
-using Newtonsoft.Json.Linq;
+using ObmeLia.Persistence.Helpers;
+using ObmeLia.Persistence.Models;
+using PriviTec;
+using PriviTec.Localization;
+using PriviTec.Log;
+using PriviTec.Models;
+using PriviTec.Network;
+using PriviTec.Utils;
+using NLog;
+using SDKHelper;
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading;
+using Image = System.Drawing.Image;
+using Language = PriviTec.Localization.Language;
 
 namespace AICameraServer.Reports
 {
     public partial class AICameraReportProcessor
     {
-        private readonly IEngine m_engine;
-        private readonly IDbManager m_dbManager;
-        private readonly ILicensePlateDbManager m_licensePlateDbManager;
-        private readonly CameraCgiService m_cameraCgiService;
-        private readonly ILiveEventMonitorModule m_liveEventMonitorModule;
-        private PriviTec.Localization.Language languageInstance;
-        private byte[] m_defaultImage;
-        private byte[] m_defaultImageNoPrivilege;
-        private byte[] m_barcodeImage;
-        private byte[] m_soundClassificationImage;
-        private static readonly NLog.Logger m_logger = NLog.LogManager.GetCurrentClassLogger();
-
-        /// <summary>The plug-in's storage admission, which the read-through's move of the previous root's hour databases enters.</summary>
-        internal Modules.StorageOperationAdmission StorageOperationAdmission { get; set; }
-
-        /// <summary>Stable signature of person search filters (excludes mutable routing fields).</summary>
-        private static string BuildSearchSessionFilterFingerprint(AICameraReportFilter filter)
+        public AICameraReportProcessor(IEngine engine, IDbManager dbManager, ILicensePlateDbManager licensePlateDbManager, ILiveEventMonitorModule liveEventMonitorModule)
         {
-            if (filter == null)
-                return string.Empty;
-
-            var toRowId = filter.ToRowId;
-            var abort = filter.SearchSessionAbort;
-            var pluginSender = filter.PluginSender;
-            var guidsByRoot = filter.CameraGuidsByFederateRoot;
-            var sid = filter.SearchSessionId;
-            var bucket = filter.SearchSessionHourBucket;
-            var plan = filter.SearchSessionCameraPlan;
-            var cam = filter.SearchSessionCameraGuid;
-            var fedSid = filter.ReportFederationSessionId;
-            var fedRoot = filter.ReportFederationRoot;
-            var fedBucket = filter.ReportFederationHourBucket;
-            var fedPlan = filter.ReportFederationCameraPlan;
-            var fedCam = filter.ReportFederationCameraGuid;
-            var fedFp = filter.ReportFederationFilterFingerprint;
-            var fedAbort = filter.ReportFederationAbort;
-            try
-            {
-                filter.ToRowId = 0;
-                filter.SearchSessionAbort = false;
-                filter.PluginSender = null;
-                filter.CameraGuidsByFederateRoot = null;
-                filter.SearchSessionId = Guid.Empty;
-                filter.SearchSessionHourBucket = null;
-                filter.SearchSessionCameraPlan = null;
-                filter.SearchSessionCameraGuid = Guid.Empty;
-                filter.ReportFederationSessionId = Guid.Empty;
-                filter.ReportFederationRoot = Guid.Empty;
-                filter.ReportFederationHourBucket = null;
-                filter.ReportFederationCameraPlan = null;
-                filter.ReportFederationCameraGuid = Guid.Empty;
-                filter.ReportFederationFilterFingerprint = null;
-                filter.ReportFederationAbort = false;
-                return SerializationHelper.SerializeToString(filter);
-            }
-            finally
-            {
-                filter.ToRowId = toRowId;
-                filter.SearchSessionAbort = abort;
-                filter.PluginSender = pluginSender;
-                filter.CameraGuidsByFederateRoot = guidsByRoot;
-                filter.SearchSessionId = sid;
-                filter.SearchSessionHourBucket = bucket;
-                filter.SearchSessionCameraPlan = plan;
-                filter.SearchSessionCameraGuid = cam;
-                filter.ReportFederationSessionId = fedSid;
-                filter.ReportFederationRoot = fedRoot;
-                filter.ReportFederationHourBucket = fedBucket;
-                filter.ReportFederationCameraPlan = fedPlan;
-                filter.ReportFederationCameraGuid = fedCam;
-                filter.ReportFederationFilterFingerprint = fedFp;
-                filter.ReportFederationAbort = fedAbort;
-            }
+            m_engine = engine;
+            m_dbManager = dbManager;
+            m_licensePlateDbManager = licensePlateDbManager;
+            m_cameraCgiService = new CameraCgiService();
+            m_liveEventMonitorModule = liveEventMonitorModule;
+            languageInstance = Language.GetInstance();
+            SetDefaultImage();
         }
 
-        private static AICameraEvent ToSearchEvent(PersonFaceVectorEventImgModel model)
+        ~AICameraReportProcessor()
         {
-            if (model == null)
-                return null;
+            m_defaultImage = null;
+        }
 
-            Guid.TryParse(model.Guid, out var eventGuid);
-            Guid.TryParse(model.CameraName, out var cameraGuid);
-            Guid.TryParse(model.ChildGuid, out var childGuid);
-
-            return new AICameraEvent
+        private void SetDefaultImage()
+        {
+            var imgBitmap = Resource1.img_nothumbnail;
+            using (var stream = new MemoryStream())
             {
-                Guid = eventGuid,
-                Id = model.Id,
-                ObjectId = model.ObjectId,
-                CameraName = cameraGuid,
-                EventDateTime = model.EventDateTime,
-                EventTime = model.EventTime,
-                EventType = model.EventType,
-                CustomTag = model.CustomTag,
-                Snapshot = model.Snapshot,
-                Hitmap = model.Hitmap,
-                ChildGuid = childGuid,
-                HasReID = model.HasReID,
-                ChildFrontalScore = model.ChildFrontalScore,
-                VectorVersion = model.VectorVersion,
-                IsBestshot = model.IsBestshot
+                imgBitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                m_defaultImage = stream.ToArray();
+            }
+            imgBitmap = Resource1.icon_thumbnail_NoAuthority_trans_L;
+            using (var stream = new MemoryStream())
+            {
+                imgBitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                m_defaultImageNoPrivilege = stream.ToArray();
+            }
+            imgBitmap = Resource1.img_soundclassificationthumbnail;
+            using (var stream = new MemoryStream())
+            {
+                imgBitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                m_soundClassificationImage = stream.ToArray();
+            }
+            imgBitmap = Resource1.img_barcodethumbnail;
+            using (var stream = new MemoryStream())
+            {
+                imgBitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                m_barcodeImage = stream.ToArray();
+            }
+            imgBitmap.Dispose();
+        }
+
+        private GENDER DetermineGender(Guid cameraGuid, DateTime eventDateTime, GENDER selectedGender, float[] featurePerson, float[] featureFace, int frontalScoreThresholdForMainQuery, int topKResults, string mainQueryKeyImageGuid, CancellationToken ct)
+        {
+            m_logger.WriteDebug($"DetermineGender - Start for camera: {cameraGuid}, eventTime: {eventDateTime}");
+
+            DateTime startTime = eventDateTime.AddHours(-12);
+            DateTime endTime = eventDateTime.AddHours(12);
+
+            // If no gender is selected in the filter, return GENDER.NONE
+            if (selectedGender == GENDER.NONE)
+            {
+                m_logger.WriteDebug("DetermineGender - No gender selected in filter, returning GENDER.NONE");
+                return GENDER.NONE;
+            }
+
+            // Retrieve data from the camera within the time range that meets the front face score condition
+            var cameraGuids = new List<Guid> { cameraGuid };
+            var results = new List<ObmeLia.Persistence.Models.PersonFaceVectorSearchDto>();
+
+            var filter = new GenetecSimilaritySearchFilter
+            {
+                IsCheckedPerson = true,
+                ReIDFeaturesPerson = featurePerson,
+                ReIDFeaturesFace = featureFace,
+                FrontalScore = frontalScoreThresholdForMainQuery,
             };
+
+
+            foreach (var eventVector in m_dbManager.GetReIDEventsVectorWithFiltersWithoutBestshot(cameraGuids, startTime, endTime, filter, 30, topKResults, ct, false, false))
+            {
+                foreach (var result in eventVector.Item1)
+                {
+                    results.Add(result.ToSearchDto());
+                }
+            }
+
+            m_logger.WriteDebug($"DetermineGender - Retrieved {results.Count} results");
+
+            results = results.Where(x=>x.Guid!=mainQueryKeyImageGuid).OrderByDescending(x=>x.Similarity).Take(topKResults).ToList();
+
+            // Count the population of each gender among the retrieved results
+            (int genderPopulation, int selectedGenderCnt) = CountGenderPopulation(results, selectedGender);
+
+            m_logger.WriteDebug($"DetermineGender - genderPopulation: {genderPopulation}, selectedGenderCnt: {selectedGenderCnt}");
+
+            // If the selected gender is the majority (population greater than 50%), return the selected gender
+            if (genderPopulation != 0 && selectedGenderCnt > genderPopulation / 2)
+            {
+                m_logger.WriteDebug($"DetermineGender - Gender {selectedGender} is majority, returning {selectedGender}");
+                return selectedGender;
+            }
+
+            m_logger.WriteDebug("DetermineGender - Gender is not majority, returning GENDER.NONE");
+            return GENDER.NONE;
         }
     }
 }
