@@ -21,7 +21,7 @@ namespace PriviTec.MetadataModule
             m_idCoreMap = new Dictionary<uint, OscarSdkCore>();
             m_lock = new object();
 
-            // MON-115: timer for reconnect
+            // timer for reconnect
             m_timer = new System.Timers.Timer();
             m_timer.Interval = 30000;
             m_timer.Elapsed += OnElapsed;
