@@ -2536,7 +2536,7 @@ namespace PriviTec.MetadataModule
 
                 rotatedImagebitmap.Save(tResizedImageStream, System.Drawing.Imaging.ImageFormat.Jpeg);
                 tResizedImageStream.Position = 0;
-                tMetaImage = (tResizedImageStream as MemoryStream).ToArray();
+                tMetaImage = tResizedImageStream.ToArray();
             }
 
             return new MetaImageInfo
@@ -2619,7 +2619,7 @@ namespace PriviTec.MetadataModule
                     GraphicsUnit.Pixel);
                 tcanvasBitmap.Save(tResizedImageStream, System.Drawing.Imaging.ImageFormat.Jpeg);
                 tResizedImageStream.Position = 0;
-                tMetaImage = (tResizedImageStream as MemoryStream).ToArray();
+                tMetaImage = tResizedImageStream.ToArray();
             }
 
             return new MetaImageInfo

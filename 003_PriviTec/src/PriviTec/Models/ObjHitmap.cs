@@ -100,7 +100,7 @@ namespace PriviTec.Models
 			{
 				if (i >= iLeft && i <= iRight)
 				{
-					llBits |= ((UInt32)lFirstBit >> i);
+					llBits |= (lFirstBit >> i);
 				}
 			}
 
@@ -122,7 +122,7 @@ namespace PriviTec.Models
 			{
 				if (i >= left && i <= right)
 				{
-					llBits |= ((UInt32)lFirstBit >> i);
+					llBits |= (lFirstBit >> i);
 					break;
 				}
 			}
