@@ -663,10 +663,7 @@ public class PluginModuleVehicle : Plugin
                 .ToList();
 
             // 병합된 설정 적용
-            lock (m_lockPluginConfig)
-            {
-                pluginConfigNew.lstActivateCamera = mergedCameras;
-            }
+            pluginConfigNew.lstActivateCamera = mergedCameras;
 
             m_logger.WriteDebug($"LoadPluginConfiguration - Found {allRoles.Count} AICameraPlugin role(s), total cameras: {mergedCameras.Count}");
         }
