@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
-namespace b
+namespace CrtImplementationDetails
 {
 	// The C++/CLI runtime's base exception for a failure while a mixed-mode module loads;
 	// ModuleLoadExceptionHandlerException (internals.cs) derives from it.

@@ -6,7 +6,7 @@ using System.Runtime.Serialization;
 using System.Security;
 using System.Threading;
 
-namespace b
+namespace CrtImplementationDetails
 {
 	[Serializable]
 	internal class ModuleLoadExceptionHandlerException : ModuleLoadException
