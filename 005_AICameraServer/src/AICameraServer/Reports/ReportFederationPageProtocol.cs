@@ -138,7 +138,7 @@ namespace AICameraServer.Reports
                 }
                 foreach (DataColumn column in table.Columns)
                 {
-                    if (!ReferenceEquals(column, table.Columns[ColumnName]) && !column.AutoIncrement && !protocolRow.IsNull(column) && !protocolRow[column].Equals(column.DefaultValue))
+                    if (!ReferenceEquals(column, table.Columns[ColumnName]) && !protocolRow.IsNull(column))
                     {
                         throw new InvalidDataException("Federation response control row contains Report data.");
                     }
