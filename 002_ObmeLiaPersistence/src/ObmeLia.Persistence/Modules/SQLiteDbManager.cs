@@ -936,10 +936,11 @@ namespace ObmeLia.Persistence.Modules
                 case TypeCode.UInt32:
                 case TypeCode.Int64:
                 case TypeCode.UInt64:
+                    return "INTEGER";
                 case TypeCode.Single:
                 case TypeCode.Double:
                 case TypeCode.Decimal:
-                    return "INTEGER";
+                    return "REAL";
                 case TypeCode.Boolean:
                     return "NUMERIC";
                 case TypeCode.Object:
