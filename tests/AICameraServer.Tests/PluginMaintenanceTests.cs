@@ -224,5 +224,26 @@ namespace AICameraServer.Tests
             Assert.True(StartedPlugin.WaitFor(() => !started.Configuration.lstActivateCamera[0].CameraSupportFeatureCollection.HasError));
             Assert.Contains(started.Configuration.lstActivateCamera[0].CameraSupportFeatureCollection.CameraSupportFeatureList, x => x.Id == "MetadataShareOn");
         }
+
+        [Fact]
+        public void FailedCameraIsCheckedAgainBesideAConfiguredCameraThatTheSystemNoLongerHolds()
+        {
+            using var started = new StartedPlugin();
+            started.AddCamera(isAICamera: false);
+            started.Start();
+
+            // a failed camera that the system no longer holds, before the one whose check failed
+            started.Reconfigure(x =>
+            {
+                x.lstActivateCamera[0].CameraSupportFeatureCollection = new CameraSupportFeatureCollection(new List<CameraSupportFeature>(), true);
+                x.lstActivateCamera.Insert(0, new CameraInfo { Guid = Guid.NewGuid(), CameraName = "removed", CameraSupportFeatureCollection = new CameraSupportFeatureCollection(new List<CameraSupportFeature>(), true) });
+            });
+
+            var featuresCheckTimer = started.Field<FeaturesCheckTimer>("m_featuresCheckTimer");
+            Assert.True(StartedPlugin.WaitFor(() => started.Field<System.Timers.Timer>("m_checkTimer", featuresCheckTimer) != null));
+            started.Field<System.Timers.Timer>("m_checkTimer", featuresCheckTimer).Interval = 200;
+            Assert.True(StartedPlugin.WaitFor(() => !started.Configuration.lstActivateCamera[1].CameraSupportFeatureCollection.HasError));
+            Assert.True(started.Configuration.lstActivateCamera[0].CameraSupportFeatureCollection.HasError);
+        }
     }
 }

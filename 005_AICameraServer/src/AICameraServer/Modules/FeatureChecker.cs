@@ -294,9 +294,9 @@ namespace AICameraServer
                     }
 
                     var camera = sdkEngine.GetEntity(cameraInfo.Guid) as Camera;
-                    if (camera == null) { m_logger.WriteDebug($"camera is null"); return null; }
+                    if (camera == null) { m_logger.WriteDebug($"camera is null"); lstActivateCameraNew.Add(cameraInfo); continue; }
                     var video = sdkEngine.GetEntity(camera.Unit) as VideoUnit;
-                    if (video == null) { m_logger.WriteDebug($"video is null"); return null; }
+                    if (video == null) { m_logger.WriteDebug($"video is null"); lstActivateCameraNew.Add(cameraInfo); continue; }
                     string ipAddress = video.IPAddress;
                     int commandPort = video.CommandPort;
 
