@@ -38,7 +38,7 @@ namespace AICameraServer
             if (pluginConfig.lstActivateCamera == null || pluginConfig.lstActivateCamera.Count == 0) { return null; }
 
             m_cancellationTokenSource.Cancel();
-            m_cancellationTokenSource = new CancellationTokenSource();
+            var cancellationTokenSource = m_cancellationTokenSource = new CancellationTokenSource();
 
             List<CameraInfo> lstActivateCameraNew = new List<CameraInfo>(pluginConfig.lstActivateCamera.Count);
             
@@ -46,7 +46,7 @@ namespace AICameraServer
             {
                 try
                 {
-                    if (m_cancellationTokenSource.IsCancellationRequested) { return null; }
+                    if (cancellationTokenSource.IsCancellationRequested) { return null; }
                     var camera = sdkEngine.GetEntity(cameraInfo.Guid) as Camera;
                     if (camera == null)
                     {
@@ -69,7 +69,7 @@ namespace AICameraServer
                     uint channel = cameraInfo.Guid.GetChannel();
 
                     var result = await new CameraBasicAttributeProvider(cameraInfo.Guid, accountInfo, ipAddress, commandPort, channel,
-                        m_cameraCgiService, m_cancellationTokenSource.Token,
+                        m_cameraCgiService, cancellationTokenSource.Token,
                         REIDPersonMode.Off, REIDFaceMode.NotConsented_Off).GetCameraBasicAttribute();
 
                     var validation = ValidateCameraAttributes(result, cameraInfo, lstActivateCameraNew);
@@ -274,7 +274,7 @@ namespace AICameraServer
             if (pluginConfig.lstActivateCamera == null || pluginConfig.lstActivateCamera.Count == 0) { return null; }
 
             m_cancellationTokenSource.Cancel();
-            m_cancellationTokenSource = new CancellationTokenSource();
+            var cancellationTokenSource = m_cancellationTokenSource = new CancellationTokenSource();
 
             
 
@@ -285,7 +285,7 @@ namespace AICameraServer
             {
                 try
                 {
-                    if (m_cancellationTokenSource.IsCancellationRequested) { return null; }
+                    if (cancellationTokenSource.IsCancellationRequested) { return null; }
 
                     if (!cameraInfo.CameraSupportFeatureCollection.HasError)
                     {
@@ -304,7 +304,7 @@ namespace AICameraServer
                     uint channel = cameraInfo.Guid.GetChannel();
 
                     var result = await new CameraBasicAttributeProvider(cameraInfo.Guid, accountInfo, ipAddress, commandPort, channel,
-                        m_cameraCgiService, m_cancellationTokenSource.Token,
+                        m_cameraCgiService, cancellationTokenSource.Token,
                         REIDPersonMode.Off, REIDFaceMode.NotConsented_Off).GetCameraBasicAttribute();
 
                     var validation = ValidateCameraAttributes(result, cameraInfo, lstActivateCameraNew);
